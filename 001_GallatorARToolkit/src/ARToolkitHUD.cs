@@ -342,8 +342,8 @@ namespace Gallator.ARToolkit
         {
             // Plane visuals exist in both modes (grid floor in Desktop), so
             // the toggle applies in either mode.
-            bool showsSurfaces = mode != ToolkitMode.VR;
-            // Only VR has no surfaces to toggle.
+            bool showsSurfaces = mode != ToolkitMode.Undetermined;
+            // Only an undetermined mode has no surfaces to toggle.
             HudView.SetShown(view.PlanesButton, showsSurfaces);
             scanPanel?.SetAvailable(mode == ToolkitMode.AR);
 

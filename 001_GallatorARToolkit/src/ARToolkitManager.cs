@@ -465,7 +465,7 @@ namespace Gallator.ARToolkit
             ToolkitMode mode = PlatformModeResolver.Resolve(modeOverride, isMobile, ARSession.state);
 
             // An undecided mode falls back to desktop.
-            if (mode == ToolkitMode.Unknown)
+            if (mode == ToolkitMode.Undetermined)
             {
                 mode = ToolkitMode.Desktop;
             }

@@ -31,7 +31,7 @@ namespace Gallator.ARToolkit
         #region Lifecycle
 
         /// <summary>Where the round is up to.</summary>
-        public RoundState State { get; private set; } = RoundState.Idle;
+        public RoundState State { get; private set; } = RoundState.Waiting;
         /// <summary>
         /// The component is fetched lazily and cached, because Awake needs it before anything else
         /// runs.
@@ -133,9 +133,9 @@ namespace Gallator.ARToolkit
 
         private void OnPlaced(Pose pose)
         {
-            // State returns to Idle nowhere in this class, so only the first placement starts a
+            // State returns to Waiting nowhere in this class, so only the first placement starts a
             // round. Moving the game later keeps the round going.
-            if (State == RoundState.Idle) Restart();
+            if (State == RoundState.Waiting) Restart();
         }
 
         /// <summary>Starts (or restarts) a round.</summary>

@@ -3,28 +3,12 @@ namespace Gallator.ARToolkit
     /// <summary>
     /// Unity stores enum fields by number, so new members belong at the end of each enum.
     /// </summary>
-    public enum CellState
-    {
-        /// <summary>
-        /// The first member is 0 and is what default(CellState) and a fresh field hold.
-        /// </summary>
-        Unknown,
-        Occupied,
-        Carved
-    }
-
     public enum CityBuild
     {
         None,
         Tree,
         BikeLane,
         BusStop
-    }
-
-    public enum DesignView
-    {
-        AR,
-        Virtual
     }
 
     public enum EyeHeight

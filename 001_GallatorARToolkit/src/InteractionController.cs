@@ -142,7 +142,7 @@ namespace Gallator.ARToolkit
         private void Update()
         {
             // No input is read at all in these states.
-            if (manager.Mode == ToolkitMode.Hidden || manager.ActiveCamera == null) return;
+            if (manager.Mode == ToolkitMode.Undetermined || manager.ActiveCamera == null) return;
 
             GestureFrame frame = reader.Read();
             HandleKeyboard(frame);

@@ -47,7 +47,7 @@ namespace Gallator.ARToolkit
             roomList = Box(layer, new Color(0f, 0f, 0f, 0.55f), 0f, 10);
             Pin(roomList, 16f, 90f);
             roomList.style.borderLeftWidth = 3f;
-            roomList.style.borderLeftColor = new Color32(255, 210, 80, 255);
+            roomList.style.borderLeftColor = (Color)new Color32(255, 210, 80, 255);
             var r1 = Text(roomList, "ROUND", 10f, new Color(1f, 0.82f, 0.32f), true); r1.style.letterSpacing = 3f;
 
             var info = Box(layer, new Color(0f, 0f, 0f, 0.6f), 0f, 6);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Gallator.ARToolkit.IndividualSupport;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.UIElements;
@@ -170,7 +169,7 @@ namespace Gallator.ARToolkit
 
         private void Update()
         {
-            if (runner == null || paused || runner.Phase == StoryPhase.Finished || runner.Phase == StoryPhase.Idle)
+            if (runner == null || paused || runner.Phase == StoryPhase.Finished || runner.Phase == StoryPhase.NotStarted)
             {
                 // Taps during a pause or after the end are dropped, not kept for later.
                 tapped = false;

@@ -185,8 +185,8 @@ namespace Gallator.ARToolkit
         private void TryReady()
         {
             // IsModeReady makes this run at most once per enable: a later mode change does not
-            // call OnModeReady again, and a None mode waits for the next ModeChanged.
-            if (IsModeReady || manager == null || manager.Mode == ToolkitMode.None || !isActiveAndEnabled)
+            // call OnModeReady again, and an Undetermined mode waits for the next ModeChanged.
+            if (IsModeReady || manager == null || manager.Mode == ToolkitMode.Undetermined || !isActiveAndEnabled)
                 return;
             IsModeReady = true;
             OnModeReady(manager.Mode);

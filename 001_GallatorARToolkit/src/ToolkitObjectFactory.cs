@@ -23,7 +23,7 @@ namespace Gallator.ARToolkit
             ObjectUtility.EnsureCollider(instance);
 
             var manipulator = instance.AddComponent<ObjectManipulator>();
-            manipulator.Initialize(scale, scaleLimits, allowManualScale: true);
+            manipulator.Initialize(scale, scaleLimits, canMove: true);
 
             var toolkitObject = Attach(instance, item.ResolvedName, item.Info, manipulator, theme,
                 isPlaced: true, alwaysShowLabel: false);
@@ -69,10 +69,10 @@ namespace Gallator.ARToolkit
             instance.name = item.ResolvedName + " Content";
 
             var manipulator = instance.AddComponent<ObjectManipulator>();
-            // Limits default to 0.2 to 5 when none are given. Manual scaling is off for anchored
+            // Limits default to 0.2 to 5 when none are given. Moving is off for anchored
             // content.
             manipulator.Initialize(instance.transform.localScale,
-                scaleLimits ?? new Vector2(0.2f, 5f), allowManualScale: false);
+                scaleLimits ?? new Vector2(0.2f, 5f), canMove: false);
 
             // Content with neither a prefab nor a video keeps its label shown at all times.
             var alwaysShowLabel = item.Prefab == null && !item.Media.HasVideo;

@@ -37,8 +37,8 @@ namespace Gallator.ARToolkit
             if (!last.HasValue)
             {
                 // The first position has no crossing to judge. Starting behind the door counts as
-                // Peek, since the visitor was not seen going through.
-                State = local.z >= 0f ? PortalState.Outside : PortalState.Peek;
+                // Behind, since the visitor was not seen going through.
+                State = local.z >= 0f ? PortalState.Outside : PortalState.Behind;
                 last = local;
                 return State != before;
             }
@@ -58,7 +58,7 @@ namespace Gallator.ARToolkit
             }
             else if (State == PortalState.Outside)
             {
-                State = ThroughDoor(previous, local) ? PortalState.Inside : PortalState.Peek;
+                State = ThroughDoor(previous, local) ? PortalState.Inside : PortalState.Behind;
             }
             return State != before;
         }

@@ -131,11 +131,11 @@ namespace Gallator.ARToolkit
             var distance = viewCamera.farClipPlane * FarPlaneFraction;
             var fovTangent = Mathf.Tan(viewCamera.fieldOfView * 0.5f * Mathf.Deg2Rad);
             var placement = CameraFeedLayout.Compute(
-                viewWidth: 2f * distance * fovTangent,
+                viewHeight: 2f * distance * fovTangent,
                 viewAspect: viewCamera.aspect,
                 textureWidth: webcam.width,
                 textureHeight: webcam.height,
-                rotationDegrees: webcam.videoRotationAngle,
+                rotationAngle: webcam.videoRotationAngle,
                 verticallyMirrored: webcam.videoVerticallyMirrored);
 
             // A quad only exists after Open has created the material, so material is not null
@@ -196,7 +196,7 @@ namespace Gallator.ARToolkit
             var picked = CameraDeviceSelector.Pick(
                 devices.Select(d => new CameraDeviceInfo(d.name, d.isFrontFacing)).ToArray(),
                 manager.Config.PreferredCameraName,
-                platformIsMobile: Application.isMobilePlatform);
+                preferBackFacing: Application.isMobilePlatform);
             // Cleared before Open, which sets it again for its own duration.
             busy = false;
 
