@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.UIElements;
 using UnityStandIn;
 
@@ -26,6 +28,10 @@ namespace Gallator.ARToolkit.Example
         public Transform PlacedObjects;
         public GameObject DesktopRig;
 
+        /// <summary>Raised with each new toast the HUD shows.</summary>
+        public event Action<string> Toast;
+        string lastToast = string.Empty;
+
         /// <summary>The HUD view beside the program (copied from 001_GallatorARToolkit/UI).</summary>
         public static string ViewPath => Path.Combine(AppContext.BaseDirectory, "UI", "ARToolkitHUD.uxml");
 
@@ -33,9 +39,10 @@ namespace Gallator.ARToolkit.Example
         /// Boots the stand-in and builds the scene; <paramref name="configure"/> edits the config before
         /// the scene starts, as a project's config asset would hold it.
         /// </summary>
-        public static DesktopScene Load(Action<ARToolkitConfig> configure = null)
+        public static DesktopScene Load(Action<ARToolkitConfig> configure = null, string webcam = null)
         {
             Engine.Boot();
+            if (webcam != null) AddWebcam(webcam);
             var scene = new DesktopScene();
             scene.Build(configure);
             return scene;
@@ -76,6 +83,95 @@ namespace Gallator.ARToolkit.Example
             Manager.Initialize(Config, Theme, PlacedObjects, null, null, null, null, null, DesktopRig, Camera, surface);
             Manager.SetDesktopParts(ground, feed);
             Root.SetActive(true);
+        }
+
+        /// <summary>A camera of the given name whose frames are a plain grey picture.</summary>
+        static void AddWebcam(string name)
+        {
+            Webcams.AddDevice(name, false, 640, 480);
+            var frame = new Color32[640 * 480];
+            Array.Fill(frame, new Color32(128, 128, 128, 255));
+            Webcams.SetFrame(name, frame);
+        }
+
+        /// <summary>Runs frames; each new toast the HUD shows is raised as <see cref="Toast"/>.</summary>
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Engine.Step();
+                var toast = Document.rootVisualElement.Q<Label>("toast");
+                bool shown = toast != null && toast.ClassListContains("visible");
+                if (shown && toast.text != lastToast) Toast?.Invoke(toast.text);
+                lastToast = shown ? toast.text : string.Empty;
+            }
+        }
+
+        /// <summary>A left click at a screen point (pixels, 0,0 at the bottom left).</summary>
+        public void Click(Vector2 at)
+        {
+            Devices.MoveMouse(at);
+            Frames(1);
+            Hold(Mouse.current.leftButton, 2);
+            Frames(10);
+        }
+
+        /// <summary>Presses a mouse button (left, right or middle) at one point and releases it at another.</summary>
+        public void Drag(Vector2 from, Vector2 to, string buttonName = "left")
+        {
+            ButtonControl button = buttonName == "right" ? Mouse.current.rightButton
+                : buttonName == "middle" ? Mouse.current.middleButton : Mouse.current.leftButton;
+            Devices.MoveMouse(from);
+            Frames(1);
+            Devices.Press(button);
+            Frames(1);
+            for (int step = 1; step <= 20; step++)
+            {
+                Devices.MoveMouse(from + (to - from) * (step / 20f));
+                Frames(1);
+            }
+            Devices.Release(button);
+            Frames(10);
+        }
+
+        /// <summary>Wheel notches (one frame each, as the toolkit counts them), optionally with Shift held.</summary>
+        public void Scroll(int notches, bool shift = false)
+        {
+            if (shift) Devices.Press(Keyboard.current.leftShiftKey);
+            for (int i = 0; i < Mathf.Abs(notches); i++)
+            {
+                Devices.Scroll(Mathf.Sign(notches) * 120f);
+                Frames(1);
+            }
+            if (shift) Devices.Release(Keyboard.current.leftShiftKey);
+            Frames(5);
+        }
+
+        /// <summary>Holds a key by its name (q, delete, leftShift ...) for some seconds; 0 is a single press.</summary>
+        public void Hold(string key, float seconds)
+        {
+            string member = char.ToLowerInvariant(key[0]) + key.Substring(1) + "Key";
+            object control = (object)typeof(Keyboard).GetProperty(member)?.GetValue(Keyboard.current)
+                ?? typeof(Keyboard).GetField(member)?.GetValue(Keyboard.current);
+            Hold(control as ButtonControl ?? throw new ArgumentException("unknown key " + key),
+                Math.Max(1, Mathf.RoundToInt(seconds * 60f)));
+        }
+
+        void Hold(ButtonControl button, int frames)
+        {
+            Devices.Press(button);
+            Frames(frames);
+            Devices.Release(button);
+            Frames(1);
+        }
+
+        /// <summary>Clicks a HUD button by its name, as a user clicks it.</summary>
+        public void ClickButton(string name)
+        {
+            var button = Document.rootVisualElement.Q<Button>(name);
+            if (button == null) throw new ArgumentException("the HUD has no button " + name);
+            Ui.Click(button);
+            Frames(10);
         }
 
         static GameObject Child(GameObject parent, string name)

@@ -42,7 +42,7 @@ namespace Gallator.ARToolkit
         const float ObstacleLow = 0.05f;
         const float ObstacleHigh = 2.5f;
         /// <summary>A ray to the floor clears the obstacle cells along its last stretch this long.</summary>
-        const float CarveReach = 1.5f;
+        const float CarveReach = 0.5f;
         const float CarveWeight = 0.6f;
         /// <summary>A tier rises at most this far above the floor.</summary>
         const float TierRise = 0.45f;

@@ -30,7 +30,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
         public DeltaControl scroll { get; } = new DeltaControl();
-        public static Mouse current => UnityStandIn.Devices.mouse;
+        public static new Mouse current => UnityStandIn.Devices.mouse;
     }
 
     public sealed class Keyboard
