@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using Unity.XR.CoreUtils;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.UIElements;
+using UnityEngine.XR.ARFoundation;
+using UnityEngine.XR.ARSubsystems;
 using UnityStandIn;
 
 namespace Gallator.ARToolkit.Example
@@ -27,6 +30,12 @@ namespace Gallator.ARToolkit.Example
         public ToolkitTheme Theme;
         public Transform PlacedObjects;
         public GameObject DesktopRig;
+        public GameObject ARSessionObject;
+        public GameObject AROrigin;
+        public Camera ARCamera;
+        public ARPlaneManager Planes;
+        public ARTrackedImageManager Images;
+        public ARPointCloudManager PointClouds;
 
         /// <summary>Raised with each new toast the HUD shows.</summary>
         public event Action<string> Toast;
@@ -37,21 +46,30 @@ namespace Gallator.ARToolkit.Example
 
         /// <summary>
         /// Boots the stand-in and builds the scene; <paramref name="configure"/> edits the config before
-        /// the scene starts, as a project's config asset would hold it.
+        /// the scene starts, as a project's config asset would hold it. <paramref name="phone"/> runs it on a
+        /// phone whose AR session is supported. <paramref name="image"/> adds an image target of that name,
+        /// whose picture the webcam's frames show.
         /// </summary>
-        public static DesktopScene Load(Action<ARToolkitConfig> configure = null, string webcam = null)
+        public static DesktopScene Load(Action<ARToolkitConfig> configure = null, string webcam = null, bool phone = false,
+            string image = null)
         {
             Engine.Boot();
-            if (webcam != null) AddWebcam(webcam);
+            if (phone)
+            {
+                Engine.SetPlatform(true);
+                XR.SetSupport(ARSessionState.Ready);
+            }
+            Texture2D picture = image != null ? Picture(image) : null;
+            if (webcam != null) AddWebcam(webcam, picture);
             var scene = new DesktopScene();
-            scene.Build(configure);
+            scene.Build(configure, picture);
             return scene;
         }
 
-        void Build(Action<ARToolkitConfig> configure)
+        void Build(Action<ARToolkitConfig> configure, Texture2D picture)
         {
             Theme = CreateTheme();
-            Config = CreateConfig();
+            Config = CreateConfig(picture);
             configure?.Invoke(Config);
 
             Root = new GameObject("[Toolkit]");
@@ -80,18 +98,59 @@ namespace Gallator.ARToolkit.Example
             feed.Initialize(Camera, Manager);
             Child(DesktopRig, "Image Target Simulator").AddComponent<DesktopImageTargetSimulator>().Initialize(Manager);
 
-            Manager.Initialize(Config, Theme, PlacedObjects, null, null, null, null, null, DesktopRig, Camera, surface);
+            ARSessionObject = Child(Root, "[AR Session]");
+            ARSessionObject.AddComponent<ARSession>();
+            AROrigin = Child(Root, "[XR Origin]");
+            var origin = AROrigin.AddComponent<XROrigin>();
+            GameObject arCameraObject = Child(AROrigin, "AR Camera");
+            arCameraObject.tag = "MainCamera";
+            ARCamera = arCameraObject.AddComponent<Camera>();
+            arCameraObject.AddComponent<ARCameraManager>();
+            arCameraObject.AddComponent<ARCameraBackground>();
+            origin.Camera = ARCamera;
+            AROrigin.AddComponent<ARRaycastManager>();
+            Planes = AROrigin.AddComponent<ARPlaneManager>();
+            Planes.planePrefab = CreatePlanePrefab();
+            var arSurface = AROrigin.AddComponent<ARPlacementSurface>();
+            Images = AROrigin.AddComponent<ARTrackedImageManager>();
+            AROrigin.AddComponent<ImageTargetSpawner>().Initialize(Manager);
+            PointClouds = AROrigin.AddComponent<ARPointCloudManager>();
+
+            Manager.Initialize(Config, Theme, PlacedObjects, ARSessionObject, AROrigin, ARCamera, arSurface, Planes,
+                DesktopRig, Camera, surface);
             Manager.SetDesktopParts(ground, feed);
             Root.SetActive(true);
         }
 
-        /// <summary>A camera of the given name whose frames are a plain grey picture.</summary>
-        static void AddWebcam(string name)
+        /// <summary>A camera of the given name whose frames are a plain grey picture, with the picture held up in the middle.</summary>
+        static void AddWebcam(string name, Texture2D picture)
         {
             Webcams.AddDevice(name, false, 640, 480);
             var frame = new Color32[640 * 480];
             Array.Fill(frame, new Color32(128, 128, 128, 255));
+            Color32[] pixels = picture?.GetPixels32();
+            for (int y = 0; pixels != null && y < picture.height; y++)
+                Array.Copy(pixels, y * picture.width, frame, (y + 120) * 640 + 160, picture.width);
             Webcams.SetFrame(name, frame);
+        }
+
+        /// <summary>A 320 x 240 picture with the detail image recognition needs: random grey rectangles.</summary>
+        internal static Texture2D Picture(string name)
+        {
+            var random = new System.Random(1234);
+            var pixels = new Color[320 * 240];
+            Array.Fill(pixels, new Color(0.5f, 0.5f, 0.5f));
+            for (int r = 0; r < 400; r++)
+            {
+                int w = random.Next(4, 41), h = random.Next(4, 41), x0 = random.Next(320 - w), y0 = random.Next(240 - h);
+                float grey = (float)random.NextDouble();
+                for (int y = y0; y < y0 + h; y++)
+                    for (int x = x0; x < x0 + w; x++) pixels[y * 320 + x] = new Color(grey, grey, grey);
+            }
+            var texture = new Texture2D(320, 240, TextureFormat.RGBA32, false) { name = name };
+            texture.SetPixels(pixels);
+            texture.Apply();
+            return texture;
         }
 
         /// <summary>Runs frames; each new toast the HUD shows is raised as <see cref="Toast"/>.</summary>
@@ -113,6 +172,15 @@ namespace Gallator.ARToolkit.Example
             Devices.MoveMouse(at);
             Frames(1);
             Hold(Mouse.current.leftButton, 2);
+            Frames(10);
+        }
+
+        /// <summary>A one-finger tap at a screen point, as on a phone.</summary>
+        public void Tap(Vector2 at)
+        {
+            Devices.BeginTouch(1, at);
+            Frames(2);
+            Devices.EndTouch(1);
             Frames(10);
         }
 
@@ -189,11 +257,31 @@ namespace Gallator.ARToolkit.Example
             return theme;
         }
 
+        /// <summary>The plane prefab: a grid fill and an edge line, on materials with the surface stencil.</summary>
+        GameObject CreatePlanePrefab()
+        {
+            var prefab = new GameObject("AR Plane");
+            prefab.SetActive(false);
+            Material Stencilled(string name)
+            {
+                var material = new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = name };
+                material.SetFloat("_StencilBit", 0f);
+                return material;
+            }
+            Material fill = Stencilled("Plane Fill");
+            fill.mainTexture = GridTextureFactory.Create(128, 2, Theme.GridLineColor, Theme.GridFillColor);
+            prefab.AddComponent<MeshFilter>();
+            prefab.AddComponent<MeshRenderer>().sharedMaterial = fill;
+            prefab.AddComponent<LineRenderer>().sharedMaterial = Stencilled("Plane Edge");
+            prefab.AddComponent<ARPlaneMeshVisualizer>();
+            return prefab;
+        }
+
         /// <summary>
         /// A config with blank placeholder prefabs (art is missing): two floor objects and a picture for
         /// the wall. Prefabs lie under an inactive holder, as assets that are not in the scene.
         /// </summary>
-        static ARToolkitConfig CreateConfig()
+        static ARToolkitConfig CreateConfig(Texture2D picture)
         {
             var prefabs = new GameObject("[Prefabs]");
             prefabs.SetActive(false);
@@ -211,9 +299,12 @@ namespace Gallator.ARToolkit.Example
             {
                 new PlaceableItem("Box", Prefab("Box", PrimitiveType.Cube, new Vector3(0.3f, 0.3f, 0.3f))),
                 new PlaceableItem("Lamp", Prefab("Lamp", PrimitiveType.Cylinder, new Vector3(0.2f, 0.4f, 0.2f))),
-                new PlaceableItem("Picture", Prefab("Picture", PrimitiveType.Quad, new Vector3(0.4f, 0.3f, 1f)),
+                new PlaceableItem("Picture", Prefab("Picture", PrimitiveType.Cube, new Vector3(0.4f, 0.3f, 0.02f)),
                     placeOn: PlaceOn.Wall),
-            }, new List<ImageTargetItem>());
+            }, picture == null ? new List<ImageTargetItem>() : new List<ImageTargetItem>
+            {
+                new ImageTargetItem(picture.name, picture, 0.2f, null, new InfoLabelData(picture.name, "An image target.")),
+            });
             return config;
         }
 

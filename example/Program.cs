@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using UnityEngine;
+using UnityEngine.UIElements;
 using UnityStandIn;
 
 namespace Gallator.ARToolkit.Example
@@ -15,12 +16,14 @@ namespace Gallator.ARToolkit.Example
             "Commands, run in order:\n" +
             "  frames N              run N frames (60 a second)\n" +
             "  click X Y             left click at a screen point (1280 x 720; 0,0 is the bottom left)\n" +
+            "  tap X Y               one-finger tap at a screen point\n" +
             "  drag X1 Y1 X2 Y2 [left|right|middle]\n" +
             "  scroll N [shift]      mouse wheel notches\n" +
             "  key NAME              press and release a key (q, e, delete, f ...)\n" +
             "  hold NAME SECONDS     hold a key\n" +
             "  button NAME           click a HUD button by its name (clear-button, placeable-0 ...)\n" +
-            "Options before the commands: --webcam NAME (a camera that delivers frames).";
+            "Options before the commands: --webcam NAME (a camera that delivers frames), --phone (a phone with AR),\n" +
+            "  --image NAME (an image target of that name; the webcam's frames show its picture).";
 
         static int Main(string[] args)
         {
@@ -30,14 +33,18 @@ namespace Gallator.ARToolkit.Example
                 return 0;
             }
             int next = 0;
-            string webcam = null;
-            if (args.Length > 1 && args[0] == "--webcam")
+            string webcam = null, image = null;
+            bool phone = false;
+            while (next < args.Length && (args[next] == "--phone" || ((args[next] == "--webcam" || args[next] == "--image") && next + 1 < args.Length)))
             {
-                webcam = args[1];
-                next = 2;
+                phone |= args[next] == "--phone";
+                if (args[next] == "--webcam") webcam = args[++next];
+                else if (args[next] == "--image") image = args[++next];
+                next++;
             }
 
-            DesktopScene scene = DesktopScene.Load(webcam: webcam);
+            DesktopScene scene = DesktopScene.Load(webcam: webcam, phone: phone, image: image);
+            ImageTargetEvents.Found += (item, content) => Console.WriteLine($"found: {item.ResolvedName} in {content?.transform.parent.name}");
             scene.Toast += text => Console.WriteLine("toast: " + text);
             scene.Manager.ModeChanged += mode => Console.WriteLine("mode: " + mode);
             scene.Manager.StatusChanged += status => Console.WriteLine("status: " + status);
@@ -57,8 +64,16 @@ namespace Gallator.ARToolkit.Example
             }
             scene.Frames(30);
             Console.WriteLine("placed objects: " + scene.Manager.Registry.Count);
+            foreach (ToolkitObject placed in scene.Manager.Registry.Objects)
+                Console.WriteLine($"  {placed.name} at {Show(placed.transform.position)}, rotation {Show(placed.transform.eulerAngles)}, scale {Show(placed.transform.localScale)}");
+            var reticle = UnityEngine.Object.FindAnyObjectByType<PlacementReticle>();
+            Console.WriteLine("reticle: " + (reticle != null && reticle.IsShown ? "at " + Show(reticle.transform.position) : "hidden"));
+            Console.WriteLine("grid: " + scene.Document.rootVisualElement.Q<Button>("planes-button").text);
+            Console.WriteLine($"camera at {Show(scene.Camera.transform.position)}, rotation {Show(scene.Camera.transform.eulerAngles)}");
             return 0;
         }
+
+        static string Show(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
 
         static int Run(DesktopScene scene, string[] args, int i)
         {
@@ -68,7 +83,7 @@ namespace Gallator.ARToolkit.Example
             int count = command switch
             {
                 "frames" or "key" or "button" => 2,
-                "click" or "hold" => 3,
+                "click" or "tap" or "hold" => 3,
                 "drag" => named ? 6 : 5,
                 "scroll" => shift ? 3 : 2,
                 _ => throw new ArgumentException("unknown command " + command),
@@ -79,6 +94,7 @@ namespace Gallator.ARToolkit.Example
             {
                 case "frames": scene.Frames(int.Parse(args[i + 1], CultureInfo.InvariantCulture)); break;
                 case "click": scene.Click(Point(args, i + 1)); break;
+                case "tap": scene.Tap(Point(args, i + 1)); break;
                 case "drag": scene.Drag(Point(args, i + 1), Point(args, i + 3), named ? args[i + 5] : "left"); break;
                 case "scroll": scene.Scroll(int.Parse(args[i + 1], CultureInfo.InvariantCulture), shift); break;
                 case "key": scene.Hold(args[i + 1], 0f); break;

@@ -40,7 +40,7 @@ namespace Gallator.ARToolkit
             "  (with the webcam off, image targets lie on the grid instead).";
 
         /// <summary>
-        /// AR always gets the touch text, even off mobile. Every other mode, VR included, is chosen
+        /// AR always gets the touch text, even off mobile. Every other mode is chosen
         /// by platform alone.
         /// </summary>
         public static string For(ToolkitMode mode, bool isMobile)

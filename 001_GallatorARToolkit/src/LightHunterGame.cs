@@ -49,6 +49,8 @@ namespace Gallator.ARToolkit
             roomList.style.borderLeftWidth = 3f;
             roomList.style.borderLeftColor = (Color)new Color32(255, 210, 80, 255);
             var r1 = Text(roomList, "ROUND", 10f, new Color(1f, 0.82f, 0.32f), true); r1.style.letterSpacing = 3f;
+            // The round may already be open (placed first, or enabled again), so its rows go in now.
+            BuildRoomList();
 
             var info = Box(layer, new Color(0f, 0f, 0f, 0.6f), 0f, 6);
             Pin(info, -16f, -150f);

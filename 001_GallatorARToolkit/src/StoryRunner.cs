@@ -15,8 +15,8 @@ namespace Gallator.ARToolkit
         /// </summary>
         private readonly IReadOnlyList<StoryStep> steps;
         /// <summary>
-        /// Filled by MoveNext as it passes over steps. Start clears it so a restart does not list
-        /// the same index twice.
+        /// Filled by Start with every step that cannot play, so a restart does not list the same
+        /// index twice.
         /// </summary>
         private readonly List<int> skipped = new List<int>();
 
@@ -54,6 +54,10 @@ namespace Gallator.ARToolkit
             // raises no StepEnded for the step that was still running.
             Index = -1;
             skipped.Clear();
+            for (int i = 0; i < steps.Count; i++)
+            {
+                if (steps[i] == null || !steps[i].IsPlayable) skipped.Add(i);
+            }
             Phase = StoryPhase.Acting;
             MoveNext();
         }
@@ -149,7 +153,6 @@ namespace Gallator.ARToolkit
                 }
                 // If every remaining step is skipped, the loop runs on to Finished within the same
                 // call.
-                skipped.Add(Index);
             }
         }
     }

@@ -301,6 +301,8 @@ namespace Gallator.ARToolkit
             // Parented to the camera so the feed needs no world-space placement
             // of its own: it always fills exactly the same part of the view.
             go.transform.SetParent(viewCamera.transform, false);
+            // Zero until LateUpdate fits it, which TryGetIntrinsics reads as no layout yet.
+            go.transform.localScale = Vector3.zero;
 
             var rend = go.GetComponent<MeshRenderer>();
             rend.sharedMaterial = material;

@@ -11,7 +11,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object { }
     public sealed class AudioClip : Object { }
-    public class RuntimeAnimatorController : Object { }
+    public class RuntimeAnimatorController : Object { internal AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0]; }
 
     public sealed class AnimatorControllerParameter
     {
@@ -20,14 +20,15 @@ namespace UnityEngine
         public int nameHash => Animator.StringToHash(name);
     }
 
-    /// <summary>Values are stored by hash. There is no controller data, so parameters is empty.</summary>
+    /// <summary>Values are stored by hash; the parameters are the controller's (UnityStandIn.Animators).</summary>
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
         public static int StringToHash(string name) => Shader.PropertyToID(name);
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorControllerParameter[] parameters => new AnimatorControllerParameter[0];
+        public AnimatorControllerParameter[] parameters => runtimeAnimatorController != null ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
+        internal object Value(string name) => values.TryGetValue(StringToHash(name), out object v) ? v : null;
         public void SetFloat(int id, float value) => values[id] = value;
         public void SetBool(int id, bool value) => values[id] = value;
         public void SetTrigger(string name) => values[StringToHash(name)] = true;
@@ -102,4 +103,17 @@ namespace TMPro
 
     [RequireComponent(typeof(RectTransform))]
     public class TextMeshPro : TMP_Text { }
+}
+
+namespace UnityStandIn
+{
+    public static class Animators
+    {
+        /// A controller holding these parameters, as one made in the editor.
+        public static RuntimeAnimatorController Controller(params AnimatorControllerParameter[] parameters) =>
+            new RuntimeAnimatorController { parameters = parameters };
+
+        /// The value last set under a parameter or trigger name; null when none was set.
+        public static object Value(Animator animator, string name) => animator.Value(name);
+    }
 }

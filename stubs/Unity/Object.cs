@@ -53,7 +53,7 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
-            if (obj is GameObject go) PlayerLoop.Kill(go);
+            if (obj is GameObject go) { if (!go.dying) PlayerLoop.Kill(go); }
             else if (obj is Component c) { if (!(c is Transform)) PlayerLoop.Kill(c); }
             else obj.destroyed = true;
         }

@@ -19,7 +19,7 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public bool forceRenderingOff { get; set; }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = new Dictionary<int, object>(properties.values);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = new Dictionary<int, object>(properties?.values ?? new Dictionary<int, object>());
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.values.Clear(); foreach (var p in block) dest.values[p.Key] = p.Value; }
 
         /// <summary>World bounds of the MeshFilter's mesh bounds (a mesh renderer); else a point at the position.</summary>
@@ -121,6 +121,7 @@ namespace UnityEngine
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
         public void SetColor(int id, Color v) => values[id] = v;
         public void SetVector(int id, Vector4 v) => values[id] = v;
+        public Vector4 GetVector(int id) => values.TryGetValue(id, out object v) ? (Vector4)v : default;
     }
 
     public class Light : Behaviour

@@ -296,9 +296,21 @@ namespace UnityStandIn
         /// A user's click: pointer down, up, clicked, capture out. Nothing happens on a disabled button.
         public static void Click(Button button)
         {
+            if (Press(button)) Release(button);
+        }
+
+        /// Pointer down on a button that stays held; false (and nothing sent) on a disabled button.
+        public static bool Press(Button button)
+        {
             for (VisualElement e = button; e != null; e = e.parent)
-                if (!e.enabledSelf) return;
+                if (!e.enabledSelf) return false;
             button.Send(new PointerDownEvent());
+            return true;
+        }
+
+        /// Lets a held button go: pointer up, clicked, capture out.
+        public static void Release(Button button)
+        {
             button.Send(new PointerUpEvent());
             button.Click();
             button.Send(new PointerCaptureOutEvent());
