@@ -47,7 +47,7 @@ namespace Gallator.ARToolkit.Example
         /// <summary>
         /// Boots the stand-in and builds the scene; <paramref name="configure"/> edits the config before
         /// the scene starts, as a project's config asset would hold it. <paramref name="phone"/> runs it on a
-        /// phone whose AR session is supported. <paramref name="image"/> adds an image target of that name,
+        /// phone (touch only) whose AR session is supported. <paramref name="image"/> adds an image target of that name,
         /// whose picture the webcam's frames show.
         /// </summary>
         public static DesktopScene Load(Action<ARToolkitConfig> configure = null, string webcam = null, bool phone = false,
@@ -58,6 +58,7 @@ namespace Gallator.ARToolkit.Example
             {
                 Engine.SetPlatform(true);
                 XR.SetSupport(ARSessionState.Ready);
+                Devices.Reset(false, false);
             }
             Texture2D picture = image != null ? Picture(image) : null;
             if (webcam != null) AddWebcam(webcam, picture);

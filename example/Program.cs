@@ -22,7 +22,7 @@ namespace Gallator.ARToolkit.Example
             "  key NAME              press and release a key (q, e, delete, f ...)\n" +
             "  hold NAME SECONDS     hold a key\n" +
             "  button NAME           click a HUD button by its name (clear-button, placeable-0 ...)\n" +
-            "Options before the commands: --webcam NAME (a camera that delivers frames), --phone (a phone with AR),\n" +
+            "Options before the commands: --webcam NAME (a camera that delivers frames), --phone (a phone with AR: touch only, use tap),\n" +
             "  --image NAME (an image target of that name; the webcam's frames show its picture).";
 
         static int Main(string[] args)

@@ -51,7 +51,7 @@ namespace Gallator.ARToolkit
             var mean = sum / count;
             var spread = System.Math.Sqrt(System.Math.Max(0.0, sumOfSquares / count - mean * mean));
             var culture = CultureInfo.InvariantCulture;
-            return (mean * 100.0).ToString("+0.0;-0.0", culture) + "±" + (spread * 100.0).ToString("0.0", culture)
+            return (mean * 100.0).ToString("+0.0;-0.0;+0.0", culture) + "±" + (spread * 100.0).ToString("0.0", culture)
                 + " cm, " + count.ToString(culture);
         }
     }

@@ -96,7 +96,7 @@ namespace Gallator.ARToolkit
         public static string Grade(float health)
         {
             if (health >= 80f) return "A";
-            if (health >= FloodLitres) return "B";
+            if (health >= 60f) return "B";
             if (health >= 40f) return "C";
             return "–";
         }

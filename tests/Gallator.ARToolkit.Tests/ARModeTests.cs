@@ -11,7 +11,7 @@ using Xunit;
 namespace Gallator.ARToolkit.Tests
 {
     /// <summary>AR mode: the start's scene on a phone, AR data set through the stand-in's host controls.</summary>
-    public class ARModeTests
+    public class ARModeTests : IDisposable
     {
         readonly List<string> statuses = new List<string>();
         readonly List<string> toasts = new List<string>();
@@ -20,8 +20,6 @@ namespace Gallator.ARToolkit.Tests
         /// <summary>The scene on a phone with AR, its camera 1.5 m up looking 60° down, past the first frames.</summary>
         DesktopScene Phone(Action<ARToolkitConfig> configure = null)
         {
-            Engine.Logged -= OnLog;
-            Engine.Logged += OnLog;
             DesktopScene scene = DesktopScene.Load(configure, phone: true);
             scene.Manager.StatusChanged += statuses.Add;
             scene.Toast += toasts.Add;
@@ -30,6 +28,10 @@ namespace Gallator.ARToolkit.Tests
                 new Pose(new Vector3(0f, 1.5f, 0f), Quaternion.Euler(60f, 0f, 0f)));
             return scene;
         }
+
+        public ARModeTests() => Engine.Logged += OnLog;
+
+        public void Dispose() => Engine.Logged -= OnLog;
 
         void OnLog(string text, LogType type) => logs.Add(text);
 
@@ -44,10 +46,10 @@ namespace Gallator.ARToolkit.Tests
         static readonly Vector2 Centre = new Vector2(640f, 360f);
 
         /// <summary>The screen point (pixels) where the AR camera sees a world point.</summary>
-        static Vector2 Screen(DesktopScene scene, Vector3 world)
+        static Vector2 ScreenPoint(DesktopScene scene, Vector3 world)
         {
             Vector3 p = (scene.ARCamera.projectionMatrix * scene.ARCamera.worldToCameraMatrix).MultiplyPoint(world);
-            return new Vector2((p.x + 1f) * 320f * 2f, (p.y + 1f) * 180f * 2f);
+            return new Vector2((p.x + 1f) * 0.5f * scene.ARCamera.pixelWidth, (p.y + 1f) * 0.5f * scene.ARCamera.pixelHeight);
         }
 
         /// <summary>Fingers down at <paramref name="from"/>, moved to <paramref name="to"/> over 20 frames, lifted.</summary>
@@ -90,16 +92,19 @@ namespace Gallator.ARToolkit.Tests
             }, statuses);
         }
 
-        [Fact]
-        public void ForceARRunsTheARRigOnADesktop()
+        [Theory]
+        [InlineData(ARSessionState.Ready, false)]
+        [InlineData(ARSessionState.Unsupported, true)]
+        public void ForceARRunsTheARRigOnADesktopAndWarnsWithoutAProvider(ARSessionState support, bool warns)
         {
             DesktopScene scene = DesktopScene.Load(c => DesktopScene.SetSerialized(c, "modeOverride", ModeOverride.ForceAR));
-            XR.SetSupport(ARSessionState.Ready);
+            XR.SetSupport(support);
             scene.Frames(10);
 
             Assert.Equal(ToolkitMode.AR, scene.Manager.Mode);
             Assert.True(scene.AROrigin.activeSelf);
             Assert.False(scene.DesktopRig.activeSelf);
+            Assert.Equal(warns, logs.Exists(l => l.StartsWith("[Gallator AR Toolkit] Mode is forced to AR but no AR provider is active.")));
         }
 
         [Fact]
@@ -117,12 +122,12 @@ namespace Gallator.ARToolkit.Tests
             Assert.Equal(0f, box.transform.position.y, 3);
             Assert.InRange(box.transform.position.z, 0.8f, 0.95f);
 
-            Vector2 at = Screen(scene, box.transform.position);
+            Vector2 at = ScreenPoint(scene, box.transform.position);
             Touch(scene, new[] { at }, new[] { at + new Vector2(200f, 0f) });
             Assert.Same(box, scene.Interaction.Selected);
             Assert.True(box.transform.position.x > 0.2f);
 
-            at = Screen(scene, box.transform.position);
+            at = ScreenPoint(scene, box.transform.position);
             float yaw = box.transform.eulerAngles.y;
             Vector3 scale = box.transform.localScale;
             Touch(scene, new[] { at - new Vector2(100f, 0f), at + new Vector2(100f, 0f) },
@@ -220,6 +225,91 @@ namespace Gallator.ARToolkit.Tests
             }));
 
             Assert.False(scene.Images.enabled);
+        }
+
+        /// <summary>A room scan of a floor seen as tracking points, finished by the scan button.</summary>
+        static void ScanFloor(DesktopScene scene)
+        {
+            Floor(scene);
+            var points = new List<Vector3>();
+            for (float x = -1.5f; x <= 1.5f; x += 0.1f)
+                for (float z = 0.2f; z <= 3f; z += 0.1f) points.Add(new Vector3(x, 0f, z));
+            scene.ClickButton("scan-button");
+            for (int i = 0; i < 300; i++)
+            {
+                XR.SetPointCloud(scene.PointClouds, points.ToArray());
+                XR.SetCameraFrame(1000 + i * 16000000L, Matrix4x4.identity, Matrix4x4.identity,
+                    new Pose(new Vector3(0f, 1.5f, 0f), Quaternion.Euler(60f, (i % 60) - 30f, 0f)));
+                scene.Frames(1);
+            }
+            scene.ClickButton("scan-button");
+        }
+
+        [Theory]
+        [InlineData(1.5f, false)]
+        [InlineData(2.5f, true)]
+        public void ATrackingLossOfTwoSecondsRechecksTheScannedRoom(float lostSeconds, bool rechecks)
+        {
+            DesktopScene scene = Phone();
+            ScanFloor(scene);
+            Assert.True(scene.Manager.RoomScanner.HasModel);
+
+            XR.SetSessionState(ARSessionState.SessionInitializing, NotTrackingReason.InsufficientFeatures);
+            scene.Frames(Mathf.RoundToInt(lostSeconds * 60f));
+            XR.SetSessionState(ARSessionState.SessionTracking);
+
+            Assert.Equal(rechecks, scene.Manager.RoomScanner.IsVerifying);
+        }
+
+        [Fact]
+        public void KeepsTheScreenAwakeWhileScanningOrShortlyAfterATap()
+        {
+            DesktopScene scene = Phone();
+            Assert.Equal(SleepTimeout.NeverSleep, Screen.sleepTimeout);
+            Engine.FrameTime = 1f;
+            scene.Frames(181);
+            Assert.Equal(SleepTimeout.SystemSetting, Screen.sleepTimeout);
+            scene.Tap(Centre);
+            Assert.Equal(SleepTimeout.NeverSleep, Screen.sleepTimeout);
+            scene.Frames(181);
+            Assert.Equal(SleepTimeout.SystemSetting, Screen.sleepTimeout);
+
+            scene.ClickButton("scan-button");
+            scene.Frames(200);
+            Assert.Equal(SleepTimeout.NeverSleep, Screen.sleepTimeout);
+        }
+
+        [Theory]
+        [InlineData(true, Supported.Supported, true)]
+        [InlineData(true, Supported.Unsupported, false)]
+        [InlineData(false, Supported.Supported, false)]
+        public void RealWorldOcclusionFollowsTheConfigAndTheDevice(bool configured, Supported depth, bool on)
+        {
+            DesktopScene scene = Phone(c =>
+            {
+                DesktopScene.SetSerialized(c, "realWorldOcclusion", configured);
+                XR.SetDepthSupport(depth);
+            });
+            scene.Frames(30);
+
+            Assert.Equal(on, scene.ARCamera.GetComponent<AROcclusionManager>().enabled);
+            Assert.Equal(configured && !on,
+                logs.Contains("[Gallator AR Toolkit] This phone has no ARCore Depth, so real-world occlusion is off."));
+        }
+
+        [Fact]
+        public void TheCameraImageSwitchHidesTheCameraImageAndPausesOcclusion()
+        {
+            DesktopScene scene = Phone(c => XR.SetDepthSupport(Supported.Supported));
+            var occlusion = scene.ARCamera.GetComponent<AROcclusionManager>();
+            var background = scene.ARCamera.GetComponent<ARCameraBackground>();
+
+            scene.Manager.CameraImage.Hide(Color.white);
+            Assert.False(background.enabled || occlusion.enabled);
+            Assert.Equal(CameraClearFlags.SolidColor, scene.ARCamera.clearFlags);
+            Assert.Equal(Color.white, scene.ARCamera.backgroundColor);
+            scene.Manager.CameraImage.Show();
+            Assert.True(background.enabled && occlusion.enabled);
         }
     }
 }

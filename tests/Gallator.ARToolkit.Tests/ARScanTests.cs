@@ -57,7 +57,7 @@ namespace Gallator.ARToolkit.Tests
         static Pose PoseAt(float t) => new Pose(new Vector3(0.8f * Mathf.Sin(0.375f * t), 1.4f, 0.2f - 0.6f * Mathf.Cos(0.25f * t)),
             Quaternion.Euler(30f, 30f * Mathf.Sin(0.5f * t), 0f));
 
-        /// <summary>The scene on a phone (with or without environment depth) that has found the floor before the box as a plane.</summary>
+        /// <summary>The scene on a phone (with or without environment depth) that has found the floor beside and before the box as a plane.</summary>
         void Phone(Supported depth = Supported.Supported, Action<ARToolkitConfig> configure = null)
         {
             scene = DesktopScene.Load(configure, phone: true);
@@ -65,16 +65,18 @@ namespace Gallator.ARToolkit.Tests
             scene.Toast += toasts.Add;
             XR.SetDepthSupport(depth);
             scene.Frames(30);
-            XR.AddPlane(scene.Planes, new Pose(new Vector3(0f, 0f, 0.1f), Quaternion.identity),
-                new[] { new Vector2(-2f, -1.1f), new Vector2(-2f, 1.1f), new Vector2(2f, 1.1f), new Vector2(2f, -1.1f) }, PlaneAlignment.HorizontalUp);
+            XR.AddPlane(scene.Planes, new Pose(new Vector3(0f, 0f, 1f), Quaternion.identity), new[]
+            {
+                new Vector2(-2f, -2f), new Vector2(2f, -2f), new Vector2(2f, 0.2f), new Vector2(0f, 0.2f), new Vector2(0f, 2f), new Vector2(-2f, 2f),
+            }, PlaneAlignment.HorizontalUp);
         }
 
         /// <summary>
         /// Walks the phone through the room: a camera frame each frame and, every other frame, the
-        /// depth image from its pose (identity display matrix: rows from the bottom), or else
-        /// the tracking points it sees.
+        /// depth image from its pose (identity display matrix: rows from the bottom) and the
+        /// tracking points it sees.
         /// </summary>
-        void Walk(float seconds, bool depth = true)
+        void Walk(float seconds)
         {
             Matrix4x4 projection = scene.ARCamera.projectionMatrix;
             var meters = new float[Width * Height];
@@ -94,12 +96,13 @@ namespace Gallator.ARToolkit.Tests
                     {
                         var ray = pose.rotation * new Vector3(((x + 0.5f) / Width * 2f - 1f) / projection.m00,
                             ((y + 0.5f) / Height * 2f - 1f) / projection.m11, 1f);
-                        meters[i] = Depth(pose.position, ray) * depthScale;
-                        confidence[i] = meters[i] > 0f ? (byte)255 : (byte)0;
-                        if (meters[i] > 0f && x % 8 == frame % 8 && y % 8 == 0) points.Add(pose.position + ray * meters[i]);
+                        float d = Depth(pose.position, ray);
+                        meters[i] = d * depthScale;
+                        confidence[i] = d > 0f ? (byte)255 : (byte)0;
+                        if (d > 0f && x % 8 == frame % 8 && y % 8 == 0) points.Add(pose.position + ray * d);
                     }
-                    if (depth) XR.SetDepthImage(Width, Height, meters, confidence, time);
-                    else XR.SetPointCloud(scene.PointClouds, points.ToArray());
+                    XR.SetDepthImage(Width, Height, meters, confidence, time);
+                    XR.SetPointCloud(scene.PointClouds, points.ToArray());
                 }
                 scene.Frames(1);
             }
@@ -189,10 +192,9 @@ namespace Gallator.ARToolkit.Tests
         public void WithoutUsableDepthTheScanUsesTrackingPointsAndSaysSo(bool depth, string said)
         {
             Phone(depth ? Supported.Supported : Supported.Unsupported);
-            depthScale = 1.5f;
+            if (depth) depthScale = 1.5f;
             scene.ClickButton("scan-button");
-            Walk(2f, depth);
-            Walk(10f, false);
+            Walk(12f);
 
             Assert.Contains(said, toasts);
             Assert.False(Scanner.Progress.IsPrecise);
@@ -232,13 +234,13 @@ namespace Gallator.ARToolkit.Tests
 
             scene.Tap(ScreenOf(new Vector3(0.4f, 0.2f, 1.3f)));
             Assert.Equal("Something stands there. Pick a free spot.", toasts.Last());
-            scene.Tap(ScreenOf(new Vector3(-1f, 2.2f, 3f)) + new Vector2(0f, 40f));
+            scene.Tap(ScreenOf(new Vector3(-1f, 0f, 3.5f)));
+            Assert.Equal("That is behind a wall. Pick a spot in the room.", toasts.Last());
             scene.ClickButton("placeable-0");
             scene.Tap(ScreenOf(new Vector3(-0.8f, 0f, 1.2f)));
             ToolkitObject box = Assert.Single(scene.Manager.Registry.Objects);
             Assert.InRange(Vector3.Distance(box.transform.position, new Vector3(-0.8f, 0f, 1.2f)), 0f, 0.05f);
             Assert.True(box.HasSurface);
-            Assert.Contains("That is behind a wall. Pick a spot in the room.", toasts);
 
             scene.ClickButton("placeable-2");
             scene.Tap(ScreenOf(new Vector3(-1f, 1f, 3f)));
@@ -253,6 +255,8 @@ namespace Gallator.ARToolkit.Tests
         public void AfterATrackingLossTheScanChecksItselfAgainstTheRoom(float drift, string logged)
         {
             Scan(15f);
+            Look(new Vector3(-0.3f, 1.4f, 0f), new Vector3(-0.8f, 0f, 1.2f));
+            scene.Tap(ScreenOf(new Vector3(-0.8f, 0f, 1.2f)));
             lift = drift;
             XR.SetSessionState(ARSessionState.SessionInitializing, NotTrackingReason.Relocalizing);
             scene.Frames(150);
@@ -262,7 +266,12 @@ namespace Gallator.ARToolkit.Tests
 
             Assert.False(Scanner.IsVerifying);
             Assert.Contains("[Gallator AR Toolkit] " + logged, logs);
-            if (drift < 0.1f) Assert.InRange(Scanner.FloorHeight, drift - 0.01f, drift + 0.01f);
+            if (drift < 0.1f)
+            {
+                Assert.InRange(Scanner.FloorHeight, drift - 0.01f, drift + 0.01f);
+                // What stands on the scanned floor moves with it.
+                Assert.InRange(scene.Manager.Registry.Objects.Single().transform.position.y, drift - 0.01f, drift + 0.01f);
+            }
             else Assert.Equal("The scan no longer matches the room. Tap Scan Room, then Reset, and scan again.", toasts.Last());
         }
 

@@ -54,7 +54,7 @@ namespace Gallator.ARToolkit.Tests
             Engine.FrameTime = 1f / 60f;
         }
 
-        string Hud(Component game) { var t = HudText(scene, game); System.IO.File.AppendAllText("/tmp/eco9hud.txt", t + "\n"); return t; }
+        string Hud(Component game) => HudText(scene, game);
 
         [Fact]
         public void AtAppStartPlacesAtTheAuthoredPoseAndShowsTheChildren()
@@ -288,6 +288,112 @@ namespace Gallator.ARToolkit.Tests
             Assert.Equal(RoundState.Lost, game.State);
             Assert.Equal("Half of the forest is gone. Towers early, and watch the edges.", toasts[^1]);
             Assert.True(game.AliveShare < 0.5f);
+        }
+
+        // ------------------------------ Quiet City ------------------------------
+
+        QuietCityGame QuietCity(out List<NoiseSource> sources, out QuietHome home)
+        {
+            var found = new List<NoiseSource>();
+            QuietHome house = null;
+            QuietCityGame game = Game<QuietCityGame>(g =>
+            {
+                foreach (var (name, at) in new[] { ("Generator", new Vector3(0f, 0f, 1.2f)), ("Speaker", new Vector3(0.3f, 0f, 2f)) })
+                {
+                    NoiseSource source = Part<NoiseSource>(g, name, at);
+                    GameObject visual = Blank(source, "Visual");
+                    Part<Transform>(visual.transform, "Pulse", Vector3.up);
+                    found.Add(Set(source, ("sourceName", name), ("fix", name + " switched off."), ("visual", visual)));
+                }
+                house = Part<QuietHome>(g, "Home", new Vector3(-1f, 0f, 2f));
+                Set(house, ("windows", new List<GameObject> { Blank(house, "Window") }));
+            });
+            sources = found;
+            home = house;
+            return game;
+        }
+
+        [Fact]
+        public void QuietCityIsWonWhenEverySourceIsFoundAndSilencedBeforeMidnight()
+        {
+            QuietCityGame game = QuietCity(out List<NoiseSource> sources, out QuietHome home);
+            Assert.False(sources[0].transform.Find("Visual").gameObject.activeSelf);
+            scene.Hold("w", 1f);
+            Assert.Equal("Found it: Generator. Tap it.", toasts[^1]);
+            Assert.False(sources[1].Found);
+            ClickAt(scene, sources[0].transform.position);
+            Assert.Equal("Generator switched off.", toasts[^1]);
+            Assert.False(sources[0].GetComponentInChildren<Transform>().Find("Visual/Pulse").GetComponent<Renderer>().enabled);
+            Assert.Contains("Dealt with 1 of 2\nHomes asleep 0 of 1", Hud(game));
+            scene.Hold("w", 0.5f);
+            Assert.Equal("Found it: Speaker. Tap it.", toasts[^1]);
+            ClickAt(scene, sources[1].transform.position);
+            Assert.Equal(RoundState.Won, game.State);
+            Assert.StartsWith("Quiet before midnight. The street sleeps at 22:0", toasts[^1]);
+            Assert.True(home.Asleep);
+            Assert.False(home.transform.Find("Window").gameObject.activeSelf);
+            Assert.Contains("Dealt with 2 of 2\nHomes asleep 1 of 1", Hud(game));
+        }
+
+        [Fact]
+        public void QuietCityIsLostAtMidnight()
+        {
+            QuietCityGame game = QuietCity(out _, out _);
+            Wait(game, 5f);
+            // 90 dB at 1 m: 81.8 dB from the generator 2.56 m away and 79.4 dB from the speaker 3.37 m away
+            // add up to 83.8 dB, give or take the meter's 0.8 dB flutter.
+            Assert.InRange(game.Reading, 83f, 84.6f);
+            Wait(game, 150f);
+            Assert.Equal(RoundState.Lost, game.State);
+            Assert.Equal("Midnight, and the street is still too loud to sleep.", toasts[^1]);
+            Assert.Contains("00:00 | Dealt with 0 of 2\nHomes asleep 0 of 1", Hud(game));
+        }
+
+        // ------------------------------ Water Watch ------------------------------
+
+        WaterWatchGame WaterWatch(out FarmField field)
+        {
+            FarmField farm = null;
+            WaterWatchGame game = Game<WaterWatchGame>(g => farm = Part<FarmField>(g, "Field", new Vector3(0f, 0f, 0.3f)));
+            field = farm;
+            return game;
+        }
+
+        [Fact]
+        public void WaterWatchHarvestsGradeAWhenDripKeepsTheFieldMoist()
+        {
+            WaterWatchGame game = WaterWatch(out FarmField field);
+            Assert.Contains("TANK | 400 L | Day 1 of 30 | Sunny, 31°C", Hud(game));
+            while (game.State == RoundState.Playing)
+            {
+                int day = game.Day;
+                while (field.Moisture - FarmSeason.Evaporation(FarmSeason.WeatherOn(day)) < 30f) ClickAt(scene, field.transform.position);
+                while (game.Day == day && game.State == RoundState.Playing) scene.Frames(6);
+            }
+            Assert.Contains("Rain today! The tank fills up.", toasts);
+            Assert.Contains("Heatwave coming. Fields will dry fast.", toasts);
+            Assert.Equal(RoundState.Won, game.State);
+            Assert.Equal("Harvest 100% (grade A). Water used 380 L, lost 0 L.", toasts[^1]);
+            Assert.Contains("Harvest", Hud(game));
+        }
+
+        [Fact]
+        public void WaterWatchIsLostEarlyWhenTheCropsDryUp()
+        {
+            WaterWatchGame game = WaterWatch(out FarmField field);
+            ClickModuleButton(scene, "Flood");
+            ClickAt(scene, field.transform.position);
+            ClickAt(scene, field.transform.position);
+            Assert.Equal("Too wet! Roots need air as well as water.", toasts[^1]);
+            Assert.Contains("TANK | 280 L", Hud(game));
+            Assert.Contains("Water used   120 L\nRun-off      71 L", Hud(game));
+            for (int i = 0; i < 5; i++) ClickAt(scene, field.transform.position);
+            Assert.Equal("The tank is almost empty. Wait for rain or use drip.", toasts[^1]);
+            Wait(game, 200f);
+            Assert.Equal(RoundState.Lost, game.State);
+            Assert.Equal("The crops have dried up. Water earlier, before the hot days.", toasts[^1]);
+            Assert.Contains("Harvest", Hud(game));
+            Assert.Contains("Crop health  0%", Hud(game));
         }
 
         // ------------------------------ Light Hunter ------------------------------
