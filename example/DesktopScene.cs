@@ -253,8 +253,21 @@ namespace Gallator.ARToolkit.Example
         static ToolkitTheme CreateTheme()
         {
             var theme = ScriptableObject.CreateInstance<ToolkitTheme>();
-            Material Plain(string name) => new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = name };
+            // Plain materials on the shaders the toolkit names; nothing is drawn here.
+            Material Plain(string name, string shader = "Universal Render Pipeline/Unlit") =>
+                new Material(Shader.Find(shader)) { name = name };
+            const string Own = "Gallator AR Toolkit/";
             theme.SetMaterials(Plain("Ground"), Plain("Highlight"), Plain("Image Target"), Plain("Label Background"));
+            Material occluder = Plain("Occluder", Own + "Occluder"), surfaceDepth = Plain("Surface Depth", Own + "Surface Depth");
+            theme.SetOccluderMaterial(occluder);
+            theme.SetSurfaceDepthMaterial(surfaceDepth);
+            theme.SetRoomScanShaders(occluder.shader, surfaceDepth.shader);
+            Material obstacle = Plain("Obstacle", Own + "Obstacle");
+            theme.SetObstacleAssets(obstacle, Plain("Obstacle Edge"), obstacle.shader);
+            Material vision = Plain("Vision", Own + "Vision Filter"), fill = Plain("Fill", Own + "Fill");
+            theme.SetModuleAssets(vision, vision.shader, fill, fill.shader);
+            Material depthClear = Plain("Depth Clear", Own + "Depth Clear");
+            theme.SetPortalAssets(depthClear, depthClear.shader);
             return theme;
         }
 

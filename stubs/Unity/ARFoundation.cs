@@ -114,7 +114,7 @@ namespace UnityEngine.XR.ARFoundation
         internal TTrackable Create(GameObject prefab, string name, Pose pose, Action<TTrackable> fill)
         {
             XROrigin origin = GetComponent<XROrigin>();
-            GameObject go = prefab != null ? Instantiate(prefab) : new GameObject();
+            GameObject go = prefab != null ? Instantiate(prefab, null, false) : new GameObject();
             go.name = name;
             go.SetActive(true);
             go.transform.SetParent(origin != null ? origin.TrackablesParent : transform, false);

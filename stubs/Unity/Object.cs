@@ -26,7 +26,6 @@ namespace UnityEngine
             set { if (this is Component c && c.gameObject is GameObject g) g.name = value; else objectName = value; }
         }
 
-        public int GetInstanceID() => id;
         public override bool Equals(object other) => other == null ? destroyed : other is Object o && this == o;
         public override int GetHashCode() => id;
 
@@ -77,8 +76,6 @@ namespace UnityEngine
             all.Clear();
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, true, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
@@ -158,7 +155,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 }

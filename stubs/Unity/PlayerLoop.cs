@@ -25,9 +25,6 @@ namespace UnityEngine
         internal bool awoken, started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) => PlayerLoop.Stop(this, routine);
-        public void StopAllCoroutines() => PlayerLoop.Stop(this, null);
     }
 
     public class YieldInstruction { }

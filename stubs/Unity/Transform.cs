@@ -45,10 +45,7 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -104,8 +101,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) rot = rot * q; else rotation = q * rotation;
         }
 
-        public void Translate(Vector3 translation) => position = position + TransformDirection(translation);
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
 
         public Transform Find(string n)
         {
@@ -119,18 +114,6 @@ namespace UnityEngine
         {
             for (Transform t = this; !(t is null); t = t.par) if (t == parent) return true;
             return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in children.ToArray()) c.SetParent(null);
-        }
-
-        public void SetAsLastSibling()
-        {
-            if (par is null) return;
-            par.children.Remove(this);
-            par.children.Add(this);
         }
 
         public IEnumerator GetEnumerator()

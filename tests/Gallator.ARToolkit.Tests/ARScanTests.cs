@@ -15,7 +15,7 @@ namespace Gallator.ARToolkit.Tests
     /// The room scan as a user runs it: the start's scene on a phone, the HUD's scan buttons, and a
     /// made-up room whose depth images come through the stand-in's occlusion and camera managers.
     /// </summary>
-    public class ARScanTests
+    public class ARScanTests : IDisposable
     {
         const int Width = 160, Height = 120;
         static readonly Vector3 BoxMin = new Vector3(0.1f, 0f, 1.3f), BoxMax = new Vector3(0.7f, 0.45f, 1.9f);
@@ -27,6 +27,12 @@ namespace Gallator.ARToolkit.Tests
         float walked;
         /// <summary>Depth images read farther than the room is, which no way of reading the image fits.</summary>
         float depthScale = 1f;
+
+        public ARScanTests() { Engine.Logged += OnLog; }
+
+        public void Dispose() => Engine.Logged -= OnLog;
+
+        void OnLog(string text, LogType type) => logs.Add(text);
 
         RoomScanner Scanner => scene.Manager.RoomScanner;
         VisualElement Hud => scene.Document.rootVisualElement;
@@ -61,7 +67,6 @@ namespace Gallator.ARToolkit.Tests
         void Phone(Supported depth = Supported.Supported, Action<ARToolkitConfig> configure = null)
         {
             scene = DesktopScene.Load(configure, phone: true);
-            Engine.Logged += (text, type) => logs.Add(text);
             scene.Toast += toasts.Add;
             XR.SetDepthSupport(depth);
             scene.Frames(30);
