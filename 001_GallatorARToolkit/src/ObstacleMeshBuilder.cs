@@ -67,7 +67,7 @@ namespace Gallator.ARToolkit
             for (var i = 0; i < 4; i++) Corners[i + 4] = Corners[i] + height;
         }
 
-        private static void AddBar(ObstacleMeshData output, Vector3 from, Vector3 to)
+        internal static void AddBar(ObstacleMeshData output, Vector3 from, Vector3 to)
         {
             var direction = to - from;
             var length = direction.magnitude;
@@ -93,7 +93,7 @@ namespace Gallator.ARToolkit
             AddQuad(vertices, triangles, from - side + up, from - side - up, to - side - up, to - side + up);
         }
 
-        private static void AddQuad(
+        internal static void AddQuad(
             List<Vector3> vertices,
             List<int> triangles,
             Vector3 a,

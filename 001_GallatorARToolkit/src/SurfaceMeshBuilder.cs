@@ -162,7 +162,7 @@ namespace Gallator.ARToolkit
         {
             vertices.Clear();
             triangles.Clear();
-            AddQuad(vertices, triangles,
+            ObstacleMeshBuilder.AddQuad(vertices, triangles,
                 new Vector3(center.x - WindowHalfSize, 0f, center.y - WindowHalfSize),
                 new Vector3(center.x - WindowHalfSize, 0f, center.y + WindowHalfSize),
                 new Vector3(center.x + WindowHalfSize, 0f, center.y + WindowHalfSize),
@@ -207,7 +207,7 @@ namespace Gallator.ARToolkit
                     float x1 = (grid.OriginX + x) * CellSize;
                     float z0 = (grid.OriginZ + z) * CellSize;
                     float z1 = z0 + CellSize;
-                    AddQuad(vertices, triangles, new Vector3(x0, 0f, z0), new Vector3(x0, 0f, z1),
+                    ObstacleMeshBuilder.AddQuad(vertices, triangles, new Vector3(x0, 0f, z0), new Vector3(x0, 0f, z1),
                         new Vector3(x1, 0f, z1), new Vector3(x1, 0f, z0));
                 }
             }
@@ -233,7 +233,7 @@ namespace Gallator.ARToolkit
                 Vector2 side = new Vector2(-along.y, along.x);
                 Vector2 p = loop[previous] - along;
                 Vector2 q = loop[i] + along;
-                AddQuad(vertices, triangles, Flat(p - side), Flat(p + side), Flat(q + side), Flat(q - side));
+                ObstacleMeshBuilder.AddQuad(vertices, triangles, Flat(p - side), Flat(p + side), Flat(q + side), Flat(q - side));
             }
         }
 
@@ -242,28 +242,8 @@ namespace Gallator.ARToolkit
         /// <summary>An upright side from p to q, from y = 0 down to y = -1, facing right of p to q.</summary>
         private static void AddSide(float px, float pz, float qx, float qz, List<Vector3> vertices, List<int> triangles)
         {
-            AddQuad(vertices, triangles, new Vector3(px, 0f, pz), new Vector3(qx, 0f, qz), new Vector3(qx, -1f, qz),
+            ObstacleMeshBuilder.AddQuad(vertices, triangles, new Vector3(px, 0f, pz), new Vector3(qx, 0f, qz), new Vector3(qx, -1f, qz),
                 new Vector3(px, -1f, pz));
-        }
-
-        /// <summary>
-        /// Two triangles, a-b-c and a-c-d, clockwise seen from the front, with four vertices of
-        /// their own.
-        /// </summary>
-        private static void AddQuad(List<Vector3> vertices, List<int> triangles, Vector3 a, Vector3 b, Vector3 c,
-            Vector3 d)
-        {
-            int start = vertices.Count;
-            vertices.Add(a);
-            vertices.Add(b);
-            vertices.Add(c);
-            vertices.Add(d);
-            triangles.Add(start);
-            triangles.Add(start + 1);
-            triangles.Add(start + 2);
-            triangles.Add(start);
-            triangles.Add(start + 2);
-            triangles.Add(start + 3);
         }
     }
 }

@@ -21,53 +21,11 @@ namespace Gallator.ARToolkit
                 Vector3 a = new Vector3(wall.A.x, wall.Bottom, wall.A.y);
                 Vector3 b = new Vector3(wall.B.x, wall.Bottom, wall.B.y);
                 Vector3 up = new Vector3(0f, top - wall.Bottom, 0f);
-                AddQuad(output.FillVertices, output.FillTriangles, a, a + up, b + up, b);
-                AddBar(output, a, b);
-                AddBar(output, a, a + up);
-                AddBar(output, b, b + up);
+                ObstacleMeshBuilder.AddQuad(output.FillVertices, output.FillTriangles, a, a + up, b + up, b);
+                ObstacleMeshBuilder.AddBar(output, a, b);
+                ObstacleMeshBuilder.AddBar(output, a, a + up);
+                ObstacleMeshBuilder.AddBar(output, b, b + up);
             }
-        }
-
-        /// <summary>A square bar of the obstacle edge width from one point to another, its ends open.</summary>
-        private static void AddBar(ObstacleMeshData output, Vector3 from, Vector3 to)
-        {
-            Vector3 direction = to - from;
-            float length = direction.magnitude;
-            if (length < 1e-5f)
-            {
-                return;
-            }
-
-            direction /= length;
-            // An upright bar crosses with right, since crossing with up gives no side.
-            Vector3 side = Vector3.Cross(direction, Mathf.Abs(direction.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
-            Vector3 up = Vector3.Cross(direction, side);
-            float half = ObstacleMeshBuilder.EdgeWidth * 0.5f;
-            side *= half;
-            up *= half;
-
-            List<Vector3> vertices = output.OutlineVertices;
-            List<int> triangles = output.OutlineTriangles;
-            AddQuad(vertices, triangles, from - side - up, from + side - up, to + side - up, to - side - up);
-            AddQuad(vertices, triangles, from + side - up, from + side + up, to + side + up, to + side - up);
-            AddQuad(vertices, triangles, from + side + up, from - side + up, to - side + up, to + side + up);
-            AddQuad(vertices, triangles, from - side + up, from - side - up, to - side - up, to - side + up);
-        }
-
-        private static void AddQuad(List<Vector3> vertices, List<int> triangles, Vector3 a, Vector3 b, Vector3 c,
-            Vector3 d)
-        {
-            int start = vertices.Count;
-            vertices.Add(a);
-            vertices.Add(b);
-            vertices.Add(c);
-            vertices.Add(d);
-            triangles.Add(start);
-            triangles.Add(start + 1);
-            triangles.Add(start + 2);
-            triangles.Add(start);
-            triangles.Add(start + 2);
-            triangles.Add(start + 3);
         }
     }
 }
