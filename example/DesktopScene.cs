@@ -243,6 +243,15 @@ namespace Gallator.ARToolkit.Example
             Frames(10);
         }
 
+        /// <summary>Moves a HUD slider by its name to a value, as a user drags it.</summary>
+        public void Slide(string name, float value)
+        {
+            var slider = Document.rootVisualElement.Q<Slider>(name);
+            if (slider == null) throw new ArgumentException("the HUD has no slider " + name);
+            slider.value = value;
+            Frames(10);
+        }
+
         static GameObject Child(GameObject parent, string name)
         {
             var child = new GameObject(name);

@@ -22,6 +22,7 @@ namespace Gallator.ARToolkit.Example
             "  key NAME              press and release a key (q, e, delete, f ...)\n" +
             "  hold NAME SECONDS     hold a key\n" +
             "  button NAME           click a HUD button by its name (clear-button, placeable-0 ...)\n" +
+            "  slide NAME VALUE      move a HUD slider by its name (edit-scale) to a value\n" +
             "Options before the commands: --webcam NAME (a camera that delivers frames), --phone (a phone with AR: touch only, use tap),\n" +
             "  --image NAME (an image target of that name; the webcam's frames show its picture).";
 
@@ -83,7 +84,7 @@ namespace Gallator.ARToolkit.Example
             int count = command switch
             {
                 "frames" or "key" or "button" => 2,
-                "click" or "tap" or "hold" => 3,
+                "click" or "tap" or "hold" or "slide" => 3,
                 "drag" => named ? 6 : 5,
                 "scroll" => shift ? 3 : 2,
                 _ => throw new ArgumentException("unknown command " + command),
@@ -100,6 +101,7 @@ namespace Gallator.ARToolkit.Example
                 case "key": scene.Hold(args[i + 1], 0f); break;
                 case "hold": scene.Hold(args[i + 1], float.Parse(args[i + 2], CultureInfo.InvariantCulture)); break;
                 case "button": scene.ClickButton(args[i + 1]); break;
+                case "slide": scene.Slide(args[i + 1], float.Parse(args[i + 2], CultureInfo.InvariantCulture)); break;
             }
             return i + count;
         }
