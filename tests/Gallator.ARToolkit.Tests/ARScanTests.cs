@@ -39,7 +39,7 @@ namespace Gallator.ARToolkit.Tests
 
         /// <summary>
         /// Axial depth along a camera ray (x, y, 1) to the made-up room, 0 where it meets nothing:
-        /// floor at y = 0 over x -2..2, z -1..3, a 0.6 x 0.45 x 0.6 m box and a 2.5 m back wall at z = 3.
+        /// floor at y = 0 over x -2..2, z -1..3, a 0.6 x 0.45 x 0.6 m box and 2.5 m walls at z = 3 and x = -2.
         /// </summary>
         float Depth(Vector3 o, Vector3 d)
         {
@@ -48,6 +48,7 @@ namespace Gallator.ARToolkit.Tests
             bool In(Vector3 p) => p.x >= -2f && p.x <= 2f && p.z >= -1f && p.z <= 3.001f && p.y <= 2.5f;
             if (d.y < 0f && In(o + d * (t = -o.y / d.y))) best = t;
             if (d.z > 0f && (t = (3f - o.z) / d.z) < best && In(o + d * t)) best = t;
+            if (d.x < 0f && (t = (-2f - o.x) / d.x) < best && In(o + d * t + new Vector3(0.001f, 0f, 0f)) && o.y + d.y * t >= 0f) best = t;
             float near = 0f, far = float.MaxValue;
             for (int a = 0; a < 3; a++)
             {
@@ -138,7 +139,7 @@ namespace Gallator.ARToolkit.Tests
         }
 
         [Fact]
-        public void ScanRoomFromTheHudFindsTheFloorTheBoxAndTheBackWall()
+        public void ScanRoomFromTheHudFindsTheFloorTheBoxAndTheWallsAtACorner()
         {
             Phone(configure: c => DesktopScene.SetSerialized(c, "showPlanesOnStart", false));
             var button = Hud.Q<Button>("scan-button");
@@ -154,7 +155,7 @@ namespace Gallator.ARToolkit.Tests
             Walk(15f);
             Assert.Equal(RoomScanText.Progress(Scanner.Progress), progress.text);
             Assert.Contains("Scanning · 2 surfaces · ", progress.text);
-            Assert.EndsWith(" · 1 wall", progress.text);
+            Assert.EndsWith(" · 2 walls", progress.text);
             Assert.Contains(shown, s => s.StartsWith("Scanning · 1 surface · ") && s.EndsWith("m² checked"));
             Assert.Equal(MappingState.Verified, Scanner.Diagnostics.Mapping);
 
@@ -166,8 +167,9 @@ namespace Gallator.ARToolkit.Tests
             var box = Assert.Single(Scanner.Obstacles, o => o.Kind != ObstacleKind.Wall);
             Assert.InRange(Vector3.Distance(box.Pose.position, new Vector3(0.4f, 0f, 1.6f)), 0f, 0.06f);
             Assert.InRange(Vector3.Distance(box.Size, new Vector3(0.6f, 0.45f, 0.6f)), 0f, 0.1f);
-            var wall = Assert.Single(Scanner.Walls);
-            Assert.InRange(Mathf.Abs(wall.A.y - 3f) + Mathf.Abs(wall.B.y - 3f), 0f, 0.1f);
+            Assert.Equal(2, Scanner.Walls.Count);
+            var wall = Assert.Single(Scanner.Walls, w => Mathf.Abs(w.A.y - 3f) + Mathf.Abs(w.B.y - 3f) < 0.1f);
+            Assert.Single(Scanner.Walls, w => Mathf.Abs(w.A.x + 2f) + Mathf.Abs(w.B.x + 2f) < 0.1f && Mathf.Abs(w.B.y - w.A.y) > 1.5f);
             Assert.InRange(Mathf.Abs(wall.B.x - wall.A.x), 3.8f, 4.2f);
             Assert.InRange(wall.Bottom, -0.02f, 0.02f);
             var loops = new List<List<Vector2>>();

@@ -8,7 +8,7 @@ using Xunit;
 public class RoomScanTests
 {
     /// A made-up room seen by a pinhole depth camera: floor at y = 0 (x -2..2, z -1..3), a
-    /// 0.6 x 0.45 x 0.6 m box centred at (0.4, 1.6), a back wall at z = 3, 2.5 m high.
+    /// 0.6 x 0.45 x 0.6 m box centred at (0.4, 1.6), a back wall at z = 3 and a left wall at x = -2, 2.5 m high.
     sealed class RoomSource : IScanFrameSource
     {
         static readonly Vector3 BoxMin = new Vector3(0.1f, 0f, 1.3f), BoxMax = new Vector3(0.7f, 0.45f, 1.9f);
@@ -46,6 +46,7 @@ public class RoomScanTests
             up = false;
             if (d.y < 0f && Within(o + d * (t = -o.y / d.y), -1f)) { best = t; up = true; }
             if (d.z > 0f && (t = (3f - o.z) / d.z) < best && Within(o + d * t, -9f) && (o + d * t).y <= 2.5f) { best = t; up = false; }
+            if (d.x < 0f && (t = (-2f - o.x) / d.x) < best && Mathf.Abs((o + d * t).z - 1f) <= 2f && Mathf.Abs((o + d * t).y - 1.25f) <= 1.25f) { best = t; up = false; }
             float near = 0f, far = float.MaxValue;
             for (int a = 0; a < 3; a++)
             {
@@ -85,7 +86,7 @@ public class RoomScanTests
     }
 
     [Fact]
-    public void ScanOfAMadeUpRoomFindsTheFloorTheBoxAndTheBackWall()
+    public void ScanOfAMadeUpRoomFindsTheFloorTheBoxAndTheWallsAtACorner()
     {
         Engine.Boot();
         Engine.FrameTime = 1f / 30f;
@@ -134,6 +135,7 @@ public class RoomScanTests
         Assert.InRange(Mathf.Max(Mathf.Max(Mathf.Abs(size.x - 0.6f), Mathf.Abs(size.y - 0.45f)), Mathf.Abs(size.z - 0.6f)), 0f, 0.1f);
         Assert.Contains(scanner.Walls, w => Mathf.Abs(w.A.y - 3f) < 0.05f && Mathf.Abs(w.B.y - 3f) < 0.05f
             && Vector2.Distance(w.A, w.B) > 3f && Mathf.Abs(w.Bottom) < 0.02f && w.Top > 1f);
+        Assert.Contains(scanner.Walls, w => Mathf.Abs(w.A.x + 2f) < 0.05f && Mathf.Abs(w.B.x + 2f) < 0.05f && Vector2.Distance(w.A, w.B) > 1.5f);
 
         var loops = new List<List<Vector2>>();
         Assert.True(scanner.TryGetFloorOutline(loops));
@@ -239,6 +241,15 @@ public class RoomScanTests
         var turned = Assert.Single(boxes);
         Assert.InRange(Vector3.Distance(turned.Size, new Vector3(0.3f, 0.45f, 0.6f)), 0f, 0.001f);
         Assert.InRange(Quaternion.Angle(turned.Pose.rotation, Quaternion.Euler(0f, 90f, 0f)), 0f, 0.1f);
+
+        // Two walls meeting at a corner, an L of cells, come apart: one wall box each.
+        grid.Reset(0, 0, 100, 100);
+        Block(0, 60, 79, 61, 2.2f);
+        Block(0, 0, 1, 59, 2.2f);
+        clusterer.Cluster(grid, id => 0f, 0f, 0f, 5f, boxes);
+        Assert.Equal(new[] { ObstacleKind.Wall, ObstacleKind.Wall }, boxes.Select(b => b.Kind));
+        Assert.Contains(boxes, b => Vector3.Distance(b.Size, new Vector3(4f, 2.2f, 0.1f)) < 0.001f);
+        Assert.Contains(boxes, b => Vector3.Distance(b.Size, new Vector3(0.1f, 2.2f, 3f)) < 0.001f);
     }
 
     [Fact]
