@@ -174,23 +174,8 @@ namespace Gallator.ARToolkit.Tests
             Assert.InRange(wall.Bottom, -0.02f, 0.02f);
             var loops = new List<List<Vector2>>();
             Assert.True(Scanner.TryGetFloorOutline(loops));
-            Assert.Equal(1, Winding(loops, new Vector2(-1f, 1f)));
-            Assert.Equal(0, Winding(loops, new Vector2(0.4f, 1.6f)));
-        }
-
-        /// <summary>How often the loops wind round the point: 1 inside an outline, 0 outside or in a hole.</summary>
-        static int Winding(List<List<Vector2>> loops, Vector2 p)
-        {
-            int winding = 0;
-            foreach (var loop in loops)
-                for (int i = 0; i < loop.Count; i++)
-                {
-                    Vector2 a = loop[i], b = loop[(i + 1) % loop.Count];
-                    float cross = (b.x - a.x) * (p.y - a.y) - (p.x - a.x) * (b.y - a.y);
-                    if (a.y <= p.y && b.y > p.y && cross > 0f) winding++;
-                    else if (a.y > p.y && b.y <= p.y && cross < 0f) winding--;
-                }
-            return winding;
+            Assert.Equal(1, RoomScanTests.Winding(loops, new Vector2(-1f, 1f)));
+            Assert.Equal(0, RoomScanTests.Winding(loops, new Vector2(0.4f, 1.6f)));
         }
 
         [Theory]

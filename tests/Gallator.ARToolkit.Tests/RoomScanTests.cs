@@ -1,9 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using Gallator.ARToolkit;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
+
+namespace Gallator.ARToolkit.Tests;
 
 public class RoomScanTests
 {
@@ -150,7 +151,7 @@ public class RoomScanTests
     }
 
     /// How often the loops wind round the point: 1 inside an outline, 0 outside or in a hole.
-    static int Winding(List<List<Vector2>> loops, Vector2 p)
+    internal static int Winding(List<List<Vector2>> loops, Vector2 p)
     {
         int winding = 0;
         foreach (var loop in loops)
