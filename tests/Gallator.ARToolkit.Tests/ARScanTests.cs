@@ -138,6 +138,15 @@ namespace Gallator.ARToolkit.Tests
             scene.ClickButton("scan-button");
         }
 
+        /// <summary>The phone scene after a 15 s scan of the made-up room from the HUD, for other tests.</summary>
+        internal static DesktopScene Scanned()
+        {
+            var test = new ARScanTests();
+            test.Scan(15f);
+            test.Dispose();
+            return test.scene;
+        }
+
         [Fact]
         public void ScanRoomFromTheHudFindsTheFloorTheBoxAndTheWallsAtACorner()
         {

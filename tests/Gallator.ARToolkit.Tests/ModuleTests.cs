@@ -428,5 +428,34 @@ namespace Gallator.ARToolkit.Tests
             Assert.True(low > 0 && fill.ObjectCount > 3 * low);
             Assert.Equal(fill.ObjectCount, fill.GetComponentInChildren<ObjectPileRenderer>().Count);
         }
+
+        [Fact]
+        public void RoomFillInARFillsTheScannedFloorButNotTheBox()
+        {
+            DesktopScene scene = ARScanTests.Scanned();
+            RoomFill fill = Add<RoomFill>(scene);
+            scene.Frames(2);
+            FillSlider(scene).value = 0.5f;
+            Assert.Equal("Water · 50 cm", Info(scene));
+            Transform water = fill.transform.Find("Water Surface");
+            Mesh mesh = water.GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] v = mesh.vertices.Select(water.TransformPoint).ToArray();
+            int[] t = mesh.triangles;
+            bool Covers(float x, float z) => Enumerable.Range(0, t.Length / 3).Any(i =>
+            {
+                float Side(Vector3 a, Vector3 b) => (b.x - a.x) * (z - a.z) - (b.z - a.z) * (x - a.x);
+                float s0 = Side(v[t[3 * i]], v[t[3 * i + 1]]), s1 = Side(v[t[3 * i + 1]], v[t[3 * i + 2]]), s2 = Side(v[t[3 * i + 2]], v[t[3 * i]]);
+                return (s0 >= 0 && s1 >= 0 && s2 >= 0) || (s0 <= 0 && s1 <= 0 && s2 <= 0);
+            });
+            // The scanned floor (walls at x = -2 and z = 3, seen from z = -0.4 on), not the 4 x 4 m rectangle, less the box.
+            Assert.True(fill.Area.IsScanned);
+            Assert.InRange(fill.Area.Area, 8.5f, 10f);
+            Assert.All(v, p => Assert.Equal(0.5f, p.y, 3));
+            Assert.InRange(v.Min(p => p.x), -2.05f, -1.85f);
+            Assert.InRange(v.Max(p => p.x), 1.85f, 2.05f);
+            Assert.InRange(v.Max(p => p.z), 2.85f, 3.05f);
+            Assert.True(Covers(-1f, 2.5f) && Covers(1.5f, 0.5f));
+            Assert.False(Covers(0.4f, 1.6f));
+        }
     }
 }
