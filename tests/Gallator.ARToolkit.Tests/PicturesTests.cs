@@ -183,7 +183,7 @@ namespace Gallator.ARToolkit.Tests
             Assert.Equal(new[] { "Clock", "Clock", "Map", "Map" }, found.Select(f => f.Name).OrderBy(n => n));
         }
 
-        [Fact]
+        [DetectorFact]
         public void ImageInTheWebcamIsRecognisedAndGetsItsContent()
         {
             // The example's image target: the webcam shows its picture in the middle of its frames.
