@@ -19,15 +19,12 @@ namespace Gallator.ARToolkit.Example
     /// </summary>
     internal sealed class DesktopScene
     {
-        public GameObject Root;
         public ARToolkitManager Manager;
         public InteractionController Interaction;
         public ARToolkitHUD Hud;
         public UIDocument Document;
         public Camera Camera;
         public DesktopCameraController CameraController;
-        public ARToolkitConfig Config;
-        public ToolkitTheme Theme;
         public Transform PlacedObjects;
         public GameObject DesktopRig;
         public GameObject ARSessionObject;
@@ -42,7 +39,7 @@ namespace Gallator.ARToolkit.Example
         string lastToast = string.Empty;
 
         /// <summary>The HUD view beside the program (copied from 001_GallatorARToolkit/UI).</summary>
-        public static string ViewPath => Path.Combine(AppContext.BaseDirectory, "UI", "ARToolkitHUD.uxml");
+        static string ViewPath => Path.Combine(AppContext.BaseDirectory, "UI", "ARToolkitHUD.uxml");
 
         /// <summary>
         /// Boots the stand-in and builds the scene; <paramref name="configure"/> edits the config before
@@ -69,39 +66,39 @@ namespace Gallator.ARToolkit.Example
 
         void Build(Action<ARToolkitConfig> configure, Texture2D picture)
         {
-            Theme = CreateTheme();
-            Config = CreateConfig(picture);
-            configure?.Invoke(Config);
+            ToolkitTheme theme = CreateTheme();
+            ARToolkitConfig config = CreateConfig(picture);
+            configure?.Invoke(config);
 
-            Root = new GameObject("[Toolkit]");
-            Root.SetActive(false);
-            Manager = Root.AddComponent<ARToolkitManager>();
-            Interaction = Root.AddComponent<InteractionController>();
-            PlacedObjects = Child(Root, "[Placed Objects]").transform;
+            var root = new GameObject("[Toolkit]");
+            root.SetActive(false);
+            Manager = root.AddComponent<ARToolkitManager>();
+            Interaction = root.AddComponent<InteractionController>();
+            PlacedObjects = Child(root, "[Placed Objects]").transform;
 
-            GameObject hud = Child(Root, "[HUD]");
+            GameObject hud = Child(root, "[HUD]");
             Document = hud.AddComponent<UIDocument>();
             Document.visualTreeAsset = UiFiles.Load(ViewPath);
             hud.AddComponent<ScreenshotService>();
             Hud = hud.AddComponent<ARToolkitHUD>();
             Hud.Initialize(Manager, Interaction);
 
-            DesktopRig = Child(Root, "[Desktop Rig]");
+            DesktopRig = Child(root, "[Desktop Rig]");
             GameObject cameraObject = Child(DesktopRig, "Main Camera");
             cameraObject.tag = "MainCamera";
             Camera = cameraObject.AddComponent<Camera>();
             CameraController = cameraObject.AddComponent<DesktopCameraController>();
             var ground = Child(DesktopRig, "Virtual Ground").AddComponent<VirtualGround>();
-            ground.Initialize(Theme);
+            ground.Initialize(theme);
             var surface = Child(DesktopRig, "Placement Surface").AddComponent<DesktopPlacementSurface>();
             surface.Initialize(Camera, ground);
             var feed = Child(DesktopRig, "Webcam Background").AddComponent<WebcamBackground>();
             feed.Initialize(Camera, Manager);
             Child(DesktopRig, "Image Target Simulator").AddComponent<DesktopImageTargetSimulator>().Initialize(Manager);
 
-            ARSessionObject = Child(Root, "[AR Session]");
+            ARSessionObject = Child(root, "[AR Session]");
             ARSessionObject.AddComponent<ARSession>();
-            AROrigin = Child(Root, "[XR Origin]");
+            AROrigin = Child(root, "[XR Origin]");
             var origin = AROrigin.AddComponent<XROrigin>();
             GameObject arCameraObject = Child(AROrigin, "AR Camera");
             arCameraObject.tag = "MainCamera";
@@ -111,16 +108,16 @@ namespace Gallator.ARToolkit.Example
             origin.Camera = ARCamera;
             AROrigin.AddComponent<ARRaycastManager>();
             Planes = AROrigin.AddComponent<ARPlaneManager>();
-            Planes.planePrefab = CreatePlanePrefab();
+            Planes.planePrefab = CreatePlanePrefab(theme);
             var arSurface = AROrigin.AddComponent<ARPlacementSurface>();
             Images = AROrigin.AddComponent<ARTrackedImageManager>();
             AROrigin.AddComponent<ImageTargetSpawner>().Initialize(Manager);
             PointClouds = AROrigin.AddComponent<ARPointCloudManager>();
 
-            Manager.Initialize(Config, Theme, PlacedObjects, ARSessionObject, AROrigin, ARCamera, arSurface, Planes,
+            Manager.Initialize(config, theme, PlacedObjects, ARSessionObject, AROrigin, ARCamera, arSurface, Planes,
                 DesktopRig, Camera, surface);
             Manager.SetDesktopParts(ground, feed);
-            Root.SetActive(true);
+            root.SetActive(true);
         }
 
         /// <summary>A camera of the given name whose frames are a plain grey picture, with the picture held up in the middle.</summary>
@@ -281,7 +278,7 @@ namespace Gallator.ARToolkit.Example
         }
 
         /// <summary>The plane prefab: a grid fill and an edge line, on materials with the surface stencil.</summary>
-        GameObject CreatePlanePrefab()
+        static GameObject CreatePlanePrefab(ToolkitTheme theme)
         {
             var prefab = new GameObject("AR Plane");
             prefab.SetActive(false);
@@ -292,7 +289,7 @@ namespace Gallator.ARToolkit.Example
                 return material;
             }
             Material fill = Stencilled("Plane Fill");
-            fill.mainTexture = GridTextureFactory.Create(128, 2, Theme.GridLineColor, Theme.GridFillColor);
+            fill.mainTexture = GridTextureFactory.Create(128, 2, theme.GridLineColor, theme.GridFillColor);
             prefab.AddComponent<MeshFilter>();
             prefab.AddComponent<MeshRenderer>().sharedMaterial = fill;
             prefab.AddComponent<LineRenderer>().sharedMaterial = Stencilled("Plane Edge");

@@ -167,7 +167,6 @@ namespace Gallator.ARToolkit
                 snapshot.Display = display;
                 snapshot.FrameTime = frameTime;
                 snapshot.DepthTime = depthTime;
-                snapshot.Ready = true;
             }
 
             NormalizeConfidence();

@@ -156,7 +156,7 @@ namespace Gallator.ARToolkit
         static float YawOf(Quaternion rotation)
         {
             var forward = rotation * Vector3.forward;
-            return Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
+            return RoomAxes.YawOf(new Vector2(forward.x, forward.z));
         }
     }
 }

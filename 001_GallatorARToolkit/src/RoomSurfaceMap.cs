@@ -226,20 +226,21 @@ namespace Gallator.ARToolkit
         void AddSurfacePoint(ScanFrame frame, Vector3 point, Vector2Int cell, float range, float hitWeight, bool carve)
         {
             bool newSample = heightCells.Add(cell.x, cell.y, Mathf.FloorToInt(point.y / HeightBin));
+            float precision = DepthNoise.HeightWeight(range);
             // Only what lies below the floor by more than its noise, weighted by its precision.
             if (newSample && Floor.IsTrusted
                 && point.y < Floor.Height - Mathf.Max(FloorModel.SuppressBelow, DepthNoise.MissMargin(range)))
-                Floor.NoteBelow(point.y, DepthNoise.HeightWeight(range) * frame.Weight);
+                Floor.NoteBelow(point.y, precision * frame.Weight);
 
             int index = NearestIndex(point.y, SurfaceLevel.HeightWindow);
             if (index < 0)
             {
-                if (newSample) seeds.Add(point.y, DepthNoise.HeightWeight(range), DepthNoise.HeightWeight(range));
+                if (newSample) seeds.Add(point.y, precision, precision);
                 return;
             }
 
             SurfaceLevel level = levels[index];
-            if (newSample) heights[index].Add(point.y, DepthNoise.HeightWeight(range), 1f);
+            if (newSample) heights[index].Add(point.y, precision, 1f);
             if (Mathf.Abs(point.y - level.Height) > DepthNoise.HitTolerance(range)) return;
             // The hit weight is a log-odds step.
             if (votes.Add(cell.x, cell.y, level.Id * 2))

@@ -15,7 +15,7 @@ namespace Gallator.ARToolkit
         /// <summary>Regions under 0.1 m² go; holes up to 0.1 m² are filled.</summary>
         public static readonly SurfaceFilterSettings Raised = new SurfaceFilterSettings(40, 40, false);
 
-        public SurfaceFilterSettings(int minRegionCells, int maxHoleCells, bool fillCovered)
+        private SurfaceFilterSettings(int minRegionCells, int maxHoleCells, bool fillCovered)
         {
             MinRegionCells = minRegionCells;
             MaxHoleCells = maxHoleCells;

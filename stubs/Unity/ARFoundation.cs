@@ -11,14 +11,14 @@ using UnityEngine.XR.ARSubsystems;
 namespace UnityEngine.XR.ARFoundation
 {
     public enum ARSessionState { None, Unsupported, CheckingAvailability, Ready, SessionInitializing, SessionTracking }
-    public enum NotTrackingReason { None, Initializing, Relocalizing, InsufficientLight, InsufficientFeatures, ExcessiveMotion }
+    public enum NotTrackingReason { None, Initializing, Relocalizing, InsufficientFeatures, ExcessiveMotion }
     public enum CameraBackgroundRenderingMode { Any, BeforeOpaques, AfterOpaques }
 
     public struct ARSessionStateChangedEventArgs
     {
         public ARSessionStateChangedEventArgs(ARSessionState state) { this.state = state; }
 
-        public ARSessionState state { get; set; }
+        public ARSessionState state { get; }
     }
 
     /// The session: its state follows the host's AR support (UnityStandIn.XR) and it tracks once enabled.
@@ -107,7 +107,7 @@ namespace UnityEngine.XR.ARFoundation
         internal readonly Dictionary<TrackableId, TTrackable> items = new Dictionary<TrackableId, TTrackable>();
 
         public TrackableCollection<TTrackable> trackables => new TrackableCollection<TTrackable>(items);
-        public UnityEvent<ARTrackablesChangedEventArgs<TTrackable>> trackablesChanged { get; set; } =
+        public UnityEvent<ARTrackablesChangedEventArgs<TTrackable>> trackablesChanged { get; } =
             new UnityEvent<ARTrackablesChangedEventArgs<TTrackable>>();
 
         /// A new trackable's GameObject under the origin's trackables parent, posed in session space.
@@ -156,7 +156,7 @@ namespace UnityEngine.XR.ARFoundation
     {
         public PlaneAlignment alignment { get; internal set; }
         public NativeArray<Vector2> boundary { get; internal set; }
-        public ARPlane subsumedBy { get; internal set; }
+        public ARPlane subsumedBy { get; }
         public Vector3 normal => transform.up;
 
         public Vector2 size
@@ -175,14 +175,9 @@ namespace UnityEngine.XR.ARFoundation
             foreach (Vector2 p in boundary) { min = Vector2.Min(min, p); max = Vector2.Max(max, p); }
         }
 
-        internal bool Contains(Vector2 p, bool polygon)
+        internal bool Contains(Vector2 p)
         {
             int n = boundary.Length;
-            if (!polygon)
-            {
-                Extent(out Vector2 min, out Vector2 max);
-                return n > 0 && p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y;
-            }
             bool inside = false;
             for (int i = 0, j = n - 1; i < n; j = i++)
             {
@@ -219,7 +214,7 @@ namespace UnityEngine.XR.ARFoundation
     public sealed class ARPointCloud : ARTrackable
     {
         public NativeSlice<Vector3>? positions { get; internal set; }
-        public NativeArray<float>? confidenceValues { get; internal set; }
+        public NativeArray<float>? confidenceValues { get; }
     }
 
     public sealed class ARPointCloudManager : ARTrackableManager<ARPointCloud> { }
@@ -250,25 +245,23 @@ namespace UnityEngine.XR.ARFoundation
 
     public struct ARRaycastHit
     {
-        internal ARRaycastHit(Pose pose, float distance, TrackableType hitType, ARTrackable trackable)
+        internal ARRaycastHit(Pose pose, float distance, ARTrackable trackable)
         {
             this.pose = pose;
             this.distance = distance;
-            this.hitType = hitType;
             this.trackable = trackable;
         }
 
         public Pose pose { get; }
         public float distance { get; }
-        public TrackableType hitType { get; }
         public ARTrackable trackable { get; }
         public TrackableId trackableId => trackable.trackableId;
     }
 
-    /// Casts the origin camera's screen ray at the tracked planes, nearest to the camera first.
+    /// Casts the origin camera's screen ray at the tracked planes' polygons, nearest to the camera first.
     public sealed class ARRaycastManager : MonoBehaviour
     {
-        public bool Raycast(Vector2 screenPoint, List<ARRaycastHit> hitResults, TrackableType trackableTypes = TrackableType.All)
+        public bool Raycast(Vector2 screenPoint, List<ARRaycastHit> hitResults, TrackableType trackableTypes)
         {
             hitResults.Clear();
             XROrigin origin = GetComponent<XROrigin>();
@@ -284,12 +277,8 @@ namespace UnityEngine.XR.ARFoundation
                 if (t < 0f) continue;
                 Vector3 p = ray.origin + ray.direction * t;
                 Vector3 local = plane.transform.InverseTransformPoint(p);
-                var flat = new Vector2(local.x, local.z);
-                TrackableType type = (trackableTypes & TrackableType.PlaneWithinPolygon) != 0 && plane.Contains(flat, true) ? TrackableType.PlaneWithinPolygon
-                    : (trackableTypes & TrackableType.PlaneWithinBounds) != 0 && plane.Contains(flat, false) ? TrackableType.PlaneWithinBounds
-                    : trackableTypes & TrackableType.PlaneWithinInfinity;
-                if (type != TrackableType.None)
-                    hitResults.Add(new ARRaycastHit(new Pose(p, plane.transform.rotation), Vector3.Distance(camera.transform.position, p), type, plane));
+                if (plane.Contains(new Vector2(local.x, local.z)))
+                    hitResults.Add(new ARRaycastHit(new Pose(p, plane.transform.rotation), Vector3.Distance(camera.transform.position, p), plane));
             }
             hitResults.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hitResults.Count > 0;

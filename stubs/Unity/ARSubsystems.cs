@@ -5,9 +5,9 @@ using Unity.Collections;
 namespace UnityEngine.XR.ARSubsystems
 {
     public enum TrackingState { None, Limited, Tracking }
-    public enum PlaneAlignment { None, HorizontalUp, HorizontalDown, Vertical, NotAxisAligned }
-    [System.Flags] public enum PlaneDetectionMode { None = 0, Horizontal = 1, Vertical = 2 }
-    [System.Flags] public enum TrackableType { None = 0, PlaneWithinPolygon = 1, PlaneWithinBounds = 2, PlaneWithinInfinity = 4, All = 7 }
+    public enum PlaneAlignment { None, HorizontalUp, HorizontalDown, Vertical }
+    [System.Flags] public enum PlaneDetectionMode { Horizontal = 1, Vertical = 2 }
+    public enum TrackableType { PlaneWithinPolygon = 1 }
     public enum Supported { Unknown, Unsupported, Supported }
     public enum EnvironmentDepthMode { Disabled, Fastest }
     public enum OcclusionPreferenceMode { PreferEnvironmentOcclusion }
@@ -67,23 +67,15 @@ namespace UnityEngine.XR.ARSubsystems
 
     public struct XRReferenceImage
     {
-        internal XRReferenceImage(string name, Texture2D texture) { this.name = name; this.texture = texture; }
+        internal XRReferenceImage(string name) { this.name = name; }
 
         public string name { get; }
-        public Texture2D texture { get; }
     }
 
-    public interface IReferenceImageLibrary
-    {
-        int count { get; }
-        XRReferenceImage this[int index] { get; }
-    }
+    public interface IReferenceImageLibrary { }
 
     public class XRReferenceImageLibrary : ScriptableObject, IReferenceImageLibrary
     {
         internal readonly List<XRReferenceImage> images = new List<XRReferenceImage>();
-
-        public int count => images.Count;
-        public XRReferenceImage this[int index] => images[index];
     }
 }

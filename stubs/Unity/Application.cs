@@ -5,13 +5,13 @@ using UnityStandIn;
 
 namespace UnityEngine
 {
-    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
+    public enum UserAuthorization { WebCam = 1 }
 
     public static partial class Application
     {
         internal static bool authorized = true;
         public static bool isMobilePlatform { get; internal set; }
-        public static bool isEditor { get; internal set; }
+        public static bool isEditor => false;
         public static bool isPlaying => true;
         public static string dataPath => Folder("Data");
         public static string persistentDataPath => Folder("Persistent");
@@ -30,12 +30,12 @@ namespace UnityEngine
         public const int SystemSetting = -2;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum LogOption { None, NoStacktrace }
+    public enum LogType { Error, Warning, Log, Exception }
+    public enum LogOption { NoStacktrace }
 
     public static class Debug
     {
-        public static bool isDebugBuild => Application.isEditor;
+        public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
@@ -43,7 +43,6 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
 
         public static void LogFormat(LogType logType, LogOption logOptions, Object context, string format, params object[] args) =>

@@ -7,13 +7,12 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        float? aspectSet;
         Matrix4x4? projectionSet;
 
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float aspect { get => aspectSet ?? (float)pixelWidth / pixelHeight; set => aspectSet = value; }
+        public float fieldOfView { get; } = 60f;
+        public float nearClipPlane { get; } = 0.3f;
+        public float farClipPlane { get; } = 1000f;
+        public float aspect => (float)pixelWidth / pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 namespace Unity.Collections
 {
     public enum Allocator { Persistent = 4 }
-    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
+    public enum NativeArrayOptions { UninitializedMemory }
 
     /// A view on a managed byte buffer, so sub-arrays and reinterpreted arrays share memory.
     public struct NativeArray<T> where T : struct
@@ -15,10 +15,10 @@ namespace Unity.Collections
         byte[] buffer;
         int offset;
 
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
+        public NativeArray(int length, Allocator allocator, NativeArrayOptions options)
             : this(new byte[length * Unsafe.SizeOf<T>()], 0, length) { }
 
-        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator) { CopyFrom(array); }
+        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator, default) { CopyFrom(array); }
 
         NativeArray(byte[] buffer, int offset, int length) { this.buffer = buffer; this.offset = offset; Length = length; }
 
@@ -64,7 +64,7 @@ namespace Unity.Collections
         public NativeSlice(NativeArray<T> array) { this.array = array; }
 
         public int Length => array.Length;
-        public T this[int index] { get => array[index]; set { NativeArray<T> a = array; a[index] = value; } }
+        public T this[int index] => array[index];
     }
 }
 

@@ -6,7 +6,7 @@ namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; }
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { }
     }
 

@@ -12,7 +12,7 @@ namespace UnityStandIn
 
         public static float FrameTime { get; set; } = 1f / 60f;
         public static event Action<string, LogType> Logged;
-        internal static event Action Resetting, FrameStarted, BeforeLateUpdate, FrameEnded;
+        internal static event Action Resetting, BeforeLateUpdate, FrameEnded;
 
         internal static void Log(string text, LogType type) => Logged?.Invoke(text, type);
 
@@ -30,8 +30,6 @@ namespace UnityStandIn
             SetPlatform(false);
             SetAuthorization(true);
             Resetting?.Invoke();
-            var order = new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
-                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad };
             string unity = typeof(UnityEngine.Object).Assembly.GetName().Name;
             // As Unity loads every assembly of the project, the program's assemblies beside it are loaded first.
             foreach (string file in System.IO.Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
@@ -44,42 +42,30 @@ namespace UnityStandIn
                 where a.GetReferencedAssemblies().Any(r => r.Name == unity)
                 from t in a.GetTypes()
                 from m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                let at = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()
-                where at != null
-                orderby Array.IndexOf(order, at.loadType)
+                where m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))
                 select m;
             foreach (MethodInfo m in methods.ToList()) m.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null);
         }
 
-        /// Runs frames: clock, Start, Update, coroutines, LateUpdate, end of frame, deferred Destroy.
-        public static void Step(int frames = 1)
+        /// Runs a frame: clock, Start, Update, coroutines, LateUpdate, end of frame, deferred Destroy.
+        public static void Step()
         {
-            for (int i = 0; i < frames; i++)
+            PlayerLoop.InFrame = true;
+            try
             {
-                PlayerLoop.InFrame = true;
-                try
-                {
-                    elapsed += FrameTime;
-                    Time.frameCount++;
-                    Time.deltaTime = FrameTime;
-                    Time.time = (float)elapsed;
-                    FrameStarted?.Invoke();
-                    PlayerLoop.Update();
-                    BeforeLateUpdate?.Invoke();
-                    PlayerLoop.LateUpdate();
-                    FrameEnded?.Invoke();
-                }
-                finally { PlayerLoop.InFrame = false; }
+                elapsed += FrameTime;
+                Time.frameCount++;
+                Time.deltaTime = FrameTime;
+                Time.time = (float)elapsed;
+                PlayerLoop.Update();
+                BeforeLateUpdate?.Invoke();
+                PlayerLoop.LateUpdate();
+                FrameEnded?.Invoke();
             }
+            finally { PlayerLoop.InFrame = false; }
         }
 
-        public static void SetPlatform(bool isMobile, bool isEditor = false)
-        {
-            Application.isMobilePlatform = isMobile;
-            Application.isEditor = isEditor;
-        }
-
-        public static void SetPaused(bool paused) => PlayerLoop.Pause(paused);
+        public static void SetPlatform(bool isMobile) => Application.isMobilePlatform = isMobile;
 
         /// The user's answer to Application.RequestUserAuthorization (webcam permission); true by default.
         public static void SetAuthorization(bool granted) => Application.authorized = granted;

@@ -8,7 +8,7 @@ using Touch = UnityEngine.InputSystem.EnhancedTouch.Touch;
 
 namespace UnityEngine.InputSystem
 {
-    public enum TouchPhase { None, Began, Moved, Ended, Canceled, Stationary }
+    public enum TouchPhase { Began, Moved, Ended, Canceled, Stationary }
 
     public abstract class InputControl<TValue>
     {

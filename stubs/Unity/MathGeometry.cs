@@ -59,7 +59,7 @@ namespace UnityEngine
         Vector3 dir;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
         public Vector3 origin { get; set; }
-        public Vector3 direction { get => dir; set => dir = value.normalized; }
+        public Vector3 direction => dir;
         public Vector3 GetPoint(float distance) => origin + dir * distance;
     }
 
@@ -94,7 +94,7 @@ namespace UnityEngine
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+        public Vector3 size => extents * 2f;
         public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
         public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
         void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) * 0.5f; center = lo + extents; }
@@ -110,11 +110,11 @@ namespace UnityEngine
         public float y { get; set; }
         public float width { get; set; }
         public float height { get; set; }
-        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
-        public float xMin { get => x; set { width += x - value; x = value; } }
-        public float yMin { get => y; set { height += y - value; y = value; } }
-        public float xMax { get => x + width; set => width = value - x; }
-        public float yMax { get => y + height; set => height = value - y; }
+        public Vector2 size => new Vector2(width, height);
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
         public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
@@ -124,11 +124,9 @@ namespace UnityEngine
 
     public static class GeometryUtility
     {
-        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) =>
-            CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
-
-        internal static void CalculateFrustumPlanes(Matrix4x4 m, Plane[] planes)
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {
+            Matrix4x4 m = camera.projectionMatrix * camera.worldToCameraMatrix;
             for (int i = 0; i < 6; i++)
             {
                 int row = i / 2;

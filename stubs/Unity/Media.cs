@@ -82,8 +82,7 @@ namespace TMPro
     public enum TextAlignmentOptions { BottomLeft = 1025 }
     public enum TextWrappingModes { Normal = 1 }
 
-    public class TMP_Asset : ScriptableObject { }
-    public class TMP_FontAsset : TMP_Asset { }
+    public class TMP_FontAsset : ScriptableObject { }
 
     public class TMP_Text : MonoBehaviour
     {
@@ -98,7 +97,7 @@ namespace TMPro
         /// <summary>One font size per line of the text; no wrapping or layout is measured.</summary>
         public float preferredHeight => (text ?? "").Split('\n').Length * fontSize;
 
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
+        public void ForceMeshUpdate() { }
     }
 
     [RequireComponent(typeof(RectTransform))]

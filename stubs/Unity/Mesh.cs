@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Quad }
 
     public sealed class Mesh : Object
     {
@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public Vector3[] vertices => (Vector3[])verts.Clone();
         public int[] triangles => (int[])tris.Clone();
-        public Vector3[] normals { get; private set; } = new Vector3[0];
         public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
@@ -31,7 +30,6 @@ namespace UnityEngine
         {
             verts = new Vector3[0];
             tris = new int[0];
-            normals = new Vector3[0];
             bounds = default;
         }
 
@@ -45,18 +43,7 @@ namespace UnityEngine
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        /// <summary>Area-weighted face normals summed per vertex.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 a = verts[tris[i]], f = Vector3.Cross(verts[tris[i + 1]] - a, verts[tris[i + 2]] - a);
-                n[tris[i]] += f; n[tris[i + 1]] += f; n[tris[i + 2]] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            normals = n;
-        }
+        public void RecalculateNormals() { }
 
         internal static Mesh Primitive(PrimitiveType type)
         {
@@ -74,9 +61,6 @@ namespace UnityEngine
                 case PrimitiveType.Quad:
                     Quad(v, t, new Vector3(-0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f), new Vector3(0.5f, -0.5f, 0f));
                     break;
-                case PrimitiveType.Plane:
-                    Quad(v, t, new Vector3(-5f, 0f, -5f), new Vector3(-5f, 0f, 5f), new Vector3(5f, 0f, 5f), new Vector3(5f, 0f, -5f));
-                    break;
                 case PrimitiveType.Sphere:
                     Lathe(v, t, 0f, -0.5f, 0.35355f, -0.35355f, 0.5f, 0f, 0.35355f, 0.35355f, 0f, 0.5f);
                     break;
@@ -90,7 +74,6 @@ namespace UnityEngine
             var mesh = new Mesh { name = type.ToString() };
             mesh.SetVertices(v);
             mesh.SetTriangles(t, 0);
-            mesh.RecalculateNormals();
             return mesh;
         }
 

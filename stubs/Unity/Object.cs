@@ -16,9 +16,7 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName = "";
 
-        public Object() { Register(); }
-
-        void Register() { id = ++lastId; destroyed = false; all.Add(this); }
+        public Object() { id = ++lastId; all.Add(this); }
 
         public string name
         {
@@ -32,7 +30,6 @@ namespace UnityEngine
         static bool Alive(Object o) => !(o is null) && !o.destroyed;
         public static bool operator ==(Object x, Object y) => Alive(x) && Alive(y) ? ReferenceEquals(x, y) : Alive(x) == Alive(y);
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object o) => Alive(o);
 
         /// All objects not destroyed, in creation order (components on inactive objects too).
         internal static IEnumerable<T> Live<T>() where T : Object
@@ -83,14 +80,7 @@ namespace UnityEngine
 
         static T Clone<T>(T original, Transform parent, bool stays, Pose? pose) where T : Object
         {
-            if (!(original is GameObject) && !(original is Component))
-            {
-                var copy = (Object)original.MemberwiseClone();
-                copy.Register();
-                copy.objectName = original.name + "(Clone)";
-                return (T)copy;
-            }
-            GameObject src = original as GameObject ?? ((Component)(Object)original).gameObject;
+            var src = (GameObject)(Object)original;
             var map = new Dictionary<Object, Object>();
             var comps = new List<Component>();
             GameObject root = CopyTree(src, map, comps);

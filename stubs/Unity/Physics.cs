@@ -9,10 +9,8 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -36,10 +34,10 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (Collider c in Object.Live<Collider>())
             {
-                if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && c.Raycast(ray.origin, ray.direction, out float t, out Vector3 normal) && t <= maxDistance)
+                if (c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
+                    && c.Raycast(ray.origin, ray.direction, out float t) && t <= maxDistance)
                 {
-                    hits.Add(new RaycastHit { point = ray.GetPoint(t), normal = normal, distance = t, collider = c });
+                    hits.Add(new RaycastHit { point = ray.GetPoint(t), distance = t, collider = c });
                 }
             }
             return hits;
@@ -56,9 +54,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-
-        internal virtual bool Raycast(Vector3 o, Vector3 d, out float t, out Vector3 normal) { t = 0f; normal = default; return false; }
+        internal virtual bool Raycast(Vector3 o, Vector3 d, out float t) { t = 0f; return false; }
 
         internal float MaxScale(int skipAxis = -1)
         {
@@ -86,64 +82,42 @@ namespace UnityEngine
             s = b.size;
         }
 
-        internal override bool Raycast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        internal override bool Raycast(Vector3 o, Vector3 d, out float t)
         {
             Matrix4x4 w = transform.worldToLocalMatrix;
             Vector3 lo = w.MultiplyPoint3x4(o) - center, ld = w.MultiplyVector(d), e = size * 0.5f;
             float enter = float.MinValue, exit = float.MaxValue;
-            int axis = 0;
             for (int i = 0; i < 3; i++)
             {
                 float a = Math.Abs(e[i]);
                 if (Math.Abs(ld[i]) < 1e-9f)
                 {
-                    if (Math.Abs(lo[i]) > a) { t = 0f; normal = default; return false; }
+                    if (Math.Abs(lo[i]) > a) { t = 0f; return false; }
                     continue;
                 }
                 float t1 = (-a - lo[i]) / ld[i], t2 = (a - lo[i]) / ld[i];
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > enter) { enter = t1; axis = i; }
-                exit = Math.Min(exit, t2);
+                enter = Math.Max(enter, Math.Min(t1, t2));
+                exit = Math.Min(exit, Math.Max(t1, t2));
             }
             t = enter;
-            float sign = ld[axis] > 0f ? -1f : 1f;
-            normal = new Vector3(w[axis, 0], w[axis, 1], w[axis, 2]).normalized * sign;
             return enter >= 0f && enter <= exit;
         }
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        internal override bool Raycast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            bool hit = Physics.Sphere(o, d, c, radius * MaxScale(), out t);
-            normal = (o + d * t - c).normalized;
-            return hit;
-        }
+        internal override bool Raycast(Vector3 o, Vector3 d, out float t) => Physics.Sphere(o, d, transform.position, 0.5f * MaxScale(), out t);
     }
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        /// <summary>Axis of the capsule: 0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get; set; } = 1;
-
-        internal override bool Raycast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        /// <summary>Unity's default capsule: radius 0.5, height 2, along local Y.</summary>
+        internal override bool Raycast(Vector3 o, Vector3 d, out float t)
         {
-            float r = radius * MaxScale(direction);
-            float half = Math.Max(height * Math.Abs(transform.lossyScale[direction]) * 0.5f - r, 0f);
-            Vector3 axisLocal = Vector3.zero;
-            axisLocal[direction] = 1f;
-            Vector3 u = (transform.rotation * axisLocal).normalized, c = transform.TransformPoint(center);
-            Vector3 a = c - u * half, oc = o - a;
+            float r = 0.5f * MaxScale(1);
+            float half = Math.Max(Math.Abs(transform.lossyScale.y) - r, 0f);
+            Vector3 u = transform.up, a = transform.position - u * half, oc = o - a;
             t = float.MaxValue;
-            normal = default;
             float s0 = Mathf.Clamp(Vector3.Dot(oc, u), 0f, 2f * half);
             if ((oc - u * s0).sqrMagnitude <= r * r) return false;
             Vector3 dp = d - u * Vector3.Dot(d, u), wp = oc - u * Vector3.Dot(oc, u);
@@ -157,10 +131,7 @@ namespace UnityEngine
             {
                 if (Physics.Sphere(o, d, end, r, out float ts) && ts < t) t = ts;
             }
-            if (t == float.MaxValue) return false;
-            Vector3 p = o + d * t;
-            normal = (p - (a + u * Mathf.Clamp(Vector3.Dot(p - a, u), 0f, 2f * half))).normalized;
-            return true;
+            return t != float.MaxValue;
         }
     }
 
@@ -169,10 +140,9 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
 
         /// <summary>Front faces only (clockwise seen from the front), as Unity's mesh colliders.</summary>
-        internal override bool Raycast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        internal override bool Raycast(Vector3 o, Vector3 d, out float t)
         {
             t = float.MaxValue;
-            normal = default;
             if (sharedMesh == null) return false;
             Matrix4x4 m = transform.localToWorldMatrix;
             Vector3[] v = sharedMesh.verts;
@@ -188,7 +158,7 @@ namespace UnityEngine
                 float bu = Vector3.Dot(s, p) * inv;
                 Vector3 q = Vector3.Cross(s, e1);
                 float bv = Vector3.Dot(d, q) * inv, th = Vector3.Dot(e2, q) * inv;
-                if (bu >= 0f && bv >= 0f && bu + bv <= 1f && th >= 0f && th < t) { t = th; normal = n.normalized; }
+                if (bu >= 0f && bv >= 0f && bu + bv <= 1f && th >= 0f && th < t) t = th;
             }
             return t != float.MaxValue;
         }

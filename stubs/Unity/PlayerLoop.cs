@@ -30,12 +30,6 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         internal int readyFrame;
@@ -45,11 +39,9 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator first;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal int frame;
-        internal float until;
         internal bool done;
     }
 
@@ -73,7 +65,7 @@ namespace UnityEngine
         sealed class Kind
         {
             public int order;
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, Pause;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy;
         }
 
         static Kind KindOf(MonoBehaviour b)
@@ -85,24 +77,24 @@ namespace UnityEngine
                 order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
                 Awake = Find(t, "Awake"), OnEnable = Find(t, "OnEnable"), Start = Find(t, "Start"),
                 Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate"), OnDisable = Find(t, "OnDisable"),
-                OnDestroy = Find(t, "OnDestroy"), Pause = Find(t, "OnApplicationPause", typeof(bool)),
+                OnDestroy = Find(t, "OnDestroy"),
             };
         }
 
-        static MethodInfo Find(Type t, string name, params Type[] args)
+        static MethodInfo Find(Type t, string name)
         {
             for (; t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                MethodInfo m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
+                MethodInfo m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (m != null) return m;
             }
             return null;
         }
 
-        static object Send(MonoBehaviour b, MethodInfo m, params object[] args)
+        static object Send(MonoBehaviour b, MethodInfo m)
         {
             if (m == null) return null;
-            try { return m.Invoke(b, BindingFlags.DoNotWrapExceptions, null, args, null); }
+            try { return m.Invoke(b, BindingFlags.DoNotWrapExceptions, null, null, null); }
             catch (Exception e) { Debug.LogException(e, b); return null; }
         }
 
@@ -121,7 +113,7 @@ namespace UnityEngine
             }
             bool on = active && b.isOn;
             if (on != b.on) { b.on = on; Send(b, on ? k.OnEnable : k.OnDisable); }
-            if (!active) Stop(b, null);
+            if (!active) Stop(b);
         }
 
         internal static void Sync(GameObject root)
@@ -148,7 +140,7 @@ namespace UnityEngine
             {
                 Kind k = KindOf(b);
                 if (b.on) { b.on = false; Send(b, k.OnDisable); }
-                Stop(b, null);
+                Stop(b);
                 if (b.awoken) Send(b, k.OnDestroy);
             }
             c.gameObject.components.Remove(c);
@@ -186,12 +178,6 @@ namespace UnityEngine
             Object.DestroyPending();
         }
 
-        internal static void Pause(bool paused)
-        {
-            foreach (MonoBehaviour b in Object.Live<MonoBehaviour>().ToList())
-                if (b.gameObject.activeInHierarchy) Send(b, KindOf(b).Pause, paused);
-        }
-
         internal static void Clear() => routines.Clear();
 
         internal static Coroutine StartRoutine(MonoBehaviour b, IEnumerator routine)
@@ -201,17 +187,17 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the game object '" + b.name + "' is inactive!", b);
                 return null;
             }
-            var c = new Coroutine { owner = b, first = routine };
+            var c = new Coroutine { owner = b };
             c.stack.Push(routine);
             routines.Add(c);
             Run(c);
             return c;
         }
 
-        internal static void Stop(MonoBehaviour b, IEnumerator routine)
+        static void Stop(MonoBehaviour b)
         {
             foreach (Coroutine c in routines)
-                if (ReferenceEquals(c.owner, b) && (routine == null || c.first == routine)) c.done = true;
+                if (ReferenceEquals(c.owner, b)) c.done = true;
         }
 
         static void Run(Coroutine c)
@@ -232,14 +218,12 @@ namespace UnityEngine
                 {
                     c.wait = top.Current;
                     c.frame = Time.frameCount;
-                    if (c.wait is WaitForSeconds w) c.until = Time.time + w.seconds;
                     return;
                 }
             }
         }
 
-        static bool Ready(Coroutine c) => Time.frameCount > c.frame && (c.wait is WaitForSeconds ? Time.time >= c.until
-            : c.wait is AsyncOperation a ? a.isDone : c.wait is Coroutine o ? o.done : !(c.wait is WaitForEndOfFrame));
+        static bool Ready(Coroutine c) => Time.frameCount > c.frame && (c.wait is AsyncOperation a ? a.isDone : !(c.wait is WaitForEndOfFrame));
 
         static void RunRoutines(bool endOfFrame)
         {

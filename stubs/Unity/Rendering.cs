@@ -44,16 +44,14 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        Vector3[] positions = new Vector3[0];
-
-        public int positionCount { get => positions.Length; set => System.Array.Resize(ref positions, value); }
+        public int positionCount { get; set; }
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
 
-        public void SetPosition(int index, Vector3 position) => positions[index] = position;
+        public void SetPosition(int index, Vector3 position) { }
     }
 
     public sealed class ParticleSystem : Component
@@ -169,7 +167,7 @@ namespace UnityEngine
                 }
         }
 
-        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged { }
+        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount, int startInstance) where T : unmanaged { }
     }
 }
 

@@ -39,7 +39,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true) { }
 
         /// <summary>Copies a rectangle of RenderTexture.active (or of the blank screen) to destX, destY.</summary>
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             RenderTexture rt = RenderTexture.active;
             int sw = rt != null ? rt.width : Screen.width;
@@ -146,8 +146,8 @@ namespace UnityEngine
         public bool isPlaying => playFrame >= 0;
         public override int width => Feed?.w ?? 16;
         public override int height => Feed?.h ?? 16;
-        public int videoRotationAngle => Feed?.rotation ?? 0;
-        public bool videoVerticallyMirrored => Feed?.mirrored ?? false;
+        public int videoRotationAngle => 0;
+        public bool videoVerticallyMirrored => false;
         internal override Color32[] Pixels => Feed?.frame ?? new Color32[16 * 16];
 
         UnityStandIn.Webcams.Device Feed =>
@@ -174,27 +174,25 @@ namespace UnityStandIn
         internal class Device
         {
             internal WebCamDevice info;
-            internal int w, h, rotation;
-            internal bool mirrored, fails;
+            internal int w, h;
+            internal bool fails;
             internal Color32[] frame;
         }
 
         internal static readonly List<Device> list = new List<Device>();
 
-        static Webcams() => Engine.Resetting += Clear;
+        static Webcams() => Engine.Resetting += list.Clear;
 
         /// <summary>A camera; one that fails is listed but never delivers a frame. Frames are black until SetFrame.</summary>
-        public static void AddDevice(string name, bool isFrontFacing, int width, int height, bool fails = false, int rotationAngle = 0, bool verticallyMirrored = false) =>
+        public static void AddDevice(string name, bool isFrontFacing, int width, int height, bool fails = false) =>
             list.Add(new Device
             {
                 info = new WebCamDevice { name = name, isFrontFacing = isFrontFacing },
-                w = width, h = height, fails = fails, rotation = rotationAngle, mirrored = verticallyMirrored,
+                w = width, h = height, fails = fails,
                 frame = new Color32[width * height]
             });
 
         /// <summary>The camera's current picture: width * height pixels, bottom row first.</summary>
         public static void SetFrame(string name, Color32[] pixels) => list.Find(d => d.info.name == name).frame = pixels;
-
-        public static void Clear() => list.Clear();
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
+    public enum Space { Self }
 
     public partial class Transform : Component, IEnumerable
     {
@@ -16,7 +16,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => pos; set => pos = value; }
         public Quaternion localRotation { get => rot; set => rot = value; }
         public Vector3 localScale { get => scl; set => scl = value; }
-        public Vector3 localEulerAngles { get => rot.eulerAngles; set => rot = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles => rot.eulerAngles;
 
         public Vector3 position
         {
@@ -30,7 +30,7 @@ namespace UnityEngine
             set => rot = par is null ? value : Quaternion.Inverse(par.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => par is null ? scl : Scale(par.lossyScale, scl, false);
         public Matrix4x4 localToWorldMatrix => par is null ? Local : par.localToWorldMatrix * Local;
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -38,8 +38,7 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public Transform parent { get => par; set => SetParent(value); }
-        public Transform root => par is null ? this : par.root;
+        public Transform parent => par;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
@@ -52,8 +51,6 @@ namespace UnityEngine
             this.position = position;
             this.rotation = rotation;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -95,12 +92,7 @@ namespace UnityEngine
             return this;
         }
 
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(xAngle, yAngle, zAngle);
-            if (relativeTo == Space.Self) rot = rot * q; else rotation = q * rotation;
-        }
-
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => rot *= Quaternion.Euler(xAngle, yAngle, zAngle);
 
         public Transform Find(string n)
         {

@@ -105,19 +105,19 @@ namespace UnityEngine.UIElements
 
     public static class UQueryExtensions
     {
-        /// The first element, in depth-first order from e itself, of type T with the name and classes given.
-        public static T Q<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
+        /// The first element, in depth-first order from e itself, of type T with the name given.
+        public static T Q<T>(this VisualElement e, string name) where T : VisualElement
         {
-            if (e is T match && (name == null || e.name == name) && Array.TrueForAll(classes, e.ClassListContains)) return match;
+            if (e is T match && e.name == name) return match;
             foreach (VisualElement child in e.children)
             {
-                T found = child.Q<T>(name, classes);
+                T found = child.Q<T>(name);
                 if (found != null) return found;
             }
             return null;
         }
 
-        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => e.Q<VisualElement>(name, classes);
+        public static VisualElement Q(this VisualElement e, string name) => e.Q<VisualElement>(name);
     }
 
     public class TextElement : VisualElement

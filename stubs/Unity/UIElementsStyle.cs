@@ -137,37 +137,32 @@ namespace UnityEngine.UIElements
 
     public struct StyleLength
     {
-        public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
+        public StyleLength(Length v) { value = v; }
         public Length value;
-        public StyleKeyword keyword;
         public static implicit operator StyleLength(float v) => new StyleLength(v);
     }
 
     public struct StyleFloat
     {
         public float value;
-        public StyleKeyword keyword;
         public static implicit operator StyleFloat(float v) => new StyleFloat { value = v };
     }
 
     public struct StyleColor
     {
         public Color value;
-        public StyleKeyword keyword;
         public static implicit operator StyleColor(Color v) => new StyleColor { value = v };
     }
 
     public struct StyleBackground
     {
-        public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
+        public StyleBackground(Background v) { value = v; }
         public Background value;
-        public StyleKeyword keyword;
     }
 
     public struct StyleTranslate
     {
         public Translate value;
-        public StyleKeyword keyword;
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate { value = v };
     }
 

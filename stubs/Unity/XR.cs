@@ -82,38 +82,20 @@ namespace UnityStandIn
             });
         }
 
-        /// Moves or reshapes a plane (null boundary keeps it); subsumedBy marks it merged into another.
-        public static void UpdatePlane(ARPlane plane, Pose pose, Vector2[] boundary = null,
-            TrackingState state = TrackingState.Tracking, ARPlane subsumedBy = null)
-        {
-            if (boundary != null) plane.boundary = new NativeArray<Vector2>(boundary, Allocator.Persistent);
-            plane.subsumedBy = subsumedBy;
-            Update(Manager<ARPlaneManager, ARPlane>(plane), plane, pose, state);
-        }
-
-        /// Removes a plane; anchors attached to it stay where they are, under the trackables parent.
-        public static void RemovePlane(ARPlane plane)
-        {
-            var anchors = new System.Collections.Generic.List<ARAnchor>();
-            plane.GetComponentsInChildren(true, anchors);
-            foreach (ARAnchor anchor in anchors) anchor.transform.SetParent(plane.transform.parent, true);
-            Manager<ARPlaneManager, ARPlane>(plane).Remove(plane);
-        }
-
         public static XRReferenceImageLibrary CreateLibrary(params (string name, Texture2D texture)[] images)
         {
             var library = ScriptableObject.CreateInstance<XRReferenceImageLibrary>();
-            library.images.AddRange(images.Select(i => new XRReferenceImage(i.name, i.texture)));
+            library.images.AddRange(images.Select(i => new XRReferenceImage(i.name)));
             return library;
         }
 
         /// An image of the manager's reference library, found by name; null if the manager is off or the name unknown.
         public static ARTrackedImage AddImage(ARTrackedImageManager manager, string name, Pose pose, Vector2 size)
         {
-            IReferenceImageLibrary library = manager.referenceLibrary;
-            int index = Enumerable.Range(0, library?.count ?? 0).FirstOrDefault(i => library[i].name == name, -1);
+            var library = manager.referenceLibrary as XRReferenceImageLibrary;
+            int index = library?.images.FindIndex(i => i.name == name) ?? -1;
             if (!manager.isActiveAndEnabled || index < 0) return null;
-            return manager.Create(null, "ARTrackedImage", pose, t => { t.referenceImage = library[index]; t.size = size; });
+            return manager.Create(null, "ARTrackedImage", pose, t => { t.referenceImage = library.images[index]; t.size = size; });
         }
 
         public static void UpdateImage(ARTrackedImage image, Pose pose, TrackingState state) =>
@@ -122,32 +104,24 @@ namespace UnityStandIn
         public static void RemoveImage(ARTrackedImage image) => Manager<ARTrackedImageManager, ARTrackedImage>(image).Remove(image);
 
         /// The manager's one point cloud (positions in session space), added on the first call, updated after.
-        public static ARPointCloud SetPointCloud(ARPointCloudManager manager, Vector3[] positions, float[] confidences = null)
+        public static ARPointCloud SetPointCloud(ARPointCloudManager manager, Vector3[] positions)
         {
             if (!manager.isActiveAndEnabled) return null;
             ARPointCloud cloud = manager.items.Values.FirstOrDefault();
-            Action<ARPointCloud> fill = c =>
-            {
-                c.positions = new NativeSlice<Vector3>(new NativeArray<Vector3>(positions, Allocator.Persistent));
-                c.confidenceValues = confidences == null ? null
-                    : new NativeArray<float>(confidences, Allocator.Persistent);
-            };
+            Action<ARPointCloud> fill = c => c.positions = new NativeSlice<Vector3>(new NativeArray<Vector3>(positions, Allocator.Persistent));
             if (cloud == null) return manager.Create(null, "ARPointCloud", new Pose(Vector3.zero, Quaternion.identity), fill);
             fill(cloud);
             manager.Raise(null, cloud, null);
             return cloud;
         }
 
-        /// A camera frame: moves each enabled ARCameraManager's camera to the pose (if given), then raises frameReceived.
-        public static void SetCameraFrame(long timestampNs, Matrix4x4 projection, Matrix4x4 display, Pose? pose = null)
+        /// A camera frame: moves each enabled ARCameraManager's camera to the pose, then raises frameReceived.
+        public static void SetCameraFrame(long timestampNs, Matrix4x4 projection, Matrix4x4 display, Pose pose)
         {
             foreach (ARCameraManager m in UnityEngine.Object.Live<ARCameraManager>().Where(m => m.isActiveAndEnabled).ToList())
             {
-                if (pose != null)
-                {
-                    m.transform.localPosition = pose.Value.position;
-                    m.transform.localRotation = pose.Value.rotation;
-                }
+                m.transform.localPosition = pose.position;
+                m.transform.localRotation = pose.rotation;
                 m.Raise(new ARCameraFrameEventArgs { timestampNs = timestampNs, projectionMatrix = projection, displayMatrix = display });
             }
         }
