@@ -269,9 +269,10 @@ namespace Gallator.ARToolkit
         private void SelectPlaceable(int index)
         {
             interaction.SelectPlaceable(index);
-            // The highlight follows the controller's index after the call, not the requested one.
+            // The highlight follows the controller's index after the call, not the requested one,
+            // and finds its button by the catalogue index in the name.
             for (int i = 0; i < placeableButtons.Count; i++)
-                placeableButtons[i].EnableInClassList("selected", i == interaction.SelectedPlaceableIndex);
+                placeableButtons[i].EnableInClassList("selected", placeableButtons[i].name == "placeable-" + interaction.SelectedPlaceableIndex);
         }
 
         private void TogglePlanes()

@@ -100,9 +100,17 @@ namespace Gallator.ARToolkit
             torch.intensity = 2.4f; torch.color = new Color(1f, 0.95f, 0.85f);
         }
 
+        protected override void OnModeReady(ToolkitMode mode)
+        {
+            base.OnModeReady(mode);
+            // A round still open after a re-enable gets its torch back; a new round gets it in
+            // ResetRound.
+            if (State != RoundState.Waiting) EnsureTorch();
+        }
+
         protected override void OnDisable()
         {
-            // The torch is destroyed here, so EnsureTorch builds a new one the next time the game
+            // The torch is destroyed here, so OnModeReady builds a new one the next time the game
             // is enabled.
             if (torch != null) { Destroy(torch.gameObject); torch = null; }
             base.OnDisable();

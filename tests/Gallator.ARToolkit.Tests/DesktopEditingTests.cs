@@ -44,12 +44,15 @@ namespace Gallator.ARToolkit.Tests
         [Fact]
         public void PlaceableButtonSelectsThatItem()
         {
-            DesktopScene scene = Load();
-            scene.ClickButton("placeable-1");
+            // A null entry gets no button; the later buttons keep their catalogue index.
+            DesktopScene scene = Load(c => c.SetContent(c.Placeables.Take(1).Append(null).Concat(c.Placeables.Skip(1)), c.ImageTargets));
+            scene.ClickButton("placeable-2");
 
-            Assert.Equal(1, scene.Interaction.SelectedPlaceableIndex);
-            Assert.True(Ui<Button>(scene, "placeable-1").ClassListContains("selected"));
+            Assert.Equal(2, scene.Interaction.SelectedPlaceableIndex);
+            Assert.Null(Ui<Button>(scene, "placeable-1"));
+            Assert.True(Ui<Button>(scene, "placeable-2").ClassListContains("selected"));
             Assert.False(Ui<Button>(scene, "placeable-0").ClassListContains("selected"));
+            Assert.False(Ui<Button>(scene, "placeable-3").ClassListContains("selected"));
             Assert.False(Hidden(scene, "placeables"));
         }
 

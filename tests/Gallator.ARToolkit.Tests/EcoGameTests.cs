@@ -443,6 +443,20 @@ namespace Gallator.ARToolkit.Tests
         }
 
         [Fact]
+        public void LightHunterTorchComesBackWhenTheGameIsEnabledAgainMidRound()
+        {
+            LightHunterGame game = LightHunter(out _);
+            Assert.NotNull(scene.Camera.transform.Find("Torch"));
+            game.gameObject.SetActive(false);
+            scene.Frames(1);
+            Assert.Null(scene.Camera.transform.Find("Torch"));
+            game.gameObject.SetActive(true);
+            scene.Frames(2);
+            Assert.Equal(RoundState.Playing, game.State);
+            Assert.Equal(LightType.Spot, scene.Camera.transform.Find("Torch").GetComponent<Light>().type);
+        }
+
+        [Fact]
         public void RestartStartsTheRoundOverAfterItEnded()
         {
             LightHunterGame game = LightHunter(out List<SchoolRoom> rooms);

@@ -29,15 +29,17 @@ public class RoomScanTests
         }
 
         /// 80 x 60 rays over a 60° vertical view, as a depth image gives them.
-        public static void Shoot(ScanFrame frame, Vector3 origin, Quaternion rotation)
+        public static void Shoot(ScanFrame frame, Vector3 origin, Quaternion rotation, float turn = 0f)
         {
             frame.Reset(origin, true);
             frame.Rotation = rotation;
+            // The room may be turned about the origin by some degrees: rays are cast in its own frame.
+            Quaternion room = Quaternion.Euler(0f, turn, 0f), back = Quaternion.Inverse(room);
             for (int v = 0; v < 60; v++)
             for (int u = 0; u < 80; u++)
             {
-                var dir = (rotation * new Vector3((u - 39.5f) / 52f, (29.5f - v) / 52f, 1f)).normalized;
-                if (Cast(origin, dir, out var point, out var up)) frame.Add(point, up);
+                var dir = (back * rotation * new Vector3((u - 39.5f) / 52f, (29.5f - v) / 52f, 1f)).normalized;
+                if (Cast(back * origin, dir, out var point, out var up)) frame.Add(room * point, up);
             }
         }
 
@@ -67,7 +69,7 @@ public class RoomScanTests
 
     /// Frames of the made-up room go straight into a map (map space = world space here), rebuilt
     /// as the scanner does; each frame's floor state is recorded.
-    static RoomSurfaceMap MapOf(int frames, List<FloorState> states = null, float cameraHeight = 1.4f)
+    static RoomSurfaceMap MapOf(int frames, List<FloorState> states = null, float cameraHeight = 1.4f, float turn = 0f)
     {
         var map = new RoomSurfaceMap { PriorsNeedConfirmation = true };
         var model = new RoomModelBuilder();
@@ -76,7 +78,7 @@ public class RoomScanTests
         {
             RoomSource.PoseAt(i * 0.25f, out var position, out var rotation);
             position.y = cameraHeight;
-            RoomSource.Shoot(frame, position, rotation);
+            RoomSource.Shoot(frame, position, rotation, turn);
             frame.Time = 1 + i * 0.25;
             map.Integrate(frame);
             states?.Add(map.FloorState);
@@ -337,6 +339,15 @@ public class RoomScanTests
     }
 
     static Ray Toward(Vector3 from, Vector3 to) => new Ray(from, to - from);
+
+    [Fact]
+    public void WallsALittleOffTheMeasuredAxesStayOneBoxEachWithNoStrayBox()
+    {
+        // The room is turned 2° about the origin: the axes measured from the scan miss its walls by a
+        // little, so each wall's cells drift across the bands along its length.
+        var map = MapOf(40, turn: 2f);
+        Assert.Equal(new[] { ObstacleKind.Seat, ObstacleKind.Wall, ObstacleKind.Wall }, map.Volumes.Select(v => v.Kind).OrderBy(k => k.ToString()));
+    }
 
     [Theory]
     [InlineData(1.4f, true)]
