@@ -146,8 +146,8 @@ namespace UnityEngine
         public bool isPlaying => playFrame >= 0;
         public override int width => Feed?.w ?? 16;
         public override int height => Feed?.h ?? 16;
-        public int videoRotationAngle => 0;
-        public bool videoVerticallyMirrored => false;
+        public int videoRotationAngle => Feed?.rotation ?? 0;
+        public bool videoVerticallyMirrored => Feed?.mirrored ?? false;
         internal override Color32[] Pixels => Feed?.frame ?? new Color32[16 * 16];
 
         UnityStandIn.Webcams.Device Feed =>
@@ -177,6 +177,8 @@ namespace UnityStandIn
             internal int w, h;
             internal bool fails;
             internal Color32[] frame;
+            internal int rotation;
+            internal bool mirrored;
         }
 
         internal static readonly List<Device> list = new List<Device>();
@@ -191,6 +193,17 @@ namespace UnityStandIn
                 w = width, h = height, fails = fails,
                 frame = new Color32[width * height]
             });
+
+        /// <summary>
+        /// How the camera's picture comes, as a phone's camera reports it when the device turns: turned
+        /// clockwise by 0, 90, 180 or 270 degrees, and mirrored vertically or not.
+        /// </summary>
+        public static void SetOrientation(string name, int rotationAngle, bool verticallyMirrored)
+        {
+            Device device = list.Find(d => d.info.name == name);
+            device.rotation = rotationAngle;
+            device.mirrored = verticallyMirrored;
+        }
 
         /// <summary>The camera's current picture: width * height pixels, bottom row first.</summary>
         public static void SetFrame(string name, Color32[] pixels) => list.Find(d => d.info.name == name).frame = pixels;

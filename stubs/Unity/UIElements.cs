@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (ui): not Unity's code. Written from the toolkit's calls; a UI Toolkit element tree without layout.
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace UnityEngine.UIElements
@@ -23,8 +24,27 @@ namespace UnityEngine.UIElements
 
     internal sealed class Panel : IPanel
     {
-        /// No layout, so no element has an area to hit.
-        public VisualElement Pick(Vector2 point) => null;
+        readonly VisualElement root;
+
+        internal Panel(VisualElement root) => this.root = root;
+
+        /// No layout: only elements the host gave a rectangle (UnityStandIn.Ui.SetRect) can be hit.
+        public VisualElement Pick(Vector2 point) => Pick(root, point);
+
+        /// The last drawn element under the point that is shown and picks by position: children draw
+        /// after their parent, later siblings after earlier ones; display none hides the whole branch.
+        static VisualElement Pick(VisualElement e, Vector2 point)
+        {
+            if (e.style.display.value == DisplayStyle.None) return null;
+            for (int i = e.children.Count - 1; i >= 0; i--)
+            {
+                VisualElement hit = Pick(e.children[i], point);
+                if (hit != null) return hit;
+            }
+            Rect? r = e.bound;
+            bool inside = r.HasValue && point.x >= r.Value.xMin && point.x < r.Value.xMax && point.y >= r.Value.yMin && point.y < r.Value.yMax;
+            return inside && e.pickingMode == PickingMode.Position ? e : null;
+        }
     }
 
     public static class RuntimePanelUtils
@@ -40,6 +60,8 @@ namespace UnityEngine.UIElements
         readonly Dictionary<Type, List<Delegate>> callbacks = new Dictionary<Type, List<Delegate>>();
         /// Set on a UIDocument's root only, which spans the screen.
         internal Panel rootPanel;
+        /// Where the host's layout put the element on the panel (UnityStandIn.Ui.SetRect); null: nowhere.
+        internal Rect? bound;
 
         public string name { get; set; }
         public PickingMode pickingMode { get; set; }
@@ -283,7 +305,8 @@ namespace UnityEngine.UIElements
 
         void Build()
         {
-            rootVisualElement = new VisualElement { rootPanel = new Panel() };
+            rootVisualElement = new VisualElement();
+            rootVisualElement.rootPanel = new Panel(rootVisualElement);
             if (tree != null) tree.CloneTree(rootVisualElement);
         }
     }
@@ -293,6 +316,10 @@ namespace UnityStandIn
 {
     public static class Ui
     {
+        /// Gives an element its rectangle on the panel, as Unity's layout would: pixels from the top
+        /// left of the screen. Panel picking finds it there while it is shown.
+        public static void SetRect(VisualElement element, Rect rect) => element.bound = rect;
+
         /// A user's click: pointer down, up, clicked, capture out. Nothing happens on a disabled button.
         public static void Click(Button button)
         {

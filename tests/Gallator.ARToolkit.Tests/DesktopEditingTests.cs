@@ -69,6 +69,25 @@ namespace Gallator.ARToolkit.Tests
         }
 
         [Fact]
+        public void OverTheHudAClickNeitherPlacesNorSelectsAndTheWheelDoesNotZoom()
+        {
+            DesktopScene scene = Load();
+            ToolkitObject box = Place(scene, 0, Centre);
+            // The placeables bar laid over the middle of the screen (panel pixels from the top left).
+            UnityStandIn.Ui.SetRect(Ui<ScrollView>(scene, "placeables"), new Rect(540f, 310f, 200f, 100f));
+
+            scene.Click(Centre);
+            Assert.Null(scene.Interaction.Selected);
+            Assert.Equal(1, scene.Manager.Registry.Count);
+            scene.Scroll(1);
+            Assert.Equal(1.6f, scene.Camera.transform.position.magnitude, 3);
+
+            scene.Click(new Vector2(640f, 200f));
+            Assert.Equal(2, scene.Manager.Registry.Count);
+            Assert.NotSame(box, scene.Manager.Registry.Objects.Last());
+        }
+
+        [Fact]
         public void ClickOnTheGridPlacesTheChosenObject()
         {
             DesktopScene scene = Load();
@@ -110,6 +129,10 @@ namespace Gallator.ARToolkit.Tests
             Near(new Vector3(0.2f, 0.2f, 0.2f), placed.transform.localScale, 0.001f);
             Near(Vector3.one, placed.GetComponent<BoxCollider>().size, 0.001f);
             Assert.True(placed.IsLabelVisible);
+            // Title and body: two lines of 0.022 m on the label's 0.30 m width, backed with a 0.015 m margin.
+            Transform label = placed.Label.transform;
+            Near(new Vector3(0.3f, 0.044f, 0f), label.Find("Text").GetComponent<TMPro.TextMeshPro>().rectTransform.sizeDelta, 0.001f);
+            Near(new Vector3(0.33f, 0.074f, 1f), label.Find("Background").localScale, 0.001f);
             scene.Click(Centre);
             Assert.Same(placed, scene.Interaction.Selected);
             Assert.Equal("Rubber", Ui<Label>(scene, "edit-info").text);

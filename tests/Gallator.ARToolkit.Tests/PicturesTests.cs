@@ -66,6 +66,17 @@ namespace Gallator.ARToolkit.Tests
             Assert.Same(scene.Manager.CameraFeed.Texture, quad.GetComponent<MeshRenderer>().sharedMaterial.mainTexture);
             Assert.StartsWith("Camera view:", scene.Document.rootVisualElement.Q<Label>("status").text);
             Assert.Equal(0.45f, Ground(scene).color.a, 3);
+
+            // A phone's camera turned a quarter and mirrored: the picture is turned back and flipped to
+            // fill the view, and without a known lens it is not used for recognition.
+            Webcams.SetOrientation("Desk Cam", 90, true);
+            scene.Frames(1);
+            Vector3 turned = CameraFeedLayout.Compute(2f * distance * Mathf.Tan(30f * Mathf.Deg2Rad), 1280f / 720f, 640, 480, 90, true).Scale;
+            Assert.Equal(turned.x, quad.localScale.x, 2);
+            Assert.Equal(turned.y, quad.localScale.y, 2);
+            Assert.Equal(270f, quad.localEulerAngles.z, 1);
+            Assert.Equal(-1f, quad.GetComponent<MeshRenderer>().sharedMaterial.mainTextureScale.y);
+            Assert.False(scene.Manager.CameraFeed.TryGetIntrinsics(out _));
         }
 
         [Theory]
@@ -212,7 +223,16 @@ namespace Gallator.ARToolkit.Tests
             // The poster leaves the picture and comes back: hidden, then found again without a toast.
             Webcams.SetFrame("Desk Cam", new Color32[640 * 480]);
             RunUntil(scene, () => !anchor.gameObject.activeSelf);
+            // It comes back while the camera is turned a quarter: not used until the camera is upright.
+            Webcams.SetOrientation("Desk Cam", 90, false);
             Webcams.SetFrame("Desk Cam", frame);
+            for (int i = 0; i < 120; i++)
+            {
+                scene.Frames(1);
+                System.Threading.Thread.Sleep(1);
+            }
+            Assert.Equal(1, inWebcam());
+            Webcams.SetOrientation("Desk Cam", 0, false);
             RunUntil(scene, () => inWebcam() == 2);
             Assert.Equal(1, toasts.Count(t => t == "Found image: Poster"));
             scene.ClickButton("camera-button");
