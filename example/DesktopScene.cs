@@ -164,13 +164,19 @@ namespace Gallator.ARToolkit.Example
             }
         }
 
+        /// <summary>
+        /// Frames run after each input: the toolkit rebuilds its status line every 0.25 s (15 frames),
+        /// so what the input changed shows before the next one.
+        /// </summary>
+        const int SettleFrames = 20;
+
         /// <summary>A left click at a screen point (pixels, 0,0 at the bottom left).</summary>
         public void Click(Vector2 at)
         {
             Devices.MoveMouse(at);
             Frames(1);
             Hold(Mouse.current.leftButton, 2);
-            Frames(10);
+            Frames(SettleFrames);
         }
 
         /// <summary>A one-finger tap at a screen point, as on a phone.</summary>
@@ -179,7 +185,7 @@ namespace Gallator.ARToolkit.Example
             Devices.BeginTouch(1, at);
             Frames(2);
             Devices.EndTouch(1);
-            Frames(10);
+            Frames(SettleFrames);
         }
 
         /// <summary>Presses a mouse button (left, right or middle) at one point and releases it at another.</summary>
@@ -197,7 +203,7 @@ namespace Gallator.ARToolkit.Example
                 Frames(1);
             }
             Devices.Release(button);
-            Frames(10);
+            Frames(SettleFrames);
         }
 
         /// <summary>Wheel notches (one frame each, as the toolkit counts them), optionally with Shift held.</summary>
@@ -210,7 +216,7 @@ namespace Gallator.ARToolkit.Example
                 Frames(1);
             }
             if (shift) Devices.Release(Keyboard.current.leftShiftKey);
-            Frames(5);
+            Frames(SettleFrames);
         }
 
         /// <summary>Holds a key by its name (q, delete, leftShift ...) for some seconds; 0 is a single press.</summary>
@@ -221,6 +227,7 @@ namespace Gallator.ARToolkit.Example
                 ?? typeof(Keyboard).GetField(member)?.GetValue(Keyboard.current);
             Hold(control as ButtonControl ?? throw new ArgumentException("unknown key " + key),
                 Math.Max(1, Mathf.RoundToInt(seconds * 60f)));
+            Frames(SettleFrames);
         }
 
         void Hold(ButtonControl button, int frames)
@@ -237,7 +244,7 @@ namespace Gallator.ARToolkit.Example
             var button = Document.rootVisualElement.Q<Button>(name);
             if (button == null) throw new ArgumentException("the HUD has no button " + name);
             Ui.Click(button);
-            Frames(10);
+            Frames(SettleFrames);
         }
 
         /// <summary>Moves a HUD slider by its name to a value, as a user drags it.</summary>
@@ -246,7 +253,7 @@ namespace Gallator.ARToolkit.Example
             var slider = Document.rootVisualElement.Q<Slider>(name);
             if (slider == null) throw new ArgumentException("the HUD has no slider " + name);
             slider.value = value;
-            Frames(10);
+            Frames(SettleFrames);
         }
 
         static GameObject Child(GameObject parent, string name)
@@ -305,12 +312,17 @@ namespace Gallator.ARToolkit.Example
         {
             var prefabs = new GameObject("[Prefabs]");
             prefabs.SetActive(false);
-            GameObject Prefab(string name, PrimitiveType shape, Vector3 scale)
+            // A prefab rests on its pivot: the primitive, centred on its own, is raised onto it (or, for
+            // the wall, brought out in front of it).
+            GameObject Prefab(string name, PrimitiveType shape, Vector3 scale, bool onWall = false)
             {
-                GameObject prefab = GameObject.CreatePrimitive(shape);
-                prefab.name = name;
+                var prefab = new GameObject(name);
                 prefab.transform.SetParent(prefabs.transform, false);
-                prefab.transform.localScale = scale;
+                GameObject primitive = GameObject.CreatePrimitive(shape);
+                primitive.transform.SetParent(prefab.transform, false);
+                primitive.transform.localScale = scale;
+                Vector3 low = primitive.GetComponent<Renderer>().bounds.min;
+                primitive.transform.localPosition = onWall ? new Vector3(0f, 0f, -low.z) : new Vector3(0f, -low.y, 0f);
                 return prefab;
             }
 
@@ -319,7 +331,7 @@ namespace Gallator.ARToolkit.Example
             {
                 new PlaceableItem("Box", Prefab("Box", PrimitiveType.Cube, new Vector3(0.3f, 0.3f, 0.3f))),
                 new PlaceableItem("Lamp", Prefab("Lamp", PrimitiveType.Cylinder, new Vector3(0.2f, 0.4f, 0.2f))),
-                new PlaceableItem("Picture", Prefab("Picture", PrimitiveType.Cube, new Vector3(0.4f, 0.3f, 0.02f)),
+                new PlaceableItem("Picture", Prefab("Picture", PrimitiveType.Cube, new Vector3(0.4f, 0.3f, 0.02f), onWall: true),
                     placeOn: PlaceOn.Wall),
             }, picture == null ? new List<ImageTargetItem>() : new List<ImageTargetItem>
             {

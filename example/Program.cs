@@ -70,7 +70,8 @@ namespace Gallator.ARToolkit.Example
             var reticle = UnityEngine.Object.FindAnyObjectByType<PlacementReticle>();
             Console.WriteLine("reticle: " + (reticle != null && reticle.IsShown ? "at " + Show(reticle.transform.position) : "hidden"));
             Console.WriteLine("grid: " + scene.Document.rootVisualElement.Q<Button>("planes-button").text);
-            Console.WriteLine($"camera at {Show(scene.Camera.transform.position)}, rotation {Show(scene.Camera.transform.eulerAngles)}");
+            Transform camera = scene.Manager.ActiveCamera.transform;
+            Console.WriteLine($"camera: {camera.name} at {Show(camera.position)}, rotation {Show(camera.eulerAngles)}");
             return 0;
         }
 

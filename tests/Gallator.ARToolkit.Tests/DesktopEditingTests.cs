@@ -102,11 +102,20 @@ namespace Gallator.ARToolkit.Tests
             Assert.Same(scene.PlacedObjects, placed.transform.parent);
             Assert.True(placed.IsPlaced);
             Near(Vector3.zero, placed.transform.position);
-            Near(new Vector3(0.3f, 0.3f, 0.3f), placed.transform.localScale);
-            Assert.NotNull(placed.GetComponent<BoxCollider>());
+            // The 0.3 m placeholder Box stands on the grid.
+            Bounds bounds = ObjectUtility.GetRendererBounds(placed.gameObject);
+            Near(new Vector3(0f, 0.15f, 0f), bounds.center);
+            Near(new Vector3(0.3f, 0.3f, 0.3f), bounds.size);
+            Assert.NotNull(placed.GetComponentInChildren<BoxCollider>());
             Assert.NotNull(placed.GetComponent<ObjectManipulator>());
             Assert.False(placed.transform.Find("Selection Ring").gameObject.activeSelf);
             Assert.StartsWith("Drag to move, Q/E to rotate", status);
+            Assert.Null(scene.Interaction.Selected);
+
+            // Just in front of it the grid is free: a second Box, nothing selected.
+            scene.Click(new Vector2(640f, 300f));
+            Assert.Equal(2, scene.Manager.Registry.Count);
+            Assert.Equal(-0.25f, scene.Manager.Registry.Objects.Last().transform.position.z, 2);
             Assert.Null(scene.Interaction.Selected);
         }
 
@@ -272,7 +281,7 @@ namespace Gallator.ARToolkit.Tests
 
             scene.Scroll(2, shift: true);
             Assert.Equal(1.21f, placed.Manipulator.ScaleMultiplier, 3);
-            Near(new Vector3(0.363f, 0.363f, 0.363f), placed.transform.localScale, 0.001f);
+            Near(new Vector3(1.21f, 1.21f, 1.21f), placed.transform.localScale, 0.001f);
             Assert.Equal(cameraDistance, scene.Camera.transform.position.magnitude, 3);
             scene.Scroll(5, shift: true);
             Assert.Equal(1.5f, placed.Manipulator.ScaleMultiplier, 3);

@@ -201,7 +201,7 @@ namespace Gallator.ARToolkit.Tests
             ClearSeaGame game = ClearSea(new Vector3(0f, 0f, -0.8f), out List<Debris> debris, out SeaFish fish);
             ClickAt(scene, fish.transform.position);
             Assert.Equal("That's a fish! Chasing wildlife costs you air.", toasts[^1]);
-            Assert.InRange(game.Oxygen, 92f, 96f);
+            Assert.InRange(game.Oxygen, 92f, 97f);
             Wait(game, 1f);
             Assert.Equal(100f, game.Oxygen);
             Assert.Contains("BREATHING", Hud(game));

@@ -271,7 +271,7 @@ namespace Gallator.ARToolkit.Tests
             Assert.NotNull(poster.GetComponent<AudioSource>());
             Transform statue = Row(scene).transform.Find("Simulated Image - Statue/Statue Content");
             Assert.Equal(Vector3.zero, statue.localPosition);
-            Assert.NotNull(statue.GetComponent<MeshRenderer>());
+            Assert.NotNull(statue.GetComponentInChildren<MeshRenderer>());
 
             scene.Click(ScreenOf(scene.Camera, film.position));
             Button media = scene.Document.rootVisualElement.Q<Button>("edit-media");
