@@ -94,20 +94,17 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public RectTransform rectTransform => (RectTransform)transform;
-        /// <summary>One line height per line of the text; no wrapping or layout is measured.</summary>
-        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * LineHeightPerPoint;
-        /// <summary>Screen text: a line is one font size tall.</summary>
-        internal virtual float LineHeightPerPoint => 1f;
+        /// <summary>
+        /// World text (TextMeshPro, the only text the toolkit makes): a line is a tenth of its font size
+        /// tall, in metres, per line of the text; no wrapping or layout is measured.
+        /// </summary>
+        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * 0.1f;
 
         public void ForceMeshUpdate() { }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class TextMeshPro : TMP_Text
-    {
-        /// <summary>Text in the world: a line is a tenth of its font size tall, in metres.</summary>
-        internal override float LineHeightPerPoint => 0.1f;
-    }
+    public class TextMeshPro : TMP_Text { }
 }
 
 namespace UnityStandIn
