@@ -29,7 +29,13 @@ namespace Gallator.ARToolkit
         {
             // Found and Fixed both clear, so a source must be found again every round.
             Found = Fixed = false;
-            if (visual != null) visual.SetActive(false);
+            if (visual != null)
+            {
+                visual.SetActive(false);
+                // The fault light that Silence put out glows again once the source is found.
+                foreach (var r in visual.GetComponentsInChildren<Renderer>(true))
+                    if (r.name.StartsWith("Pulse")) r.enabled = true;
+            }
             // The sound only loops when a clip is set. Play starts it again from the beginning.
             if (sound != null && sound.clip != null) { sound.loop = true; sound.Play(); }
         }

@@ -489,6 +489,8 @@ namespace Gallator.ARToolkit
             }
             else
             {
+                // Outside a scan no rebuild follows, so the cleared volumes and walls are passed on here.
+                UpdateObstacles();
                 UpdatePlaneSuppression();
                 Progress = default;
                 ProgressChanged?.Invoke(Progress);
@@ -938,8 +940,10 @@ namespace Gallator.ARToolkit
             UpdatePlaneSuppression();
             rebuildMs = Smooth(rebuildMs, started);
             RefreshDiagnostics();
+            // FinishScan's rebuilds come after the source is released: the map keeps whether the
+            // last source was precise.
             Progress = new RoomScanProgress(IsScanning, model.SurfaceCount, model.SurfaceArea, map.CheckedArea,
-                source == null || source.IsPrecise, map.FloorState != FloorState.Unknown, obstacles.Count, walls.Count);
+                source != null ? source.IsPrecise : map.PriorsNeedConfirmation, map.FloorState != FloorState.Unknown, obstacles.Count, walls.Count);
             ProgressChanged?.Invoke(Progress);
             // The "nothing new" hint is only given during a scan, so the final rebuilds in
             // FinishScan never raise it.

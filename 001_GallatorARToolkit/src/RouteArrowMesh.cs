@@ -82,8 +82,9 @@ namespace Gallator.ARToolkit
                 vertices.Add(new Vector3(b.x, -HalfThickness, b.y));
                 vertices.Add(new Vector3(a.x, -HalfThickness, a.y));
 
-                triangles.Add(start); triangles.Add(start + 2); triangles.Add(start + 1);
-                triangles.Add(start); triangles.Add(start + 3); triangles.Add(start + 2);
+                // Wound so that each side faces out of the counter-clockwise profile.
+                triangles.Add(start); triangles.Add(start + 1); triangles.Add(start + 2);
+                triangles.Add(start); triangles.Add(start + 2); triangles.Add(start + 3);
             }
 
             var mesh = new Mesh { name = "Route Arrow" };

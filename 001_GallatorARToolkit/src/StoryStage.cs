@@ -147,8 +147,11 @@ namespace Gallator.ARToolkit
                 // Baked before the characters sample the NavMesh in UseNavMesh.
                 BuildWalkableArea();
             }
+            // Placed again mid-story: the running line, walk or turn ends, as in Restart.
+            EndLine();
             foreach (StoryCharacter character in GetComponentsInChildren<StoryCharacter>())
             {
+                character.Stop();
                 if (buildNavMesh)
                 {
                     character.UseNavMesh();

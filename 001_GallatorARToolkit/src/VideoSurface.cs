@@ -48,7 +48,10 @@ namespace Gallator.ARToolkit
             audioClip = audio;
             loop = loopPlayback;
             volume = Mathf.Clamp01(soundVolume);
-            // Dropping these makes the next Play build players for the new clips.
+            // Destroying and dropping these makes the next Play build players for the new clips.
+            ObjectUtility.SafeDestroy(player);
+            ObjectUtility.SafeDestroy(videoSound);
+            ObjectUtility.SafeDestroy(sound);
             player = null;
             sound = null;
             videoSound = null;

@@ -133,12 +133,13 @@ namespace Gallator.ARToolkit
             float depth = worldSize.z - 0.02f;
             List<Vector3> vertices = new List<Vector3>();
             List<int> triangles = new List<int>();
-            Quad(vertices, triangles, new Vector3(-halfWidth, -0.05f, -depth), new Vector3(halfWidth, -0.05f, -depth),
-                new Vector3(halfWidth, height, -depth), new Vector3(-halfWidth, height, -depth));
-            Quad(vertices, triangles, new Vector3(-halfWidth, -0.05f, -0.02f), new Vector3(-halfWidth, -0.05f, -depth),
-                new Vector3(-halfWidth, height, -depth), new Vector3(-halfWidth, height, -0.02f));
-            Quad(vertices, triangles, new Vector3(halfWidth, -0.05f, -depth), new Vector3(halfWidth, -0.05f, -0.02f),
-                new Vector3(halfWidth, height, -0.02f), new Vector3(halfWidth, height, -depth));
+            // Like the top, the back and the sides face into the room, where they are seen from.
+            Quad(vertices, triangles, new Vector3(-halfWidth, -0.05f, -depth), new Vector3(-halfWidth, height, -depth),
+                new Vector3(halfWidth, height, -depth), new Vector3(halfWidth, -0.05f, -depth));
+            Quad(vertices, triangles, new Vector3(-halfWidth, -0.05f, -0.02f), new Vector3(-halfWidth, height, -0.02f),
+                new Vector3(-halfWidth, height, -depth), new Vector3(-halfWidth, -0.05f, -depth));
+            Quad(vertices, triangles, new Vector3(halfWidth, -0.05f, -depth), new Vector3(halfWidth, height, -depth),
+                new Vector3(halfWidth, height, -0.02f), new Vector3(halfWidth, -0.05f, -0.02f));
             Quad(vertices, triangles, new Vector3(-halfWidth, height, -0.02f), new Vector3(halfWidth, height, -0.02f),
                 new Vector3(halfWidth, height, -depth), new Vector3(-halfWidth, height, -depth));
             return Fill(mesh, "Portal Sky", vertices, triangles);

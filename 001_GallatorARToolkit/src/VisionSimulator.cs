@@ -81,6 +81,11 @@ namespace Gallator.ARToolkit
             }
 
             view = VisionFilterView.Create(ViewCamera, material);
+            // Create gives the view its own copy, so a material built here is not kept.
+            if (theme == null || material != theme.VisionMaterial)
+            {
+                ObjectUtility.SafeDestroy(material);
+            }
             if (view == null)
             {
                 // Without a view the button still cycles and the info line updates, but the image

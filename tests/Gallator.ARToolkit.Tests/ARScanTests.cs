@@ -185,6 +185,13 @@ namespace Gallator.ARToolkit.Tests
             Assert.True(Scanner.TryGetFloorOutline(loops));
             Assert.Equal(1, RoomScanTests.Winding(loops, new Vector2(-1f, 1f)));
             Assert.Equal(0, RoomScanTests.Winding(loops, new Vector2(0.4f, 1.6f)));
+
+            // A reset after the scan clears the box and the walls too, and says so.
+            int changes = 0;
+            Scanner.ObstaclesChanged += () => changes++;
+            Scanner.WallsChanged += () => changes++;
+            Scanner.ResetScan();
+            Assert.Equal((0, 0, 2), (Scanner.Obstacles.Count, Scanner.Walls.Count, changes));
         }
 
         [Theory]

@@ -333,6 +333,11 @@ namespace Gallator.ARToolkit.Tests
             Assert.True(home.Asleep);
             Assert.False(home.transform.Find("Window").gameObject.activeSelf);
             Assert.Contains("Dealt with 2 of 2\nHomes asleep 1 of 1", Hud(game));
+
+            // A new round: the speaker beside the player is found again and its fault light glows.
+            ClickModuleButton(scene, "Restart");
+            Assert.True(sources[1].Found && !sources[1].Fixed);
+            Assert.True(sources[1].transform.Find("Visual/Pulse").GetComponent<Renderer>().enabled);
         }
 
         [Fact]

@@ -130,6 +130,13 @@ namespace Gallator.ARToolkit.Tests
             Assert.True(portal.DoorOccluder.activeSelf);
             Assert.True(scene.Manager.CameraImage.IsOcclusionPaused);
             Assert.Equal("Portal: inside. Turn around to see the room through the door.", Info(scene));
+            // From inside, every face of the sky faces the camera.
+            Mesh sky = portal.transform.Find("Portal Sky").GetComponent<MeshFilter>().sharedMesh;
+            Vector3 eye = portal.transform.InverseTransformPoint(scene.Camera.transform.position);
+            Vector3[] v = sky.vertices;
+            int[] t = sky.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), eye - v[t[i]]) > 0f);
 
             scene.Hold("s", 3f);
             Assert.Equal(PortalState.Outside, portal.State);
@@ -173,6 +180,13 @@ namespace Gallator.ARToolkit.Tests
             Transform arrow = StopView(scene, "Hall").transform.Find("Arrow");
             Assert.Equal(RouteArrowMath.Rotation(RouteArrow.Left), arrow.localRotation);
             Assert.Equal(Vector3.one * 0.1f, arrow.localScale);
+            // Faces wound outward enclose the arrow: 0.3052 m² of outline, 0.08 m thick.
+            Mesh arrowMesh = arrow.GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] v = arrowMesh.vertices;
+            int[] t = arrowMesh.triangles;
+            float volume = 0f;
+            for (int i = 0; i < t.Length; i += 3) volume += Vector3.Dot(v[t[i]], Vector3.Cross(v[t[i + 1]], v[t[i + 2]])) / 6f;
+            Assert.Equal(0.3052f * 0.08f, volume, 4);
             var label = (InfoLabel)typeof(RouteStopView).GetField("label", System.Reflection.BindingFlags.NonPublic
                 | System.Reflection.BindingFlags.Instance).GetValue(StopView(scene, "Hall"));
             Assert.True(label.IsVisible);
@@ -327,6 +341,13 @@ namespace Gallator.ARToolkit.Tests
             ClickModuleButton(scene, "Restart");
             Assert.Equal(0, stage.Runner.Index);
             Assert.DoesNotContain("The end.", toasts);
+
+            // Placed again mid-line: the old line's bubble goes, the line that starts again has its own.
+            InfoLabel line = Field<InfoLabel>(stage, "bubble");
+            stage.Placement.Place(stage.Placement.PlacedPose);
+            scene.Frames(1);
+            Assert.True(line == null);
+            Assert.NotNull(Field<InfoLabel>(stage, "bubble"));
         }
 
         [Fact]

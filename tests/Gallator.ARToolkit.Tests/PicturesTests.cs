@@ -281,6 +281,15 @@ namespace Gallator.ARToolkit.Tests
             Assert.False(player.isPlaying);
             scene.ClickButton("edit-media");
             Assert.True(player.isPlaying);
+
+            // Pointed at another clip, the surface gives up the old player and its sound.
+            VideoSurface surface = poster.GetComponent<VideoSurface>();
+            surface.Configure(new VideoClip(), null, true, 1f);
+            surface.Play();
+            scene.Frames(1);
+            Assert.True(player == null);
+            Assert.Single(poster.GetComponentsInChildren<VideoPlayer>());
+            Assert.Single(poster.GetComponentsInChildren<AudioSource>());
         }
 
         [Fact]
