@@ -38,7 +38,7 @@ namespace Gallator.ARToolkit.Example
         public event Action<string> Toast;
         string lastToast = string.Empty;
 
-        /// <summary>The HUD view beside the program (copied from 001_GallatorARToolkit/UI).</summary>
+        /// <summary>The HUD view beside the program (copied from Gallator.ARToolkit/UI).</summary>
         static string ViewPath => Path.Combine(AppContext.BaseDirectory, "UI", "ARToolkitHUD.uxml");
 
         /// <summary>
