@@ -352,7 +352,7 @@ namespace Gallator.ARToolkit
         {
             // Only single bits 1 to 128 map to a slot. For example, bit 4 gives slot 3, while 0 or
             // 3 give slot 0.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < PlaneGrouping.StencilBitCount; i++)
             {
                 if (stencilBit == 1 << i)
                 {

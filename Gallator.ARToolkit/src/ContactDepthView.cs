@@ -35,8 +35,8 @@ namespace Gallator.ARToolkit
         {
             this.materials = new SurfaceDepthMaterials(
                 surfaceDepthMaterial,
-                1940,
-                4
+                RenderOrder.ContactDepth,
+                RenderOrder.ContactDepthSlots
             );
         }
 

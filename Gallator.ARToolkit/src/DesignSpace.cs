@@ -196,7 +196,7 @@ namespace Gallator.ARToolkit
                 viewButton.text = peeking
                     ? DesignText.Peeking
                     : DesignText.ViewButton(View);
-                viewButton.EnableInClassList("active", virtualEnabled);
+                viewButton.EnableInClassList(ARToolkitHUD.ActiveButtonClass, virtualEnabled);
             }
         }
 

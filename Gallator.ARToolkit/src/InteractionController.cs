@@ -236,8 +236,8 @@ namespace Gallator.ARToolkit
                 if (blocked)
                 {
                     refusal = surface.BehindWall
-                        ? "That is behind a wall. Pick a spot in the room."
-                        : "Something stands there. Pick a free spot.";
+                        ? RoomScanText.WallThere
+                        : RoomScanText.ObstacleThere;
                 }
                 // The pose is set even on a miss or a blocked hit, so callers must check the
                 // return value.
@@ -259,8 +259,8 @@ namespace Gallator.ARToolkit
             }
             pose = default;
             refusal = manager.Mode == ToolkitMode.AR
-                ? "No wall there yet. Point the phone at the wall for a moment, or scan the room."
-                : "Click on the wall.";
+                ? WallText.NoWallAR
+                : WallText.NoWallDesktop;
             return false;
         }
 
@@ -456,7 +456,7 @@ namespace Gallator.ARToolkit
         {
             if (manager.Mode != ToolkitMode.AR) return "Click on the grid.";
             RoomScanner scanner = manager.RoomScanner;
-            if (scanner != null && scanner.HasModel) return "No scanned surface there. Tap Scan Room to add more.";
+            if (scanner != null && scanner.HasModel) return RoomScanText.NoScannedSurface;
             return "No surface there yet. Keep scanning.";
         }
 

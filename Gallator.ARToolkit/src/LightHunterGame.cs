@@ -14,7 +14,7 @@ namespace Gallator.ARToolkit
         /// Penalty seconds cut the 75 s budget the same as elapsed time, and the result never drops
         /// below zero. Example: 40 s elapsed plus two wrong taps (10 s) leaves 25 s.
         /// </summary>
-        public float RemainingSeconds => Mathf.Max(0f, 75f - Elapsed - penalty);
+        public float RemainingSeconds => Mathf.Max(0f, NightShift.RoundSeconds - Elapsed - penalty);
 
         private readonly List<SchoolRoom> rooms = new List<SchoolRoom>();
         private readonly List<VisualElement> roomDots = new List<VisualElement>();
@@ -190,7 +190,7 @@ namespace Gallator.ARToolkit
             if (kwhLabel == null) return;
             kwhLabel.text = $"{Kwh:0000.00} kWh";
             // The cost is worked out at 0.25 per kWh. Example: 12.00 kWh shows € 3.00.
-            costLabel.text = $"€ {Kwh * 0.25f:0.00}" + $"   ·   {lit} empty rooms lit";
+            costLabel.text = $"€ {Kwh * NightShift.PricePerKwh:0.00}" + $"   ·   {lit} empty rooms lit";
             // Example: 75 s shows "1:15" and 9.5 s shows "0:09".
             timerLabel.text = $"{Mathf.FloorToInt(RemainingSeconds / 60f)}:{Mathf.FloorToInt(RemainingSeconds % 60f):00}";
             timerLabel.style.color = RemainingSeconds < 15f ? new Color(1f, 0.4f, 0.35f) : Color.white;

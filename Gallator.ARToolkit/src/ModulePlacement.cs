@@ -302,7 +302,7 @@ namespace Gallator.ARToolkit
         {
             if(!TryGetFloor(screenPosition, out var pose, out var levelId, out var refusal))
             {
-                Toast(refusal ?? "Tap the floor.");
+                Toast(refusal ?? PlacementText.TapTheFloor);
                 return;
             }
             var camera = ViewCamera;

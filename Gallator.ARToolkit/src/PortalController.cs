@@ -204,9 +204,9 @@ namespace Gallator.ARToolkit
             ToolkitTheme theme = Manager != null ? Manager.Theme : null;
 
             // Occluder for the shell and for the doorway seen from inside.
-            Material stage = MakeMaterial(theme != null ? theme.OccluderMaterial : null, "Gallator AR Toolkit/Occluder", 1989);
+            Material stage = MakeMaterial(theme != null ? theme.OccluderMaterial : null, "Gallator AR Toolkit/Occluder", RenderOrder.PortalMask);
             // Depth Clear for the doorway seen from outside.
-            Material clear = MakeMaterial(theme != null ? theme.DepthClearMaterial : null, "Gallator AR Toolkit/Depth Clear", 1989);
+            Material clear = MakeMaterial(theme != null ? theme.DepthClearMaterial : null, "Gallator AR Toolkit/Depth Clear", RenderOrder.PortalMask);
 
             // The meshes take the sizes current at build time.
             shell = Part("Portal Mask", PortalMeshes.Shell(doorWidth, doorHeight, worldSize, null), stage);

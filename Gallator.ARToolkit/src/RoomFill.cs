@@ -321,7 +321,7 @@ namespace Gallator.ARToolkit
             float height = Mathf.Max(0.02f, pile.Height);
             // The spacing is never less than one object's width, so neighbours do not overlap.
             ObjectPile.Layout(Area, Mathf.Max(objectSpacing, pile.Footprint), height, Level,
-                IsBlocked, pileSeed, positions, yaws, 1500);
+                IsBlocked, pileSeed, positions, yaws, ObjectPile.MaxCount);
             pile.Show(positions, yaws);
         }
 
@@ -384,7 +384,7 @@ namespace Gallator.ARToolkit
             if (startButton != null)
             {
                 startButton.text = FillText.StartButton(IsRunning);
-                startButton.EnableInClassList("active", IsRunning);
+                startButton.EnableInClassList(ARToolkitHUD.ActiveButtonClass, IsRunning);
             }
             // Without notify, so setting the slider from code does not fire its callback, which
             // would pause and set the level again.

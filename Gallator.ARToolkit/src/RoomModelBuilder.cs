@@ -248,7 +248,7 @@ namespace Gallator.ARToolkit
             }
 
             // A full rebuild resends the meshes even when nothing changed.
-            if ((ObstaclesChanged || WallsChanged) || all)
+            if (ObstaclesChanged || WallsChanged || all)
             {
                 // wall volumes are shown as walls while wall detection is on
                 boxes.Clear();
@@ -317,10 +317,9 @@ namespace Gallator.ARToolkit
                 }
             }
 
-            const float hypothesisWeight = 3f;
             if (current != null && current.DetectWalls)
             {
-                current.Walls.AddEdgesTo(axes, hypothesisWeight);
+                current.Walls.AddEdgesTo(axes, WallWeight);
             }
 
             // Extra edges come last before Update, so they count in this same pass.

@@ -417,7 +417,7 @@ namespace Gallator.ARToolkit
             source = PickSource();
             if (source == null)
             {
-                Notify("No surfaces found. Tap Scan Room and move more slowly.");
+                Notify(RoomScanText.NoSurfaces);
                 return;
             }
             EndVerifying();
@@ -457,7 +457,7 @@ namespace Gallator.ARToolkit
             residuals.Clear();
             ScanningChanged?.Invoke(true);
             if (!source.IsPrecise)
-                Notify("This phone has no depth sensing, so the scan uses tracking points and is less exact.");
+                Notify(RoomScanText.LessPrecise);
         }
 
         /// <summary>Stops scanning and completes the room from the measurements taken so far.</summary>
@@ -473,7 +473,7 @@ namespace Gallator.ARToolkit
             // settled axes.
             model.SettleAxes();
             Rebuild(true);
-            Notify(HasModel ? RoomScanText.Finished(Progress) : "No surfaces found. Tap Scan Room and move more slowly.");
+            Notify(HasModel ? RoomScanText.Finished(Progress) : RoomScanText.NoSurfaces);
         }
 
         /// <summary>Removes the whole scanned room and starts again from nothing.</summary>
@@ -495,7 +495,7 @@ namespace Gallator.ARToolkit
                 Progress = default;
                 ProgressChanged?.Invoke(Progress);
             }
-            Notify("Scan cleared. Look around again.");
+            Notify(RoomScanText.ScanReset);
         }
 
         /// <summary>Shows or hides the scanned room, for example to look at the room being built.</summary>
@@ -540,11 +540,11 @@ namespace Gallator.ARToolkit
             if (arCamera == null || !map.Raycast(mapFrame.ToMap(arCamera.ScreenPointToRay(screenPosition)),
                 RaycastDistance, out _, out var levelId) || !map.SetFloor(levelId))
             {
-                Notify("No scanned surface there. Tap Scan Room to add more.");
+                Notify(RoomScanText.NoScannedSurface);
                 return false;
             }
             Rebuild(true);
-            Notify("This surface is the floor now.");
+            Notify(RoomScanText.FloorSet);
             return true;
         }
 
@@ -682,7 +682,7 @@ namespace Gallator.ARToolkit
             else if (verdict == ScanVerdict.Moved)
             {
                 Log("Scan check: the model does not match the room.");
-                Notify("The scan no longer matches the room. Tap Scan Room, then Reset, and scan again.");
+                Notify(RoomScanText.ScanMoved);
             }
             else
                 Log("Scan check: " + verdict);
@@ -746,14 +746,14 @@ namespace Gallator.ARToolkit
             {
                 Log("Scan: the phone is hot (thermal status " + thermalStatus + "); the scan ends.");
                 FinishScan();
-                Notify("The phone is hot. The scan was finished to let it cool down.");
+                Notify(RoomScanText.PhoneHot);
                 return false;
             }
             // The warm notice is given at most once per scan.
             if (pacing.IsWarm && !warmSaid)
             {
                 warmSaid = true;
-                Notify("The phone is getting warm, so the scan is slower now.");
+                Notify(RoomScanText.PhoneWarm);
             }
             return true;
         }
@@ -810,7 +810,7 @@ namespace Gallator.ARToolkit
             ClearModel();
             UpdatePriors();
             Rebuild(true);
-            Notify("The depth image was read the wrong way. The scan starts again.");
+            Notify(RoomScanText.DepthRecalibrated);
         }
 
         private void ClearModel()
@@ -869,7 +869,7 @@ namespace Gallator.ARToolkit
             if (!tooFarSaid)
             {
                 tooFarSaid = true;
-                Notify("This is too far from where the scan started. Nothing is added here.");
+                Notify(RoomScanText.TooFar);
             }
             return true;
         }
@@ -948,7 +948,7 @@ namespace Gallator.ARToolkit
             // The "nothing new" hint is only given during a scan, so the final rebuilds in
             // FinishScan never raise it.
             if (IsScanning && HasModel && pacing.LooksComplete(map.CheckedArea, now))
-                Notify("The scan has found nothing new for a while. Tap Finish Scan when you are done.");
+                Notify(RoomScanText.LooksComplete);
         }
 
         private void UpdateObstacles()
@@ -1016,7 +1016,7 @@ namespace Gallator.ARToolkit
             if (now - weakDepthSince >= WeakDepthSeconds)
             {
                 weakDepthSaid = true;
-                Notify("Shiny or plain floor: the phone measures it poorly. Move slowly and turn on more light.");
+                Notify(RoomScanText.ShinyFloor);
             }
         }
 
@@ -1039,8 +1039,8 @@ namespace Gallator.ARToolkit
             // This must be read before UseSource, which clears watchedSource.
             var gaveUp = watchedSource != null && watchedSource.Mapping == MappingState.Unverifiable;
             UseSource(sparseSource);
-            Notify(gaveUp ? "The depth image of this phone cannot be used, so the scan uses tracking points and is less exact."
-                          : "This phone has no depth sensing, so the scan uses tracking points and is less exact.");
+            Notify(gaveUp ? RoomScanText.DepthUnusable
+                          : RoomScanText.LessPrecise);
         }
 
         private void CreateSources()
@@ -1098,7 +1098,7 @@ namespace Gallator.ARToolkit
             // destroyed here.
             if (occluderMaterial == null)
                 occluderMaterial = ownedOccluderMaterial = CreateFallbackMaterial(
-                    theme != null ? theme.OccluderShader : null, OccluderShaderName, 1988);
+                    theme != null ? theme.OccluderShader : null, OccluderShaderName, RenderOrder.RoomOccluder);
             return occluderMaterial;
         }
 
@@ -1107,9 +1107,9 @@ namespace Gallator.ARToolkit
             // The fill is faint at 0.18 alpha and the edge nearly opaque at 0.9. Their queues
             // follow the surface-depth and occluder queues, so they draw later.
             if (obstacleMaterial == null)
-                obstacleMaterial = ownedObstacleMaterial = CreateObstacleMaterial(1992, 0.18f, 2f);
+                obstacleMaterial = ownedObstacleMaterial = CreateObstacleMaterial(RenderOrder.ObstacleFill, 0.18f, 2f);
             if (obstacleEdgeMaterial == null)
-                obstacleEdgeMaterial = ownedObstacleEdgeMaterial = CreateObstacleMaterial(1993, 0.9f, 0f);
+                obstacleEdgeMaterial = ownedObstacleEdgeMaterial = CreateObstacleMaterial(RenderOrder.ObstacleOutline, 0.9f, 0f);
             view.SetObstacleMaterials(obstacleMaterial, obstacleEdgeMaterial);
         }
 
@@ -1130,7 +1130,7 @@ namespace Gallator.ARToolkit
         {
             if (surfaceDepthMaterial == null)
                 surfaceDepthMaterial = ownedSurfaceDepthMaterial = CreateFallbackMaterial(
-                    theme != null ? theme.SurfaceDepthShader : null, SurfaceDepthShaderName, 1952);
+                    theme != null ? theme.SurfaceDepthShader : null, SurfaceDepthShaderName, RenderOrder.SurfaceDepth);
             return surfaceDepthMaterial;
         }
 
@@ -1239,7 +1239,7 @@ namespace Gallator.ARToolkit
             diagnostics.FloorFromPlane = floor.FromPlane;
             diagnostics.LevelCount = map.Levels.Count;
             diagnostics.DepthSlotsUsed = view != null ? view.DepthSlotsUsed : 0;
-            diagnostics.DepthSlots = 8;
+            diagnostics.DepthSlots = RenderOrder.SurfaceDepthSlots;
             diagnostics.Reflections = map.Reflections;
             diagnostics.Implausible = map.Implausible;
             diagnostics.FramesIntegrated = map.FramesIntegrated;

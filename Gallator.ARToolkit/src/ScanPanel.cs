@@ -37,7 +37,7 @@ namespace Gallator.ARToolkit
             setFloor = hudRoot.Q<Button>("scan-set-floor");
             if (setFloor != null)
             {
-                setFloor.text = "Set Floor";
+                setFloor.text = RoomScanText.SetFloorButton;
                 setFloor.clicked += SetFloorAtScreenCenter;
             }
 

@@ -44,7 +44,7 @@ namespace Gallator.ARToolkit
                     return ResolveDesktop(context);
 
                 default:
-                    return "Checking AR support...";
+                    return StatusMessages.Checking;
             }
         }
 
@@ -56,40 +56,38 @@ namespace Gallator.ARToolkit
             {
                 if (context.IsScanning)
                 {
-                    return "The phone lost track of the room. Point it at something with detail " +
-                           "and move slowly; the scan waits.";
+                    return StatusMessages.TrackingLostWhileScanning;
                 }
 
-                return "Move your phone slowly to start tracking.";
+                return StatusMessages.MovePhone;
             }
 
             // Checked before the placeable, placing and plane hints.
             if (context.IsScanning)
             {
-                return "Room scan: first point the phone at the floor near your feet, then walk " +
-                       "slowly and look at every table top. Tap Finish Scan when done.";
+                return StatusMessages.RoomScan;
             }
 
             // With no placeables only image targets are left, so this shows even when planes
             // exist.
             if (!context.HasPlaceables)
             {
-                return "Point the camera at one of the image targets.";
+                return StatusMessages.LookForImages;
             }
 
             // Once something is placed the gesture hint replaces the plane hints, even with no
             // planes.
             if (context.PlacedCount > 0)
             {
-                return "Drag to move, pinch to scale, twist to rotate. Tap an object to edit it.";
+                return StatusMessages.TouchManipulate;
             }
 
             if (context.PlaneCount == 0)
             {
-                return "Point the camera at the floor or a table and move slowly, or tap Scan Room.";
+                return StatusMessages.ScanSurfaces;
             }
 
-            return "Tap a highlighted surface to place the selected object.";
+            return StatusMessages.TapToPlace;
         }
 
         static string ResolveDesktop(StatusContext context)
@@ -100,24 +98,24 @@ namespace Gallator.ARToolkit
             {
                 if (!context.IsCameraFeedActive)
                 {
-                    return "AR is not supported on this device. Running in Desktop mode.";
+                    return StatusMessages.Fallback;
                 }
 
-                return "AR is not supported on this device. Showing the camera; tap to place objects.";
+                return StatusMessages.FallbackCamera;
             }
 
             if (context.PlacedCount > 0)
             {
-                return "Drag to move, Q/E to rotate, Shift+scroll to scale, Delete to remove.";
+                return StatusMessages.DesktopManipulate;
             }
 
             // The camera feed flag chooses between grid wording and camera-view wording.
             if (!context.IsCameraFeedActive)
             {
-                return "Desktop mode: click the grid to place. Right-drag to orbit, scroll to zoom.";
+                return StatusMessages.DesktopPlace;
             }
 
-            return "Camera view: click to place objects on the virtual floor. Right-drag to adjust the view.";
+            return StatusMessages.CameraPlace;
         }
     }
 }

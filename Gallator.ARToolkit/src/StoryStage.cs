@@ -355,7 +355,7 @@ namespace Gallator.ARToolkit
                 nextButton.SetEnabled(runner != null && runner.WantsTap && !paused);
                 // Marked active only while the step waits for the tap, not during a Say step that
                 // can be skipped.
-                nextButton.EnableInClassList("active", runner != null && runner.Phase == StoryPhase.WaitingForTap);
+                nextButton.EnableInClassList(ARToolkitHUD.ActiveButtonClass, runner != null && runner.Phase == StoryPhase.WaitingForTap);
             }
             if (pauseButton != null)
             {

@@ -52,7 +52,7 @@ namespace Gallator.ARToolkit
         /// <summary>
         /// The defaults are 8 slots from queue 1952, which uses queues 1952 through 1975.
         /// </summary>
-        public SurfaceDepthMaterials(Material surfaceDepthMaterial) : this(surfaceDepthMaterial, 1952, 8)
+        public SurfaceDepthMaterials(Material surfaceDepthMaterial) : this(surfaceDepthMaterial, RenderOrder.SurfaceDepth, RenderOrder.SurfaceDepthSlots)
         {
         }
 
@@ -174,7 +174,7 @@ namespace Gallator.ARToolkit
         /// Each slot takes three consecutive queues: mark, unmark, write, so they draw in that
         /// order. For example, slot 2, step 1 gives 1952 + 6 + 1 = 1959.
         /// </summary>
-        private int QueueOf(int slot, int step) => firstQueue + slot * 3 + step;
+        private int QueueOf(int slot, int step) => firstQueue + slot * RenderOrder.SurfaceDepthQueuesPerSlot + step;
 
         private Material Create(string step, int queue, float direction, float pushBack,
             CompareFunction zTest, bool zWrite, CompareFunction stencilComp, StencilOp stencilPass)

@@ -31,7 +31,7 @@ namespace Gallator.ARToolkit
         /// Passed to the classifier and to the grid on every copy. Changing it marks the level
         /// dirty.
         /// </summary>
-        internal float PriorWeight { get; private set; } = 0.5f;
+        internal float PriorWeight { get; private set; } = SurfaceEvidence.PriorWeight;
 
         readonly Dictionary<Vector2Int, SurfaceChunk> chunks
             = new Dictionary<Vector2Int, SurfaceChunk>();
@@ -335,8 +335,8 @@ namespace Gallator.ARToolkit
         {
             // 0.4 is the confirmation threshold. It must match CountConfirmedCells and
             // MarkCovered, or the incremental count drifts from a full recount.
-            bool was = before >= 0.4f;
-            bool now = after >= 0.4f;
+            bool was = before >= SurfaceEvidence.ConfirmedLogOdds;
+            bool now = after >= SurfaceEvidence.ConfirmedLogOdds;
             if (was != now) confirmedCells += now ? 1 : -1;
         }
 
@@ -348,7 +348,7 @@ namespace Gallator.ARToolkit
             int count = 0;
             foreach (SurfaceChunk chunk in chunks.Values)
                 for (int i = 0; i < SurfaceChunk.CellCount; i++)
-                    if (chunk.LogOdds[i] >= 0.4f) count++;
+                    if (chunk.LogOdds[i] >= SurfaceEvidence.ConfirmedLogOdds) count++;
             return count;
         }
 
@@ -489,7 +489,7 @@ namespace Gallator.ARToolkit
                 {
                     // A cell counts if it is shown or confirmed (log-odds at or above 0.4). Only
                     // shown cells can block.
-                    if (!chunk.Shown[i] && chunk.LogOdds[i] < 0.4f) continue;
+                    if (!chunk.Shown[i] && chunk.LogOdds[i] < SurfaceEvidence.ConfirmedLogOdds) continue;
                     int x = originX + i % SurfaceChunk.Size;
                     int z = originZ + i / SurfaceChunk.Size;
                     if (!floorGrid.Contains(x, z)) continue;

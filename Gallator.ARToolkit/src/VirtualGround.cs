@@ -115,8 +115,8 @@ namespace Gallator.ARToolkit
                 mainTexture = gridTexture
             };
             materialInstance.mainTextureScale = new Vector2(tiling, tiling);
-            // Geometry minus 15 is queue 1985, drawn before opaque geometry at 2000.
-            materialInstance.renderQueue = (int)RenderQueue.Geometry - 15;
+            // Queue 1985 draws before opaque geometry at 2000.
+            materialInstance.renderQueue = RenderOrder.VirtualGround;
 
             gridRenderer = surface.GetComponent<MeshRenderer>();
             gridRenderer.sharedMaterial = materialInstance;

@@ -110,7 +110,7 @@ namespace Gallator.ARToolkit
             // A 5 by 2.5 metre wall tiles the texture 10 by 5 times.
             materialInstance.mainTextureScale = new Vector2(
                 width / CellSizeMeters, wallHeight / CellSizeMeters);
-            materialInstance.renderQueue = 1985;
+            materialInstance.renderQueue = RenderOrder.VirtualGround;
 
             gridRenderer = grid.GetComponent<MeshRenderer>();
             gridRenderer.sharedMaterial = materialInstance;

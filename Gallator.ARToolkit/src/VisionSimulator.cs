@@ -152,7 +152,7 @@ namespace Gallator.ARToolkit
             if (visionButton != null)
             {
                 visionButton.text = VisionText.Button(kind);
-                visionButton.EnableInClassList("active", kind != VisionFilterKind.Normal);
+                visionButton.EnableInClassList(ARToolkitHUD.ActiveButtonClass, kind != VisionFilterKind.Normal);
             }
         }
 
@@ -192,7 +192,7 @@ namespace Gallator.ARToolkit
             if (eyeButton != null)
             {
                 eyeButton.text = VisionText.EyeButton(Eye);
-                eyeButton.EnableInClassList("active", Eye != EyeHeight.Standing);
+                eyeButton.EnableInClassList(ARToolkitHUD.ActiveButtonClass, Eye != EyeHeight.Standing);
             }
 
             if (design != null)

@@ -238,7 +238,7 @@ namespace Gallator.ARToolkit
                 if (material == null)
                 {
                     material = new Material(shader);
-                    material.SetFloat("_Cull", 0f);   // Cull Off
+                    material.SetFloat("_Cull", (float)CullMode.Off);
                 }
                 material.mainTexture = webcam;
                 EnsureQuad();
