@@ -374,16 +374,16 @@ namespace Gallator.ARToolkit
             if (panel == null)
                 return;
 
-            Rect insets = Screen.safeArea;
+            Rect safeArea = Screen.safeArea;
             // Stored before the size check below, so a root without layout is not retried every
             // frame. Its GeometryChangedEvent calls back once it has a size.
-            lastSafeArea = insets;
+            lastSafeArea = safeArea;
             lastScreenSize = new Vector2Int(Screen.width, Screen.height);
             // Screen y counts up from the bottom, panel y down from the top. On a 2400 px screen
             // with safeArea.yMax 2300, the top edge maps from screen y 100.
             float screenHeight = Screen.height;
-            Vector2 topLeft = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(insets.xMin, screenHeight - insets.yMax));
-            Vector2 bottomRight = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(insets.xMax, screenHeight - insets.yMin));
+            Vector2 topLeft = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(safeArea.xMin, screenHeight - safeArea.yMax));
+            Vector2 bottomRight = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(safeArea.xMax, screenHeight - safeArea.yMin));
             Vector2 size = view.Root.layout.size;
 
             // The layout size is NaN before the first layout pass.

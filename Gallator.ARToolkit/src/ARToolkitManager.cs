@@ -58,7 +58,7 @@ namespace Gallator.ARToolkit
         /// loss from a loss that is still going on.
         /// </summary>
         float trackingLostAt = -1f;
-        bool themeChecked;
+        bool scanAssetsReported;
         bool adoptObjects;
 
         /// <summary>Raised when the active surface changes.</summary>
@@ -729,13 +729,13 @@ namespace Gallator.ARToolkit
         // Once per session, a warning in the editor and an error in a device build
         void CheckRoomScanAssets()
         {
-            // themeChecked is only set once assets are found missing. With assets present, the
-            // check is repeated on each AR entry, and it is cheap.
-            if (themeChecked || (theme != null && theme.HasRoomScanAssets))
+            // scanAssetsReported is only set once assets are found missing. With assets present,
+            // the check is repeated on each AR entry, and it is cheap.
+            if (scanAssetsReported || (theme != null && theme.HasRoomScanAssets))
             {
                 return;
             }
-            themeChecked = true;
+            scanAssetsReported = true;
 
             // The editor gets a warning and a device build gets an error, both with the same setup
             // hint.

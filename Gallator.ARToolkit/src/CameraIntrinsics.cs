@@ -29,10 +29,10 @@ namespace Gallator.ARToolkit
         {
             // Max keeps a zero quad height from dividing by zero. Distance 1, height 720 and quad
             // height 2 give a focal of 360 px.
-            float heightInPixels = distance * height / Mathf.Max(0.0001f, quadHeight);
+            float focal = distance * height / Mathf.Max(0.0001f, quadHeight);
             // The synthetic camera has no lens offset, so the principal point sits at the exact
             // image center.
-            return new CameraIntrinsics(heightInPixels, new Vector2(width * 0.5f, height * 0.5f), width, height);
+            return new CameraIntrinsics(focal, new Vector2(width * 0.5f, height * 0.5f), width, height);
         }
 
         /// <summary>The same lens on an image resized by <paramref name="factor"/>.</summary>

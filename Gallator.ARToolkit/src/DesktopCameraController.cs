@@ -133,12 +133,12 @@ namespace Gallator.ARToolkit
             }
 
             // Shift+wheel is left to the UI: the camera keeps its distance instead.
-            bool panelGesture = keyboard != null && (keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed);
+            bool shiftHeld = keyboard != null && (keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed);
             float scroll = mouse.scroll.ReadValue().y;
             bool overUI = UIPointerGuard.IsOverUI(mouse.position.ReadValue());
 
             // A wheel over the panel scrolls the panel and never drags the camera along.
-            if (!panelGesture && !overUI && Mathf.Abs(scroll) > 0.01f)
+            if (!shiftHeld && !overUI && Mathf.Abs(scroll) > 0.01f)
             {
                 // Each frame with wheel input is one step, whatever the scroll amount. With
                 // zoomStep 0.12, wheel up scales distance by 0.88 (1.6 to 1.408) and wheel down by

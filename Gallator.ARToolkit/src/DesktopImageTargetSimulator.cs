@@ -149,8 +149,8 @@ namespace Gallator.ARToolkit
             {
                 // The floor images stand in for what the camera cannot read: while the
                 // webcam feed runs, they are hidden.
-                bool liveCodesShow = liveTracking != null && manager.CameraFeed != null && manager.CameraFeed.IsRunning;
-                floorTargets.gameObject.SetActive(!liveCodesShow);
+                bool webcamRecognising = liveTracking != null && manager.CameraFeed != null && manager.CameraFeed.IsRunning;
+                floorTargets.gameObject.SetActive(!webcamRecognising);
             }
         }
 

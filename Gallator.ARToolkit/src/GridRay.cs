@@ -11,7 +11,7 @@ namespace Gallator.ARToolkit
         /// <summary>
         /// Cells are 5 cm; the 2D point's y is the grid's z.
         /// </summary>
-        const float Size = 0.05f;
+        const float CellSize = 0.05f;
 
         int x, z, stepX, stepZ;
         float nextX, nextZ, deltaX, deltaZ;
@@ -22,19 +22,19 @@ namespace Gallator.ARToolkit
 
         public void Start(Vector2 origin, Vector2 end)
         {
-            x = Mathf.FloorToInt(origin.x / Size);
-            z = Mathf.FloorToInt(origin.y / Size);
+            x = Mathf.FloorToInt(origin.x / CellSize);
+            z = Mathf.FloorToInt(origin.y / CellSize);
 
             var direction = end - origin;
             stepX = direction.x > 0f ? 1 : -1;
             stepZ = direction.y > 0f ? 1 : -1;
             // Distances are fractions of the segment, 0 at the origin and 1 at the end, because
             // the direction is not normalised.
-            deltaX = Mathf.Abs(direction.x) > 1e-9f ? Size / Mathf.Abs(direction.x) : float.PositiveInfinity;
-            deltaZ = Mathf.Abs(direction.y) > 1e-9f ? Size / Mathf.Abs(direction.y) : float.PositiveInfinity;
+            deltaX = Mathf.Abs(direction.x) > 1e-9f ? CellSize / Mathf.Abs(direction.x) : float.PositiveInfinity;
+            deltaZ = Mathf.Abs(direction.y) > 1e-9f ? CellSize / Mathf.Abs(direction.y) : float.PositiveInfinity;
 
-            float boundaryX = (direction.x > 0f ? x + 1 : x) * Size;
-            float boundaryZ = (direction.y > 0f ? z + 1 : z) * Size;
+            float boundaryX = (direction.x > 0f ? x + 1 : x) * CellSize;
+            float boundaryZ = (direction.y > 0f ? z + 1 : z) * CellSize;
             // For x from 0.01 to 0.11: deltaX 0.5 and nextX 0.4, so cells 0, 1 and 2 come out with
             // exits 0.4, 0.9 and 1.
             nextX = float.IsInfinity(deltaX)? float.PositiveInfinity : (boundaryX - origin.x) / direction.x;

@@ -24,7 +24,7 @@ namespace Gallator.ARToolkit
         /// This is the most towers the player can build. Pick stops offering sites once this many
         /// stand.
         /// </summary>
-        private const int Towers = 3;
+        private const int MaxTowers = 3;
 
         private readonly System.Collections.Generic.List<ForestTree> trees = new System.Collections.Generic.List<ForestTree>();
         private readonly System.Collections.Generic.List<TowerSite> sites = new System.Collections.Generic.List<TowerSite>();
@@ -33,7 +33,7 @@ namespace Gallator.ARToolkit
         /// </summary>
         private System.Random random = new System.Random(7);
 
-        private float dropReady;
+        private float dropCooldown;
         private float spreadClock;
 
         private VisualElement heat;
@@ -76,16 +76,16 @@ namespace Gallator.ARToolkit
             heat.style.right = heat.style.bottom = 0f;
 
             // The thermometer.
-            VisualElement tower = new VisualElement { pickingMode = PickingMode.Ignore };
-            EcoGameBase.Pin(tower, -20f, 120f);
-            tower.style.alignItems = Align.Center;
-            layer.Add(tower);
+            VisualElement thermometer = new VisualElement { pickingMode = PickingMode.Ignore };
+            EcoGameBase.Pin(thermometer, -20f, 120f);
+            thermometer.style.alignItems = Align.Center;
+            layer.Add(thermometer);
 
-            celsius = EcoGameBase.Text(tower, "26°", 26f, Cream, true);
+            celsius = EcoGameBase.Text(thermometer, "26°", 26f, Cream, true);
             celsius.style.unityTextOutlineColor = Bark;
             celsius.style.unityTextOutlineWidth = 1.2f;
 
-            VisualElement glass = EcoGameBase.Box(tower, Cream, 11f, 0f);
+            VisualElement glass = EcoGameBase.Box(thermometer, Cream, 11f, 0f);
             glass.style.width = 22f;
             glass.style.height = 190f;
             glass.style.marginTop = 4f;
@@ -96,7 +96,7 @@ namespace Gallator.ARToolkit
             mercury = EcoGameBase.Box(glass, Ember, 7f, 0f);
             mercury.style.width = 14f;
 
-            VisualElement bulb = EcoGameBase.Box(tower, Ember, 20f, 0f);
+            VisualElement bulb = EcoGameBase.Box(thermometer, Ember, 20f, 0f);
             bulb.style.width = bulb.style.height = 40f;
             bulb.style.marginTop = -10f;
             bulb.style.borderTopWidth = bulb.style.borderBottomWidth = bulb.style.borderLeftWidth = bulb.style.borderRightWidth = 4f;
@@ -170,7 +170,7 @@ namespace Gallator.ARToolkit
                 site.ResetSite();
             }
 
-            dropReady = 0f;
+            dropCooldown = 0f;
             spreadClock = 0f;
         }
 
@@ -189,7 +189,7 @@ namespace Gallator.ARToolkit
         protected override void Tick(float deltaTime)
         {
             // The plane cooldown counts down to zero and never goes below it.
-            dropReady = Mathf.Max(0f, dropReady - deltaTime);
+            dropCooldown = Mathf.Max(0f, dropCooldown - deltaTime);
 
             float temperature = FireWeather.Temperature(Elapsed);
 
@@ -290,7 +290,7 @@ namespace Gallator.ARToolkit
             {
                 // Built sites, and any site once Towers are up, are not pickable. Only burning
                 // trees can be tapped for a drop.
-                return site.Built || TowersBuilt() >= Towers ? null : site;
+                return site.Built || TowersBuilt() >= MaxTowers ? null : site;
             }
 
             ForestTree tree = collider.GetComponentInParent<ForestTree>();
@@ -303,7 +303,7 @@ namespace Gallator.ARToolkit
             if (target is TowerSite site)
             {
                 site.Build();
-                Toast($"Watchtower {TowersBuilt()} of {Towers} is up.");
+                Toast($"Watchtower {TowersBuilt()} of {MaxTowers} is up.");
                 return;
             }
 
@@ -311,14 +311,14 @@ namespace Gallator.ARToolkit
             var tree = (ForestTree)target;
             // A tap during the cooldown only shows a message. The cooldown starts only after a
             // drop.
-            if (dropReady > 0f)
+            if (dropCooldown > 0f)
             {
                 Toast("The plane is refilling.");
                 return;
             }
 
             tree.PutOut();
-            dropReady = FireWeather.DropCooldown;
+            dropCooldown = FireWeather.DropCooldown;
         }
 
         /// <inheritdoc />
@@ -368,9 +368,9 @@ namespace Gallator.ARToolkit
             forestBar.style.backgroundColor = share < 0.65f ? Ember : (Color)new Color32(70, 120, 50, 255);
 
             // Filled triangles are towers still to build, and hollow ones are built.
-            towersLabel.text = $"Towers  {new string('▲', Towers - TowersBuilt())}{new string('△', TowersBuilt())}   Fires  {burning}";
-            dropLabel.text = dropReady > 0f
-                ? $"Water plane back in {dropReady:0.0} s"
+            towersLabel.text = $"Towers  {new string('▲', MaxTowers - TowersBuilt())}{new string('△', TowersBuilt())}   Fires  {burning}";
+            dropLabel.text = dropCooldown > 0f
+                ? $"Water plane back in {dropCooldown:0.0} s"
                 : "Water plane ready: tap a fire";
         }
     }

@@ -18,7 +18,7 @@ namespace Gallator.ARToolkit
         /// Minimum text height, used when the measured text is shorter, for example when it is
         /// empty.
         /// </summary>
-        private const float FontSize = 0.022f;
+        private const float MinTextHeight = 0.022f;
         private const float PaddingMeters = 0.015f;
         /// <summary>
         /// Gap between the top of the target's renderer bounds and the label.
@@ -135,7 +135,7 @@ namespace Gallator.ARToolkit
             // the wrapped text.
             rect.sizeDelta = new Vector2(WidthMeters, 0f);
             text.ForceMeshUpdate();
-            float height = Mathf.Max(text.preferredHeight, FontSize);
+            float height = Mathf.Max(text.preferredHeight, MinTextHeight);
             rect.sizeDelta = new Vector2(WidthMeters, height);
             // Raised by one padding so the background's bottom margin sits below the text.
             rect.localPosition = new Vector3(0f, PaddingMeters, 0f);

@@ -35,7 +35,7 @@ namespace Gallator.ARToolkit
             Pin(meter, -16f, 90f);
             meter.style.borderTopWidth = meter.style.borderBottomWidth = meter.style.borderLeftWidth = meter.style.borderRightWidth = 2f;
             meter.style.borderTopColor = meter.style.borderBottomColor = meter.style.borderLeftColor = meter.style.borderRightColor = new Color(0.3f, 0.3f, 0.3f);
-            var m1 = Text(meter, "SCHOOL METER", 9f, new Color(0.55f, 0.55f, 0.55f)); m1.style.letterSpacing = 3f;
+            var meterTitle = Text(meter, "SCHOOL METER", 9f, new Color(0.55f, 0.55f, 0.55f)); meterTitle.style.letterSpacing = 3f;
             kwhLabel = Text(meter, "0000.00 kWh", 26f, Phosphor, true); kwhLabel.style.letterSpacing = 2f;
             costLabel = Text(meter, "€ 0.00", 14f, new Color(0.5f, 0.9f, 0.55f));
             var timer = new VisualElement { pickingMode = PickingMode.Ignore };
@@ -48,7 +48,7 @@ namespace Gallator.ARToolkit
             Pin(roomList, 16f, 90f);
             roomList.style.borderLeftWidth = 3f;
             roomList.style.borderLeftColor = (Color)new Color32(255, 210, 80, 255);
-            var r1 = Text(roomList, "ROUND", 10f, new Color(1f, 0.82f, 0.32f), true); r1.style.letterSpacing = 3f;
+            var roundTitle = Text(roomList, "ROUND", 10f, new Color(1f, 0.82f, 0.32f), true); roundTitle.style.letterSpacing = 3f;
             // The round may already be open (placed first, or enabled again), so its rows go in now.
             BuildRoomList();
 

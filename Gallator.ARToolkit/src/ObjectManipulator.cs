@@ -85,7 +85,7 @@ namespace Gallator.ARToolkit
             // This is built from the placed rotation, not the current one. ResetPose after
             // re-hanging then restores the placed world orientation, while SetParent keeps the
             // current world rotation.
-            Quaternion currentWorldRotation = transform.parent != null
+            Quaternion placedWorldRotation = transform.parent != null
                 ? transform.parent.rotation * initialLocalRotation
                 : initialLocalRotation;
             transform.SetParent(parent, true);
@@ -93,8 +93,8 @@ namespace Gallator.ARToolkit
             transform.localPosition = localPosition;
             initialLocalPosition = localPosition;
             initialLocalRotation = parent != null
-                ? Quaternion.Inverse(parent.rotation) * currentWorldRotation
-                : currentWorldRotation;
+                ? Quaternion.Inverse(parent.rotation) * placedWorldRotation
+                : placedWorldRotation;
         }
 
         /// <summary>Apply a scale multiplier, clamped to the placeable's limits.</summary>

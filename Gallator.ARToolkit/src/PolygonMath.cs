@@ -123,13 +123,13 @@ namespace Gallator.ARToolkit
 
         public static bool SegmentsCross(Vector2 a, Vector2 b, Vector2 c, Vector2 d)
         {
-            var sideCD = Side(c, d, a);
-            var sideAB = Side(c, d, b);
-            var sideAC = Side(a, b, c);
-            var sideAD = Side(a, b, d);
+            var sideA = Side(c, d, a);
+            var sideB = Side(c, d, b);
+            var sideC = Side(a, b, c);
+            var sideD = Side(a, b, d);
             // Signs are strict, so segments that only touch, or that lie on one line, do not count
             // as crossing.
-            return (sideCD * sideAB) < 0f && (sideAC * sideAD) < 0f;
+            return (sideA * sideB) < 0f && (sideC * sideD) < 0f;
         }
 
         // True when no two edges cross; adjacent edges always share a corner.

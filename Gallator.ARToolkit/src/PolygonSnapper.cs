@@ -115,8 +115,8 @@ namespace Gallator.ARToolkit
             // back never merges. Their midpoints may then lie at most MergeDistance apart across
             // the line.
             if (a.Axis < 0 || a.Axis != b.Axis || Vector2.Dot(a.Direction, b.Direction) < 0f) return false;
-            var along = new Vector2(-a.Direction.y, a.Direction.x);
-            return Mathf.Abs(Vector2.Dot(b.Point - a.Point, along)) <= MergeDistance;
+            var across = new Vector2(-a.Direction.y, a.Direction.x);
+            return Mathf.Abs(Vector2.Dot(b.Point - a.Point, across)) <= MergeDistance;
         }
 
         private void MergeParallel()

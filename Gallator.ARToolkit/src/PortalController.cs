@@ -204,14 +204,14 @@ namespace Gallator.ARToolkit
             ToolkitTheme theme = Manager != null ? Manager.Theme : null;
 
             // Occluder for the shell and for the doorway seen from inside.
-            Material stage = MakeMaterial(theme != null ? theme.OccluderMaterial : null, "Gallator AR Toolkit/Occluder", RenderOrder.PortalMask);
+            Material occluder = MakeMaterial(theme != null ? theme.OccluderMaterial : null, "Gallator AR Toolkit/Occluder", RenderOrder.PortalMask);
             // Depth Clear for the doorway seen from outside.
             Material clear = MakeMaterial(theme != null ? theme.DepthClearMaterial : null, "Gallator AR Toolkit/Depth Clear", RenderOrder.PortalMask);
 
             // The meshes take the sizes current at build time.
-            shell = Part("Portal Mask", PortalMeshes.Shell(doorWidth, doorHeight, worldSize, null), stage);
+            shell = Part("Portal Mask", PortalMeshes.Shell(doorWidth, doorHeight, worldSize, null), occluder);
             doorClear = Part("Portal Doorway", PortalMeshes.Doorway(doorWidth, doorHeight, null), clear);
-            doorOccluder = Part("Portal Doorway (inside)", PortalMeshes.Doorway(doorWidth, doorHeight, null), stage);
+            doorOccluder = Part("Portal Doorway (inside)", PortalMeshes.Doorway(doorWidth, doorHeight, null), occluder);
 
             // Sky: both faces drawn, right after the occluders.
             Material baseMaterial = theme != null ? theme.ImageTargetMaterial : null;
@@ -257,18 +257,18 @@ namespace Gallator.ARToolkit
         {
             owned.Add(mesh);
 
-            var create = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
-            create.transform.SetParent(transform, false);
-            create.GetComponent<MeshFilter>().sharedMesh = mesh;
+            var part = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
+            part.transform.SetParent(transform, false);
+            part.GetComponent<MeshFilter>().sharedMesh = mesh;
 
-            var renderer = create.GetComponent<MeshRenderer>();
+            var renderer = part.GetComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             // A part without a material still exists, so ApplyState can toggle it, but it never
             // renders.
             renderer.enabled = material != null;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
-            return create;
+            return part;
         }
 
         /// <summary>Entrada a Desktop: el paseante aparece de pie ante la puerta.</summary>

@@ -43,7 +43,7 @@ namespace Gallator.ARToolkit
             dial.Add(gauge);
 
             readingLabel = Text(dial, "70 dB", 22f, Dusk, true);
-            var m1 = Text(dial, "SOUND LEVEL", 9f, new Color(0.45f, 0.4f, 0.5f), true); m1.style.letterSpacing = 3f;
+            var caption = Text(dial, "SOUND LEVEL", 9f, new Color(0.45f, 0.4f, 0.5f), true); caption.style.letterSpacing = 3f;
 
             clockLabel = Text(layer, "22:00", 58f, new Color(1f, 1f, 1f, 0.92f));
             Pin(clockLabel, -22f, 84f);
@@ -59,9 +59,9 @@ namespace Gallator.ARToolkit
         private void DrawGauge(MeshGenerationContext context)
         {
             var p = context.painter2D;
-            var size = gauge.contentRect;
+            var rect = gauge.contentRect;
             // The centre sits 46 px above the bottom, leaving room for the labels under the arc.
-            var centre = new Vector2(size.width * 0.5f, size.height - 46f);
+            var centre = new Vector2(rect.width * 0.5f, rect.height - 46f);
             p.lineWidth = 12f; p.lineCap = LineCap.Butt;
             DrawZone(p, centre, 88f, 30f, 55f, new Color(0.35f, 0.7f, 0.45f));    // quiet
             DrawZone(p, centre, 88f, 55f, 70f, Amber);                             // traffic

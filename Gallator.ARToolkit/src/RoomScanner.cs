@@ -507,10 +507,10 @@ namespace Gallator.ARToolkit
 
         public bool TryGetPose(Vector2 screenPosition, out Pose pose)
         {
-            var inside = TryGetHit(screenPosition, out var hit);
+            var hitFound = TryGetHit(screenPosition, out var hit);
             pose = hit.Pose;
             // A blocked hit still fills the pose but returns false.
-            return inside && !hit.Blocked;
+            return hitFound && !hit.Blocked;
         }
 
         public bool TryGetHit(Vector2 screenPosition, out SurfaceHit hit)
@@ -956,7 +956,7 @@ namespace Gallator.ARToolkit
             var found = map.Volumes;
             // The count comparison has to happen before obstacles is cleared below. Otherwise a
             // changed number of volumes would go unnoticed.
-            var amountChanged = model.ObstaclesChanged || found.Count != obstacles.Count;
+            var obstaclesChanged = model.ObstaclesChanged || found.Count != obstacles.Count;
             obstacles.Clear();
             for (var i = 0; i < found.Count; i++)
                 obstacles.Add(found[i].At(mapFrame.ToWorld(found[i].Pose)));
@@ -975,7 +975,7 @@ namespace Gallator.ARToolkit
                     a.y, b.y, wall.Confidence, wall.FromPlane));
             }
 
-            if (amountChanged)
+            if (obstaclesChanged)
                 ObstaclesChanged?.Invoke();
             if (wallsChanged)
                 WallsChanged?.Invoke();
@@ -1168,10 +1168,10 @@ namespace Gallator.ARToolkit
 
         private static float Smooth(float average, long startedAt)
         {
-            var now = (Stopwatch.GetTimestamp() - startedAt) * 1000f / Stopwatch.Frequency;
+            var elapsedMs = (Stopwatch.GetTimestamp() - startedAt) * 1000f / Stopwatch.Frequency;
             // The first sample is taken as it is, and later ones move 20% toward the new value.
             // For example, 10 ms averaged with 20 ms gives 12 ms.
-            return average <= 0f ? now : Mathf.Lerp(average, now, TimingSmoothing);
+            return average <= 0f ? elapsedMs : Mathf.Lerp(average, elapsedMs, TimingSmoothing);
         }
 
         private void AddResiduals()

@@ -556,15 +556,15 @@ namespace Gallator.ARToolkit
         {
             // The room-space floor height is moved into world space through root. With root raised
             // 1.2 m and unrotated, a floor at 0 becomes 1.2.
-            float frame = root != null ? root.TransformPoint(new Vector3(0f, wallFloor, 0f)).y : wallFloor;
+            float worldFloorHeight = root != null ? root.TransformPoint(new Vector3(0f, wallFloor, 0f)).y : wallFloor;
             if (wallFillMaterial != null && wallFillMaterial.HasProperty(FloorHeightId))
             {
-                wallFillMaterial.SetFloat(FloorHeightId, frame);
+                wallFillMaterial.SetFloat(FloorHeightId, worldFloorHeight);
             }
 
             if (wallOutlineMaterial != null && wallOutlineMaterial.HasProperty(FloorHeightId))
             {
-                wallOutlineMaterial.SetFloat(FloorHeightId, frame);
+                wallOutlineMaterial.SetFloat(FloorHeightId, worldFloorHeight);
             }
         }
 

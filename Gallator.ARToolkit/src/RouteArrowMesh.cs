@@ -59,12 +59,12 @@ namespace Gallator.ARToolkit
                 // and its tip pointing +Z for LookRotation to turn.
                 foreach (Vector2 point in profile) vertices.Add(new Vector3(point.x, depth, point.y));
 
-                bool facingCamera = depth > 0f;
+                bool facingUp = depth > 0f;
 
                 // Shaft plus the triangle of the head.
-                AddTriangle(triangles, start, 0, 6, 2, facingCamera);
-                AddTriangle(triangles, start, 0, 2, 1, facingCamera);
-                AddTriangle(triangles, start, 3, 5, 4, facingCamera);
+                AddTriangle(triangles, start, 0, 6, 2, facingUp);
+                AddTriangle(triangles, start, 0, 2, 1, facingUp);
+                AddTriangle(triangles, start, 3, 5, 4, facingUp);
             }
 
             // One face per segment of the profile, joining both depths.

@@ -55,9 +55,9 @@ namespace Gallator.ARToolkit
         /// <summary>Of the raised samples in the new cloud, the fraction where the stored map showed that level.</summary>
         public float Agreement => raisedPoints > 0 ? (float)raisedAgreeing / raisedPoints : 1f;
 
-        public void Begin(RoomSurfaceMap scannedMap)
+        public void Begin(RoomSurfaceMap storedMap)
         {
-            map = scannedMap;
+            map = storedMap;
             floorHeights.Clear();
             unknownHeights.Clear();
             raisedPoints = 0;
@@ -139,23 +139,23 @@ namespace Gallator.ARToolkit
         {
             floorShift = 0f;
 
-            var scannedFloor = map != null ? map.Floor.Level : null;
-            if (scannedFloor != null && floorHeights.TryStrongestMode(MinFloorCells, out float floorHeight))
+            var storedFloor = map != null ? map.Floor.Level : null;
+            if (storedFloor != null && floorHeights.TryStrongestMode(MinFloorCells, out float floorHeight))
             {
-                floorShift = floorHeight - scannedFloor.Height;
+                floorShift = floorHeight - storedFloor.Height;
 
                 // Raised samples only overrule the floor when there are enough of them and they disagree.
-                bool confirmationMeans = raisedPoints < MinRaisedPoints || Agreement >= MinAgreement;
+                bool raisedAgree = raisedPoints < MinRaisedPoints || Agreement >= MinAgreement;
                 float shift = Mathf.Abs(floorShift);
                 // A shift above 0.06 m, or enough disagreeing raised samples, means Moved. A shift
                 // above 0.02 m means Shifted. For example, a shift of 0.04 m gives Shifted.
-                return !confirmationMeans || shift > MaxShift ? ScanVerdict.Moved :
+                return !raisedAgree || shift > MaxShift ? ScanVerdict.Moved :
                     shift > Tolerance ? ScanVerdict.Shifted : ScanVerdict.Matches;
             }
 
             // No mode near the stored floor, but a strong one elsewhere in the window, means the
             // floor is somewhere else.
-            if (scannedFloor != null
+            if (storedFloor != null
                 && unknownHeights.TryStrongestMode(MinFloorCells, out _))
             {
                 return ScanVerdict.Moved;

@@ -218,8 +218,8 @@ namespace Gallator.ARToolkit
             }
             // Ground distance: the user is tall, the characters are feet on the floor.
             Vector3 user = view.transform.position;
-            Vector3 robot = character.transform.position;
-            return Vector2.Distance(new Vector2(user.x, user.z), new Vector2(robot.x, robot.z));
+            Vector3 characterPosition = character.transform.position;
+            return Vector2.Distance(new Vector2(user.x, user.z), new Vector2(characterPosition.x, characterPosition.z));
         }
 
         private void OnStepStarted(int index, StoryStep step)

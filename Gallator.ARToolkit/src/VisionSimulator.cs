@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using BlindnessKind = Gallator.ARToolkit.VisionFilterKind;
 
 namespace Gallator.ARToolkit
 {
@@ -95,7 +94,7 @@ namespace Gallator.ARToolkit
                     this);
             }
 
-            visionButton = AddHudButton(VisionText.Button(BlindnessKind.Normal), NextFilter);
+            visionButton = AddHudButton(VisionText.Button(VisionFilterKind.Normal), NextFilter);
 
             // The eye button only appears when walkthroughs are on and a DesignSpace exists in the
             // scene.
@@ -177,12 +176,12 @@ namespace Gallator.ARToolkit
         public float EyeOffset(EyeHeight eye)
         {
             float standing = standingEyeHeight;
-            float other = eye == EyeHeight.Child ? childEyeHeight
+            float eyeHeight = eye == EyeHeight.Child ? childEyeHeight
                 : eye == EyeHeight.Wheelchair ? wheelchairEyeHeight
                 : standingEyeHeight;
             // With the defaults: Wheelchair gives 1.5 − 1.2 = 0.3, Child gives 0.5 and Standing
             // gives 0.
-            return EyeHeights.Offset(standing, other);
+            return EyeHeights.Offset(standing, eyeHeight);
         }
 
         private void OnDesignViewChanged(DesignView view) => ApplyEye();

@@ -93,12 +93,12 @@ namespace Gallator.ARToolkit
 
             // Only the size of the scale matters here, so its sign is dropped. A zero scale means
             // no layout has been applied yet.
-            var halfHeight = Mathf.Abs(quad.localScale.y);
-            if (halfHeight <= 0f) return false;
+            var quadHeight = Mathf.Abs(quad.localScale.y);
+            if (quadHeight <= 0f) return false;
 
             intrinsics = CameraIntrinsics.FromDisplayedImage(
                 webcam.width, webcam.height,
-                quad.localPosition.z, halfHeight);
+                quad.localPosition.z, quadHeight);
             return true;
         }
 
@@ -220,8 +220,8 @@ namespace Gallator.ARToolkit
                 yield break;
             }
 
-            var shader = manager.Theme != null ? manager.Theme.ImageTargetMaterial : null;
-            if (shader == null)
+            var imageMaterial = manager.Theme != null ? manager.Theme.ImageTargetMaterial : null;
+            if (imageMaterial == null)
             {
                 busy = false;
                 Debug.LogWarning("[Gallator AR Toolkit] The theme has no image target material; cannot show the camera.", this);
@@ -237,7 +237,7 @@ namespace Gallator.ARToolkit
                 // replaced.
                 if (material == null)
                 {
-                    material = new Material(shader);
+                    material = new Material(imageMaterial);
                     material.SetFloat("_Cull", (float)CullMode.Off);
                 }
                 material.mainTexture = webcam;

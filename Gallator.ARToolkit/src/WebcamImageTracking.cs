@@ -81,17 +81,16 @@ namespace Gallator.ARToolkit
 
         void PrepareTargets(IReadOnlyList<ImageTargetItem> targets)
         {
-            var bundle = targets
+            var detectorTargets = targets
                 .Select(t => {
-                    int tw, th;
-                    var gray = TexturePixelReader.ReadGray(t.Texture, TargetMaxSide, out tw, out th);
-                    return new DetectorTarget(t.ResolvedName, gray, tw, th, t.PhysicalSize);
+                    var gray = TexturePixelReader.ReadGray(t.Texture, TargetMaxSide, out int width, out int height);
+                    return new DetectorTarget(t.ResolvedName, gray, width, height, t.PhysicalSize);
                 })
                 .ToList();
 
             // Accepted is what the detector actually reports; a target without
             // enough detail is dropped.
-            var accepted = detector.SetTargets(bundle);
+            var accepted = detector.SetTargets(detectorTargets);
             Debug.Log("[Gallator AR Toolkit] Webcam image recognition ready for: " +
                       (accepted.Count > 0 ? string.Join(", ", accepted) : "none (images need more detail)"));
         }
