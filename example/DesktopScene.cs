@@ -223,7 +223,7 @@ namespace Gallator.ARToolkit.Example
         public void Hold(string key, float seconds)
         {
             string member = char.ToLowerInvariant(key[0]) + key.Substring(1) + "Key";
-            object control = (object)typeof(Keyboard).GetProperty(member)?.GetValue(Keyboard.current)
+            object control = typeof(Keyboard).GetProperty(member)?.GetValue(Keyboard.current)
                 ?? typeof(Keyboard).GetField(member)?.GetValue(Keyboard.current);
             Hold(control as ButtonControl ?? throw new ArgumentException("unknown key " + key),
                 Math.Max(1, Mathf.RoundToInt(seconds * 60f)));

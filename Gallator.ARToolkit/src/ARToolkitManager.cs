@@ -98,7 +98,7 @@ namespace Gallator.ARToolkit
         internal Camera ARCamera => arCamera;
 
         /// <summary>The desktop camera.</summary>
-        internal UnityEngine.Camera DesktopCamera => desktopCamera;
+        internal Camera DesktopCamera => desktopCamera;
 
         /// <summary>The desktop background, null until resolved.</summary>
         public WebcamBackground CameraFeed => cameraFeed;

@@ -94,10 +94,9 @@ namespace Gallator.ARToolkit
             // Picking a tool only selects it; money is spent when a slot is tapped.
             foreach (var build in new[] { CityBuild.Tree, CityBuild.BikeLane, CityBuild.BusStop })
             {
-                var b = build;
-                string word = b == CityBuild.BikeLane ? "Bike lane" : b == CityBuild.BusStop ? "Bus stop" : "Tree";
-                var button = AddHudButton($"{word}  €{CityPlan.Cost(b)}k", () => { tool = b; Refresh(); });
-                tools[b] = button;
+                string word = build == CityBuild.BikeLane ? "Bike lane" : build == CityBuild.BusStop ? "Bus stop" : "Tree";
+                var button = AddHudButton($"{word}  €{CityPlan.Cost(build)}k", () => { tool = build; Refresh(); });
+                tools[build] = button;
             }
         }
 
@@ -122,7 +121,7 @@ namespace Gallator.ARToolkit
         {
             var slot = collider.GetComponentInParent<BuildSlot>();
             // Built slots are not picked, so a plot can never be built on twice.
-            return slot != null && slot.Built == CityBuild.None ? (Component)slot : null;
+            return slot != null && slot.Built == CityBuild.None ? slot : null;
         }
 
         protected override void Tapped(Component target, Vector3 point)

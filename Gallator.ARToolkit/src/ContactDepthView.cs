@@ -26,7 +26,7 @@ namespace Gallator.ARToolkit
 
         private readonly SurfaceDepthMaterials materials;
         private readonly List<Group> groups = new List<Group>();
-        private readonly List<UnityEngine.Renderer> renderers = new List<UnityEngine.Renderer>();
+        private readonly List<Renderer> renderers = new List<Renderer>();
         private readonly List<Vector3> vertices = new List<Vector3>();
         private readonly List<int> triangles = new List<int>();
         private GameObject root;
@@ -165,7 +165,7 @@ namespace Gallator.ARToolkit
             // the minimum square.
             Bounds bounds = new Bounds(target.transform.position, Vector3.zero);
             bool any = false;
-            foreach (UnityEngine.Renderer renderer in this.renderers)
+            foreach (Renderer renderer in this.renderers)
             {
                 // Line and particle renderers and disabled renderers are left out of the
                 // footprint.

@@ -105,7 +105,7 @@ namespace Gallator.ARToolkit
             GeometryUtility.CalculateFrustumPlanes(viewCamera, frustum);
             // While the floor is hidden every image reads as unseen. Each one raises found again
             // once the floor shows and it is in view.
-            bool showing = floorTargets != null && floorTargets.gameObject.activeInHierarchy;
+            bool showing = ShowsFloorImages;
 
             foreach (SimulatedImage image in simulated)
             {

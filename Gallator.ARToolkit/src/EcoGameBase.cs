@@ -204,13 +204,13 @@ namespace Gallator.ARToolkit
                 if (!IsPlaying || Placement.IsAwaitingTap) return false;
                 // With no pointer device the tap is always claimed. With one, it is claimed only
                 // when a tappable object of this game lies under the pointer.
-                return !TryGetPointer(out Vector2 screen) || PickAt(screen, out Vector3 point, out float distance) != null;
+                return !TryGetPointer(out Vector2 screen) || PickAt(screen, out _, out _) != null;
             }
         }
 
         void ITapHandler.OnTap(Vector2 screenPosition)
         {
-            Component target = PickAt(screenPosition, out Vector3 point, out float distance);
+            Component target = PickAt(screenPosition, out Vector3 point, out _);
             // The round may have ended between WantsTap and the tap itself.
             if (target != null && IsPlaying)
             {

@@ -26,8 +26,8 @@ namespace Gallator.ARToolkit
         /// </summary>
         private const int MaxTowers = 3;
 
-        private readonly System.Collections.Generic.List<ForestTree> trees = new System.Collections.Generic.List<ForestTree>();
-        private readonly System.Collections.Generic.List<TowerSite> sites = new System.Collections.Generic.List<TowerSite>();
+        private readonly List<ForestTree> trees = new List<ForestTree>();
+        private readonly List<TowerSite> sites = new List<TowerSite>();
         /// <summary>
         /// The fixed seed replays the same random sequence each round. ResetRound reseeds it.
         /// </summary>
@@ -70,22 +70,22 @@ namespace Gallator.ARToolkit
         /// <inheritdoc />
         protected override void BuildInterface(VisualElement layer)
         {
-            heat = EcoGameBase.Box(layer, Color.clear, 0f, 0f);
-            EcoGameBase.Pin(heat, 0f, 0f);
+            heat = Box(layer, Color.clear, 0f, 0f);
+            Pin(heat, 0f, 0f);
             // The tint is stretched to all four edges, so it covers the whole screen.
             heat.style.right = heat.style.bottom = 0f;
 
             // The thermometer.
             VisualElement thermometer = new VisualElement { pickingMode = PickingMode.Ignore };
-            EcoGameBase.Pin(thermometer, -20f, 120f);
+            Pin(thermometer, -20f, 120f);
             thermometer.style.alignItems = Align.Center;
             layer.Add(thermometer);
 
-            celsius = EcoGameBase.Text(thermometer, "26°", 26f, Cream, true);
+            celsius = Text(thermometer, "26°", 26f, Cream, true);
             celsius.style.unityTextOutlineColor = Bark;
             celsius.style.unityTextOutlineWidth = 1.2f;
 
-            VisualElement glass = EcoGameBase.Box(thermometer, Cream, 11f, 0f);
+            VisualElement glass = Box(thermometer, Cream, 11f, 0f);
             glass.style.width = 22f;
             glass.style.height = 190f;
             glass.style.marginTop = 4f;
@@ -93,40 +93,40 @@ namespace Gallator.ARToolkit
             glass.style.alignItems = Align.Center;
             glass.style.paddingBottom = 4f;
 
-            mercury = EcoGameBase.Box(glass, Ember, 7f, 0f);
+            mercury = Box(glass, Ember, 7f, 0f);
             mercury.style.width = 14f;
 
-            VisualElement bulb = EcoGameBase.Box(thermometer, Ember, 20f, 0f);
+            VisualElement bulb = Box(thermometer, Ember, 20f, 0f);
             bulb.style.width = bulb.style.height = 40f;
             bulb.style.marginTop = -10f;
             bulb.style.borderTopWidth = bulb.style.borderBottomWidth = bulb.style.borderLeftWidth = bulb.style.borderRightWidth = 4f;
             bulb.style.borderTopColor = bulb.style.borderBottomColor = bulb.style.borderLeftColor = bulb.style.borderRightColor = Cream;
 
             // The forest scoreboard.
-            VisualElement board = EcoGameBase.Box(layer, Cream, 0f, 14f);
-            EcoGameBase.Pin(board, 0f, 88f);
+            VisualElement board = Box(layer, Cream, 0f, 14f);
+            Pin(board, 0f, 88f);
             board.style.borderRightWidth = 8f;
             board.style.borderRightColor = Ember;
 
-            Label headline = EcoGameBase.Text(board, "FOREST STANDING", 10f, Bark, true);
+            Label headline = Text(board, "FOREST STANDING", 10f, Bark, true);
             headline.style.letterSpacing = 2f;
 
-            forestLabel = EcoGameBase.Text(board, "100%", 40f, Bark, true);
+            forestLabel = Text(board, "100%", 40f, Bark, true);
 
-            VisualElement track = EcoGameBase.Box(board, new Color(0.85f, 0.78f, 0.65f), 0f, 0f);
+            VisualElement track = Box(board, new Color(0.85f, 0.78f, 0.65f), 0f, 0f);
             track.style.height = 8f;
             track.style.width = 170f;
-            forestBar = EcoGameBase.Box(track, new Color32(70, 120, 50, 255), 0f, 0f);
+            forestBar = Box(track, new Color32(70, 120, 50, 255), 0f, 0f);
             forestBar.style.height = 8f;
 
-            towersLabel = EcoGameBase.Text(board, string.Empty, 13f, Bark, true);
+            towersLabel = Text(board, string.Empty, 13f, Bark, true);
             towersLabel.style.marginTop = 8f;
 
-            dropLabel = EcoGameBase.Text(board, string.Empty, 12f, Ember, true);
+            dropLabel = Text(board, string.Empty, 12f, Ember, true);
 
             // The logo strip, centred horizontally.
-            VisualElement strip = EcoGameBase.Box(layer, new Color(0.98f, 0.95f, 0.87f, 0.92f), 4f, 6f);
-            EcoGameBase.Pin(strip, 0f, -150f);
+            VisualElement strip = Box(layer, new Color(0.98f, 0.95f, 0.87f, 0.92f), 4f, 6f);
+            Pin(strip, 0f, -150f);
             // Left at 50 % plus a −50 % translate of its own width centres the strip at any width.
             strip.style.left = new StyleLength(new Length(50f, LengthUnit.Percent));
             strip.style.translate = new Translate(new Length(-50f, LengthUnit.Percent), 0f);

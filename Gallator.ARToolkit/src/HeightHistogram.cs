@@ -40,9 +40,9 @@ namespace Gallator.ARToolkit
 
         public void Clear()
         {
-            System.Array.Clear(mass, 0, BinCount);
-            System.Array.Clear(moment, 0, BinCount);
-            System.Array.Clear(cells, 0, BinCount);
+            Array.Clear(mass, 0, BinCount);
+            Array.Clear(moment, 0, BinCount);
+            Array.Clear(cells, 0, BinCount);
             hasOrigin = false;
         }
 

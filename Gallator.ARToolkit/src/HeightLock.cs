@@ -53,7 +53,7 @@ namespace Gallator.ARToolkit
 
             // the target may not sink more than DownLimit below the lower of the
             // agreed plane and the current one
-            if (limitDown && first == false && hasAgreed == true)
+            if (limitDown && !first && hasAgreed)
             {
                 // With the agreed plane at 0.00 and the current one at -0.01, the target may sink
                 // no lower than -0.04.

@@ -67,7 +67,7 @@ namespace Gallator.ARToolkit
             }
             catch (Exception e)
             {
-                UnityEngine.Debug.LogWarning("[Gallator AR Toolkit] Webcam image recognition is not available: " + e.Message);
+                Debug.LogWarning("[Gallator AR Toolkit] Webcam image recognition is not available: " + e.Message);
                 return null;
             }
         }

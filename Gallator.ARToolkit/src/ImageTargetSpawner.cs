@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.XR.ARFoundation;
 using UnityEngine.XR.ARSubsystems;
@@ -57,9 +58,7 @@ namespace Gallator.ARToolkit
             }
 
             Debug.Log($"[Gallator AR Toolkit] Image tracking is on for {lookup.Count} image(s): " +
-                      string.Join(", ", System.Linq.Enumerable.Select(
-                          System.Linq.Enumerable.Where(config.ImageTargets, t => t != null),
-                          t => t.ResolvedName)));
+                      string.Join(", ", config.ImageTargets.Where(t => t != null).Select(t => t.ResolvedName)));
         }
 
         private void OnEnable()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
-using Gallator.ARToolkit;
 using UnityEngine;
 using UnityEngine.XR.ARFoundation;
 using UnityEngine.XR.ARSubsystems;
@@ -661,8 +660,7 @@ namespace Gallator.ARToolkit
                 && turnSpeed <= MaxTurnDegreesPerSecond && verificationSource.TryReadFrame(verifyFrame))
             {
                 nextVerifyFrame = now + IntegrateInterval;
-                var localFrame = verifyFrame;
-                localFrame.Transform(mapFrame.WorldToMap);
+                verifyFrame.Transform(mapFrame.WorldToMap);
                 verifier.Add(verifyFrame);
             }
             // A verdict is taken once 12 frames are collected or the deadline passes, whichever

@@ -118,8 +118,7 @@ namespace Gallator.ARToolkit
                 isFloor = placement.IsFloor;
                 area = placement.Area;
 
-                Transform ownTransform = owner.transform;
-                ownTransform.localPosition = new Vector3(0f, placement.Height, 0f);
+                owner.transform.localPosition = new Vector3(0f, placement.Height, 0f);
 
                 // Switching between whole floor and not changes which mesh the depth parts draw.
                 if (wholeFloor != placement.WholeFloor)
@@ -134,9 +133,9 @@ namespace Gallator.ARToolkit
                     return;
                 }
 
-                /// Only a level standing at least 15 cm over the floor gets its
-                /// occluder, stretched down to just above that floor.
-                float? drop = placement.FloorHeight.HasValue && !placement.IsFloor
+                // Only a level standing at least 15 cm over the floor gets its
+                // occluder, stretched down to just above that floor.
+                float drop = placement.FloorHeight.HasValue && !placement.IsFloor
                     ? placement.Height - placement.FloorHeight.Value
                     : 0f;
 
@@ -148,7 +147,7 @@ namespace Gallator.ARToolkit
                 {
                     // The occluder already sits OccluderDrop under the level, so its height is cut
                     // by that much. A level 0.75 m over the floor is scaled to 0.735.
-                    occluder.Transform.localScale = new Vector3(1f, drop.Value - OccluderDrop, 1f);
+                    occluder.Transform.localScale = new Vector3(1f, drop - OccluderDrop, 1f);
                 }
             }
 
@@ -216,7 +215,7 @@ namespace Gallator.ARToolkit
                 depthUnmark?.SetMaterial(steady ? depth.Unmark(slot) : null);
                 depthWrite?.SetMaterial(steady ? depth.Write(slot) : null);
 
-                /// Whatever mesh this one is drawn as may have just changed with it.
+                // Whatever mesh this one is drawn as may have just changed with it.
                 RefreshDepthParts();
             }
 
@@ -271,7 +270,7 @@ namespace Gallator.ARToolkit
 
             private static int Compare(LevelView a, LevelView b)
             {
-                /// Floors first, then the larger area, then the lower id.
+                // Floors first, then the larger area, then the lower id.
                 if (a.isFloor != b.isFloor)
                 {
                     return a.isFloor ? -1 : 1;
@@ -495,7 +494,7 @@ namespace Gallator.ARToolkit
             obstacleFill?.SetMaterial(fill);
             obstacleOutline?.SetMaterial(outline);
 
-            /// Walls fade above their own floor, so they take their own copies.
+            // Walls fade above their own floor, so they take their own copies.
             ObjectUtility.SafeDestroy(wallFillMaterial);
             ObjectUtility.SafeDestroy(wallOutlineMaterial);
             // A null source gives a null copy; with both null, ShowWalls does nothing.
@@ -792,8 +791,8 @@ namespace Gallator.ARToolkit
             // slot.
             int capacity = depthMaterials.IsAvailable ? depthMaterials.SlotCount : 0;
 
-            /// Over the limit, so those stop carrying the depth. They keep their fill
-            /// and their outline.
+            // Over the limit, so those stop carrying the depth. They keep their fill
+            // and their outline.
             for (int i = capacity; i < ranked.Count; i++)
             {
                 // Slots are released past the limit before any are acquired, so they are free for
@@ -802,7 +801,7 @@ namespace Gallator.ARToolkit
                 ranked[i].SetDepthSlot(-1);
             }
 
-            /// Highest ranked first: floors, then the largest.
+            // Highest ranked first: floors, then the largest.
             for (int i = 0; i < ranked.Count && i < capacity; i++)
             {
                 // A level already holding a slot keeps the one it has.
@@ -822,8 +821,8 @@ namespace Gallator.ARToolkit
 
             Material copy = new Material(source) { name = source.name + " (" + suffix + ")" };
 
-            /// A steady copy is biased toward the camera, with no height tolerance and
-            /// no more bias than that.
+            // A steady copy is biased toward the camera, with no height tolerance and
+            // no more bias than that.
             if (steady && copy.HasProperty(DepthBiasId))
             {
                 copy.SetFloat(DepthBiasId, SteadyBias);

@@ -70,8 +70,7 @@ namespace Gallator.ARToolkit
                 // The shared mesh is used by every arrow, and no view destroys it.
                 arrow.GetComponent<MeshFilter>().sharedMesh = RouteArrowMesh.Shared;
 
-                var renderer = arrow.GetComponent<MeshRenderer>();
-                renderer.sharedMaterial = ArrowMaterial(theme);
+                arrow.GetComponent<MeshRenderer>().sharedMaterial = ArrowMaterial(theme);
             }
 
             string legend = RouteText.Next(stop);

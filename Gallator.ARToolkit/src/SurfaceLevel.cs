@@ -25,7 +25,7 @@ namespace Gallator.ARToolkit
         /// <summary>The most cells a grid copy may cover.</summary>
         const int MaxGridCells = 1048576;
         /// <summary>Area of one cell, in square metres.</summary>
-        const float CellArea = 0.0025000002f;
+        const float CellArea = 0.05f * 0.05f;
 
         /// <summary>
         /// Passed to the classifier and to the grid on every copy. Changing it marks the level
@@ -139,10 +139,8 @@ namespace Gallator.ARToolkit
         /// </summary>
         public CellState GetState(Vector2Int cell)
         {
-            SurfaceChunk chunk;
-            int index;
             // No chunk means no evidence and no prior, so the cell is Unknown rather than free.
-            if (!TryGetCell(cell, out chunk, out index)) return CellState.Unknown;
+            if (!TryGetCell(cell, out SurfaceChunk chunk, out int index)) return CellState.Unknown;
             return SurfaceEvidence.Classify(chunk.LogOdds[index], chunk.Prior[index], PriorWeight);
         }
 
@@ -151,11 +149,9 @@ namespace Gallator.ARToolkit
         /// </summary>
         public float GetLogOdds(Vector2Int cell)
         {
-            SurfaceChunk chunk;
-            int index;
             // Returns 0 both for a cell with no chunk and for an untouched cell, so 0 does not
             // show whether the cell was ever voted on.
-            return TryGetCell(cell, out chunk, out index) ? chunk.LogOdds[index] : 0f;
+            return TryGetCell(cell, out SurfaceChunk chunk, out int index) ? chunk.LogOdds[index] : 0f;
         }
 
         /// <summary>
@@ -163,17 +159,13 @@ namespace Gallator.ARToolkit
         /// </summary>
         public bool HasPrior(Vector2Int cell)
         {
-            SurfaceChunk chunk;
-            int index;
-            return TryGetCell(cell, out chunk, out index) && chunk.Prior[index];
+            return TryGetCell(cell, out SurfaceChunk chunk, out int index) && chunk.Prior[index];
         }
 
         /// <summary>What the empty-surface overlay draws.</summary>
         public bool IsShown(Vector2Int cell)
         {
-            SurfaceChunk chunk;
-            int index;
-            return TryGetCell(cell, out chunk, out index) && chunk.Shown[index];
+            return TryGetCell(cell, out SurfaceChunk chunk, out int index) && chunk.Shown[index];
         }
 
         #region Update from the session
@@ -390,8 +382,7 @@ namespace Gallator.ARToolkit
         /// </summary>
         internal bool CopyTo(SurfaceGrid grid)
         {
-            Vector2Int min, max;
-            if (!TryGetChunkBounds(out min, out max)) return false;
+            if (!TryGetChunkBounds(out Vector2Int min, out Vector2Int max)) return false;
 
             // One cell of padding on each side.
             int width = (max.x - min.x + 1) * SurfaceChunk.Size + 2;
@@ -698,8 +689,7 @@ namespace Gallator.ARToolkit
 
         SurfaceChunk GetOrCreateChunk(Vector2Int key)
         {
-            SurfaceChunk chunk;
-            if (!chunks.TryGetValue(key, out chunk))
+            if (!chunks.TryGetValue(key, out SurfaceChunk chunk))
             {
                 chunk = new SurfaceChunk();
                 chunks.Add(key, chunk);

@@ -25,9 +25,8 @@ namespace Gallator.ARToolkit
             var manipulator = instance.AddComponent<ObjectManipulator>();
             manipulator.Initialize(scale, scaleLimits, canMove: true);
 
-            var toolkitObject = Attach(instance, item.ResolvedName, item.Info, manipulator, theme,
+            return Attach(instance, item.ResolvedName, item.Info, manipulator, theme,
                 isPlaced: true, alwaysShowLabel: false);
-            return toolkitObject;
         }
 
         /// <summary>
