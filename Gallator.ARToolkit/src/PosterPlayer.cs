@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Gallator.ARToolkit
 {
@@ -75,8 +76,7 @@ namespace Gallator.ARToolkit
                 : new Material(Shader.Find("Universal Render Pipeline/Unlit"));
 
             material.name = VideoObjectName;
-            // 2000 is Unity's opaque geometry queue.
-            material.renderQueue = 2000;
+            material.renderQueue = (int)RenderQueue.Geometry;
             material.color = Color.white;
             return material;
         }

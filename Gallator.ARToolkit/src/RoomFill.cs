@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 
 namespace Gallator.ARToolkit
@@ -494,8 +495,7 @@ namespace Gallator.ARToolkit
             }
 
             material.enableInstancing = true;
-            // 2000 is the opaque geometry queue.
-            material.renderQueue = 2000;
+            material.renderQueue = (int)RenderQueue.Geometry;
 
             // Lift the mesh so its center sits on the fill plane, and measure it.
             Bounds bounds = mesh.bounds;

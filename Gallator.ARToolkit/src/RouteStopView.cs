@@ -119,7 +119,7 @@ namespace Gallator.ARToolkit
             arrowMaterial.color = theme != null ? theme.AccentColor : new Color(1f, 0.8f, 0f);
             if (arrowMaterial.HasProperty("_Cull"))
                 arrowMaterial.SetFloat("_Cull", (float)UnityEngine.Rendering.CullMode.Off);
-            arrowMaterial.renderQueue = 2000;
+            arrowMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
             return arrowMaterial;
         }
 
